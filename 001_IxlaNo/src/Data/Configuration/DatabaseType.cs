@@ -1,0 +1,8 @@
+namespace IxlaNo.Data.Configuration
+{
+    public enum DatabaseType
+    {
+        MsSql,
+        LocalDb
+    }
+}

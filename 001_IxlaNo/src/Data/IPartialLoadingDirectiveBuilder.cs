@@ -1,0 +1,11 @@
+using IxlaNo.Data.Attributes;
+
+namespace IxlaNo.Data
+{
+    internal interface IPartialLoadingDirectiveBuilder
+    {
+        bool ExcludeAll { get; }
+        IPartialLoadingDirective GetDirective();
+        bool IsEmpty();
+    }
+}

@@ -1,0 +1,8 @@
+namespace IxlaNo.Data
+{
+    internal interface ISortingDirectiveBuilder<TConcept>
+    {
+        SortingDirective<TConcept> GetDirective();
+        bool IsEmpty();
+    }
+}

@@ -1,0 +1,7 @@
+namespace IxlaNo.Data
+{
+    public interface ISubQueryColumnRenderer<TRenderer> : IColumnRenderer
+    {
+        TRenderer CreateSubRenderer(string tableName, string returnColumnName);
+    }
+}

@@ -1,0 +1,9 @@
+namespace IxlaNo.Data
+{
+    public enum JoinType
+    {
+        Inner,
+        Left,
+        LeftOrInner
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace IxlaNo.Data
+{
+    [DataContract]
+    public enum SortColumnFunction
+    {
+        [EnumMember]
+        None,
+
+        [EnumMember]
+        ToNumeric
+    }
+}

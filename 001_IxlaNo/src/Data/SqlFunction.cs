@@ -1,0 +1,11 @@
+namespace IxlaNo.Data
+{
+    public enum SqlFunction
+    {
+        Count,
+        Sum,
+        Max,
+        Min,
+        Avg
+    }
+}

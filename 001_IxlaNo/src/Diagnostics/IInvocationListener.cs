@@ -1,0 +1,7 @@
+namespace IxlaNo.Diagnostics
+{
+    public interface IInvocationListener
+    {
+        void LogMethodInvocation(MethodInvocation methodInvocation);
+    }
+}

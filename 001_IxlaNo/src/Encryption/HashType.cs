@@ -1,0 +1,9 @@
+namespace IxlaNo.Encryption
+{
+    public enum HashType
+    {
+        Md5,
+        Sha1,
+        Sha256
+    }
+}

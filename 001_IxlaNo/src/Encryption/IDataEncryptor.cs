@@ -1,0 +1,8 @@
+namespace IxlaNo.Encryption
+{
+    public interface IDataEncryptor
+    {
+        byte[] Encrypt(byte[] plainBytes);
+        byte[] Decrypt(byte[] cipherBytes);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace IxlaNo.Encryption
+{
+    public interface IHashAlgorithmProvider
+    {
+        HashAlgorithm GetHashAlgorithm();
+    }
+}

@@ -1,0 +1,12 @@
+#region
+#endregion
+
+namespace IxlaNo.IdentityModel
+{
+    public enum AuthenticationMethod
+    {
+        Password,
+        Certificate,
+        None
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.IO;
+
+namespace IxlaNo.Net
+{
+    public interface IStreamOwner : IDisposable
+    {
+        Stream GetStream();
+    }
+}

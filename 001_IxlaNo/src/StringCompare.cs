@@ -1,0 +1,23 @@
+using System;
+
+namespace IxlaNo
+{
+  public static class StringCompare
+  {
+    public static bool EqualTreatingNullOrWhiteSpaceAsEmpty(string a, string b)
+    {
+      if (!String.IsNullOrWhiteSpace(a) &&
+        !String.IsNullOrWhiteSpace(b))
+      {
+        return a.Equals(b, StringComparison.OrdinalIgnoreCase);
+      }
+      else if (String.IsNullOrWhiteSpace(a) &&
+        String.IsNullOrWhiteSpace(b))
+      {
+        return true;
+      }
+
+      return false;
+    }
+  }
+}

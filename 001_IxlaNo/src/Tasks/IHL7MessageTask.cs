@@ -1,0 +1,7 @@
+namespace IxlaNo.Tasks
+{
+    public interface IHL7MessageTask
+    {
+        string MessageText { get; set; }
+    }
+}

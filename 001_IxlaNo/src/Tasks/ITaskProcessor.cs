@@ -1,0 +1,7 @@
+namespace IxlaNo.Tasks
+{
+    public interface ITaskProcessor<TTask>
+    {
+        void ProcessTask(TTask task);
+    }
+}

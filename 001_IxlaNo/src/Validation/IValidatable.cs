@@ -1,0 +1,7 @@
+namespace IxlaNo.Validation
+{
+    public interface IValidatable
+    {
+        void Validate(IValidationSink sink);
+    }
+}

@@ -1,0 +1,7 @@
+namespace IxlaNo.Validation
+{
+    public interface IValidationSink
+    {
+        void LogError(string message);
+    }
+}

@@ -1,0 +1,9 @@
+using System.ServiceModel;
+
+namespace IxlaNo.Wcf
+{
+    public interface IChannelFactoryFactory
+    {
+        ChannelFactory<TInterface> CreateChannelFactory<TInterface>();
+    }
+}

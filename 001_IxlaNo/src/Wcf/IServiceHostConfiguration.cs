@@ -1,0 +1,9 @@
+using System.ServiceModel;
+
+namespace IxlaNo.Wcf
+{
+    public interface IServiceHostConfiguration
+    {
+        void Configure(ServiceHost host);
+    }
+}

@@ -1,0 +1,9 @@
+using System.ServiceModel;
+
+namespace IxlaNo.Wcf
+{
+    public interface IServiceHostFactory
+    {
+        ServiceHost CreateServiceHost<T>(T serviceInstance);
+    }
+}

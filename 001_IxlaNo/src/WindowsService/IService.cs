@@ -1,0 +1,9 @@
+using System;
+
+namespace IxlaNo.WindowsService
+{
+    public interface IService : IDisposable
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,12 @@
+namespace IxlaNo.WindowsService
+{
+    public enum WindowsServiceStartModes
+    {
+        Boot,
+        System,
+        Automatic,
+        Manual,
+        Disabled,
+        NotFound
+    }
+}
