@@ -285,6 +285,7 @@ namespace SqlTableLibrary
             SqlDataAdapter sqlDumpAdapter;
             using (sqlDumpAdapter = new SqlDataAdapter(sql, _conn))
             {
+                sqlDumpAdapter.SelectCommand.Transaction = _tran;
                 // make dataset that has keys to check if the SQL row exists yet
                 DataTable matchup = new DataTable();
                 sqlDumpAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
@@ -317,10 +318,9 @@ namespace SqlTableLibrary
                     // need to get a list of key values for a given row for row based key
                     // index/match ups
                     object[] keys = new object[primaryKeys.Count()];
-                    // The key is read by the destination column's ordinal, not by its name. The
-                    // local table's key columns must therefore sit at the same positions as in the
-                    // destination.
-                    for (int i = 0; i < primaryKeys.Count(); i++ ) keys[i] = row[primaryKeys[i].Ordinal];
+                    // The key is read by the destination column's name, so the local table's
+                    // columns may sit in any order.
+                    for (int i = 0; i < primaryKeys.Count(); i++ ) keys[i] = row[localPrimaryKeys[i]];
 
                     // if the row exists in the SQL destination table already then we need to update it
                     // otherwise we need to add it to the dest table
@@ -356,6 +356,7 @@ namespace SqlTableLibrary
             // only them.
             using (SqlDataAdapter adapter = new SqlDataAdapter("SELECT CYVAVIK_Concept_Type_ID, CYVAVIK_Concept_Type_Name FROM CYVAVIK.CYVAVIK_Concept_Types", _conn))
             {
+                adapter.SelectCommand.Transaction = _tran;
                 // make dataset that has keys to check if the SQL row exists yet
                 DataTable matchup = new DataTable();
                 adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
@@ -381,9 +382,11 @@ namespace SqlTableLibrary
 
                     // true makes the parameters named after the columns rather than numbered.
                     SqlCommand command = cb.GetInsertCommand(true).Clone();
+                    command.Transaction = _tran;
                     adapter.InsertCommand = command;
 
                     command = cb.GetUpdateCommand(true).Clone();
+                    command.Transaction = _tran;
                     adapter.UpdateCommand = command;
                 }
 
@@ -402,6 +405,7 @@ namespace SqlTableLibrary
         {
             using (SqlDataAdapter adapter = new SqlDataAdapter("SELECT CYVAVIK_Concept_ID, CYVAVIK_Concept_Type_ID, CYVAVIK_Concept_Name, Active_From, Active_To, Is_Active FROM CYVAVIK.CYVAVIK_Concepts", _conn))
             {
+                adapter.SelectCommand.Transaction = _tran;
                 // make dataset that has keys to check if the SQL row exists yet
                 DataTable matchup = new DataTable();
                 adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
@@ -426,9 +430,11 @@ namespace SqlTableLibrary
                     cb.ConflictOption = ConflictOption.OverwriteChanges;
 
                     SqlCommand command = cb.GetInsertCommand(true).Clone();
+                    command.Transaction = _tran;
                     adapter.InsertCommand = command;
 
                     command = cb.GetUpdateCommand(true).Clone();
+                    command.Transaction = _tran;
                     adapter.UpdateCommand = command;
                 }
 
