@@ -394,7 +394,7 @@ namespace IxlaNo.ArgParser
             if (PossibleValues != null && !PossibleValues.ToList().Exists(possibleValue => StringComparer.OrdinalIgnoreCase.Compare(arg, possibleValue) == 0))
                 throw new ArgParserException(string.Format("{0} is not one of the specified values for {1}", arg, FullName));
 
-            return arg ?? DefaultValue;
+            return arg.Length > 0 ? arg : DefaultValue;
         }
 
         public string[] PossibleValues { get; set; }

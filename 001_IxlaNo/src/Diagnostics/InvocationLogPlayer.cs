@@ -73,7 +73,9 @@ namespace IxlaNo.Diagnostics
 
             foreach (var type in _types)
             {
-                var method = type.GetMethod(methodToInvoke.MethodName, callParams.Select(cp => cp.GetType()).ToArray());
+                // A null argument has no type to look the method up by, so the parameters are
+                // matched one by one.
+                var method = type.GetMethods().FirstOrDefault(m => m.Name == methodToInvoke.MethodName && Accepts(m.GetParameters(), callParams));
                 if (method != default(System.Reflection.MethodInfo))
                 {
                     try
@@ -89,6 +91,16 @@ namespace IxlaNo.Diagnostics
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Null fits a reference or nullable parameter; any other argument must be an instance of
+        /// the parameter type.
+        /// </summary>
+        private static bool Accepts(System.Reflection.ParameterInfo[] parameters, List<object> arguments)
+        {
+            return parameters.Length == arguments.Count
+                && parameters.Zip(arguments, (p, a) => a == null ? !p.ParameterType.IsValueType || Nullable.GetUnderlyingType(p.ParameterType) != null : p.ParameterType.IsInstanceOfType(a)).All(fits => fits);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace IxlaNo.Diagnostics
                     extraTypes.Add(GenerateListType(arrayType.GetElementType()));
                 }
 
-                var interfaceTypes = parameterTypes.Where(p => p.GetProperties(System.Reflection.BindingFlags.SetProperty).Count() != p.GetProperties().Count());
+                var interfaceTypes = parameterTypes.Where(p => p.GetProperties().Count(pi => pi.CanWrite) != p.GetProperties().Count());
                 foreach (var iType in interfaceTypes)
                 {
                     extraTypes.Remove(iType);

@@ -50,8 +50,8 @@ namespace IxlaNo.Diagnostics
 
             foreach (var arg in methodCall.InArgs)
             {
-                var argumentType = arg.GetType();
-                if (argumentType.IsArray)
+                var argumentType = arg?.GetType();
+                if (argumentType != null && argumentType.IsArray)
                 {
                     var newGenericType = typeof(List<>).MakeGenericType(new Type[] { argumentType.GetElementType() });
                     var listInstance = Activator.CreateInstance(newGenericType, new object[] { arg });
@@ -64,7 +64,15 @@ namespace IxlaNo.Diagnostics
             }
 
             _logger.LogMethodInvocation(invocation);
-            return new ReturnMessage(methodCall.MethodBase.Invoke(_typeInstance, methodCall.Args), null, 0, methodCall.LogicalCallContext, methodCall);
+            try
+            {
+                return new ReturnMessage(methodCall.MethodBase.Invoke(_typeInstance, methodCall.Args), null, 0, methodCall.LogicalCallContext, methodCall);
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                // The caller gets the target's own exception, as without the proxy.
+                return new ReturnMessage(e.InnerException, methodCall);
+            }
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace IxlaNo.Encryption
     public byte[] GetHash(string message, bool requiresEncryption)
     {
       // Text is hashed as UTF-16 bytes, so other encodings give different hashes.
-      byte[] bytes = Encoding.Unicode.GetBytes(message);
+      byte[] bytes = System.Text.Encoding.Unicode.GetBytes(message);
       return GetHash(bytes);
     }
 

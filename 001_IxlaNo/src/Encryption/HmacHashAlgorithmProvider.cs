@@ -54,7 +54,7 @@ namespace IxlaNo.Encryption
                 case HashType.Sha256:
                     return new HMACSHA256(_key);
                 default:
-                    throw new ArgumentNullException("Invalid HashType requested");
+                    throw new ArgumentException("Invalid HashType requested");
             }
         }
     }

@@ -34,6 +34,9 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>        
         public static int GetSqlHashCode(this DateTime item)
         {
+            // Dates outside the SqlDateTime range (before 1753) are hashed as they are, as
+            // SqlEquals compares them.
+            if (!IsValidSqlDateTime(item)) return item.GetHashCode();
             return new SqlDateTime(item).GetHashCode();
         }
 
@@ -42,6 +45,7 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>
         public static int GetSqlHashCode(this DateTime? item)
         {
+            if (item.HasValue) return GetSqlHashCode(item.Value);
             return GetSqlDateTime(item).GetHashCode();
         }
         
@@ -87,6 +91,9 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>
         public static int SqlCompareTo(this DateTime one, DateTime two)
         {
+            // Dates outside the SqlDateTime range (before 1753) are compared as they are, as in
+            // SqlEquals.
+            if (!IsValidSqlDateTime(one) || !IsValidSqlDateTime(two)) return one.CompareTo(two);
             return new SqlDateTime(one).CompareTo(new SqlDateTime(two));
         }
 
@@ -96,10 +103,10 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>
         public static int SqlCompareTo(this DateTime? one, DateTime? two)
         {
-            var sqlOne = GetSqlDateTime(one);
-            var sqlTwo = GetSqlDateTime(two);
-
-            return sqlOne.CompareTo(sqlTwo);
+            // Two dates compare as SqlCompareTo(DateTime, DateTime); null sorts first, as
+            // SqlDateTime.Null does.
+            if (one.HasValue && two.HasValue) return SqlCompareTo(one.Value, two.Value);
+            return one.HasValue.CompareTo(two.HasValue);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace IxlaNo.Reflection
 			}
 
 			System.Uri uri;
-			if (System.Uri.TryCreate(assembly.CodeBase, System.UriKind.RelativeOrAbsolute, out uri))
+			if (System.Uri.TryCreate(assembly.CodeBase, System.UriKind.Absolute, out uri))
 			{
 				// Only file URIs give a local path; any other scheme is refused.
 				if (uri.Scheme == "file")

@@ -25,7 +25,7 @@ namespace IxlaNo.Tasks
 		/// Constructs the DataFilter.
 		/// </summary>
 		/// <param name="filterByText">Text to use for matching.</param>
-		/// <param name="matchType">Values for this parameter:  MatchType.Exact or MatchType.Fuzzy.</param>
+		/// <param name="matchType">Values for this parameter:  MatchType.Exact or MatchType.Like.</param>
 		public DataFilter(string filterByText, MatchType matchType = MatchType.Exact)
 		{
 			FilterByText = filterByText;
@@ -43,7 +43,7 @@ namespace IxlaNo.Tasks
 			SqlComparisonOperator op = SqlComparisonOperator.Equal;
 			var comparison = FilterByText;
 
-			if (MatchType == MatchType.Fuzzy)
+			if (MatchType == MatchType.Like)
 			{
 				// Fuzzy text is converted to a LIKE pattern first, so the operator must switch to
 				// Like with it or the pattern would be compared literally.

@@ -30,7 +30,7 @@ namespace IxlaNo.Tasks
 		/// Constructs the filter.
 		/// </summary>
 		/// <param name="filterByText">Text to use for matching.</param>
-		/// <param name="matchType">Values for this parameter:  MatchType.Exact or MatchType.Fuzzy.</param>
+		/// <param name="matchType">Values for this parameter:  MatchType.Exact or MatchType.Like.</param>
 		protected IdentifiersColumnSearchTaskFilter(string filterByText, MatchType matchType = MatchType.Exact)
 		{
 			FilterByText = filterByText;
@@ -58,7 +58,7 @@ namespace IxlaNo.Tasks
 
 			// Fuzzy text is converted to a LIKE pattern and the operator switches with it; the two
 			// must change together.
-			if (MatchType == MatchType.Fuzzy)
+			if (MatchType == MatchType.Like)
 			{
 				comparison = new SqlRegExConverter().GetSqlRegEx(comparison);
 				op = SqlComparisonOperator.Like;

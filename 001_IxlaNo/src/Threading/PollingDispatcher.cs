@@ -35,11 +35,17 @@ namespace IxlaNo.Threading
         {
             try
             {
-                _taskHandler();
-                // Checked so the timer is not re-armed after Dispose; if taskHandler throws, the
-                // timer is not re-armed and polling stops.
-                if (!_disposed)
-                    _timer.Change(_interval, Timeout.InfiniteTimeSpan);
+                try
+                {
+                    _taskHandler();
+                }
+                finally
+                {
+                    // Re-armed also when taskHandler throws, so polling goes on; checked so the
+                    // timer is not re-armed after Dispose.
+                    if (!_disposed)
+                        _timer.Change(_interval, Timeout.InfiniteTimeSpan);
+                }
             }
             catch (Exception e)
             {

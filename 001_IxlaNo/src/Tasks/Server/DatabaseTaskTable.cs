@@ -12,10 +12,8 @@ using System.Data.SqlClient;
 
 using IxlaNo.Data;
 using IxlaNo.Xml;
-using IxlaNo.Security;
 using IxlaNo.Visitor;
 using IxlaNo.Reflection;
-using IxlaNo.Linq;
 using IxlaNo.Logging;
 using IxlaNo.Threading;
 

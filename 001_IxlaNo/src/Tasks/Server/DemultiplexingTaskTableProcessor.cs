@@ -1,5 +1,3 @@
-using IxlaNo.Messaging;
-using IxlaNo.Tasks.Types;
 using System;
 
 namespace IxlaNo.Tasks.Server
