@@ -398,12 +398,21 @@ namespace Spicy.Standardization
         Extension,
         Exchange,
         SubscriberNumber,
+        PhoneNumber,
     }
 
     public enum PostalCodeTokenType
     {
         ZipCode,
-        ZipCodeExtension
+        ZipCodeExtension,
+        PostalCode
+    }
+
+    public enum PersonTokenType
+    {
+        LastName,
+        FirstName,
+        MiddleName
     }
 
     public enum StringDirection

@@ -145,6 +145,132 @@ namespace Spicy.Primitives
     private static string _callerDistinguishedName;
   }
 
+  /// <summary>
+  /// A named identifier value, e.g. "SSN" and "123456789". Fields are equal when name and value
+  /// are; ToString gives the value's text.
+  /// </summary>
+  [DataContract(Namespace = "http://recordindex.example")]
+  public class Field
+  {
+    public Field()
+    {
+    }
+
+    public Field(string name, object value)
+    {
+      _name = name;
+      _value = value;
+    }
+
+    [DataMember]
+    public string Name
+    {
+      get { return _name; }
+      set { _name = value; }
+    }
+    private string _name;
+
+    [DataMember]
+    public object Value
+    {
+      get { return _value; }
+      set { _value = value; }
+    }
+    private object _value;
+
+    /// <summary>
+    /// True for a missing field or one without a value.
+    /// </summary>
+    public static bool IsNullField(Field field)
+    {
+      return field == null || field.Value == null;
+    }
+
+    public override bool Equals(object obj)
+    {
+      Field other = obj as Field;
+      if (other == null)
+        return false;
+      return _name == other._name && Equals(_value, other._value);
+    }
+
+    public override int GetHashCode()
+    {
+      return unchecked(((_name == null ? 0 : _name.GetHashCode()) * 397) ^ (_value == null ? 0 : _value.GetHashCode()));
+    }
+
+    public override string ToString()
+    {
+      return Convert.ToString(_value);
+    }
+  }
+
+  /// <summary>
+  /// The score a linking strategy gave a record pair and the threshold it had to pass. Compared
+  /// by value.
+  /// </summary>
+  [DataContract(Namespace = "http://recordindex.example")]
+  public class LinkScore
+  {
+    public LinkScore()
+    {
+    }
+
+    public LinkScore(decimal score, decimal threshold)
+    {
+      _score = score;
+      _threshold = threshold;
+    }
+
+    [DataMember]
+    public decimal Score
+    {
+      get { return _score; }
+      set { _score = value; }
+    }
+    private decimal _score;
+
+    [DataMember]
+    public decimal Threshold
+    {
+      get { return _threshold; }
+      set { _threshold = value; }
+    }
+    private decimal _threshold;
+
+    /// <summary>
+    /// The score must exceed the threshold, so the (0, 0) of a pair no rule matched is no match.
+    /// </summary>
+    public bool IsMatch
+    {
+      get { return _score > _threshold; }
+    }
+
+    public static bool operator ==(LinkScore one, LinkScore two)
+    {
+      if (ReferenceEquals(one, two))
+        return true;
+      if (ReferenceEquals(one, null) || ReferenceEquals(two, null))
+        return false;
+      return one._score == two._score && one._threshold == two._threshold;
+    }
+
+    public static bool operator !=(LinkScore one, LinkScore two)
+    {
+      return !(one == two);
+    }
+
+    public override bool Equals(object obj)
+    {
+      return this == obj as LinkScore;
+    }
+
+    public override int GetHashCode()
+    {
+      return unchecked((_score.GetHashCode() * 397) ^ _threshold.GetHashCode());
+    }
+  }
+
   [DataContract(Namespace = "http://recordindex.example")]
   public class LinkedRecord
   {

@@ -30,9 +30,8 @@ namespace Spicy.Standardization
 			{
 
 				collection.AddRange(lookupOfToks[lookup.Key]);
-				// Tests the number of distinct names, not the group size, so a combined field is
-				// appended for every group, even single ones, once two or more names appear.
-				if (lookupOfToks.Count > 1)
+				// Only a group of two or more fields gets a combined field appended.
+				if (lookup.Count() > 1)
 				{
 					StringBuilder sb = new StringBuilder();
 					foreach(Field field in lookupOfToks[lookup.Key])

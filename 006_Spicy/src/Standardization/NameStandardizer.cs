@@ -35,13 +35,12 @@ namespace Spicy.Standardization
 			else
 			{
 				origString = inputField.Value.ToString().ToLower();
-				// Trim runs before periods and commas become spaces, so "smith." ends as "smith "
-				// with a trailing space.
-				cleanedString = origString.Replace('-', ' ').Trim();
+				cleanedString = origString.Replace('-', ' ');
 				cleanedString = cleanedString.Replace('.', ' ');
 				cleanedString = cleanedString.Replace(',', ' ');
-				// Apostrophes are removed, not replaced, so "o'neil" becomes "oneil".
-				cleanedString = cleanedString.Replace("\'", "");
+				// Apostrophes are removed, not replaced, so "o'neil" becomes "oneil". Trim runs
+				// last, after periods and commas became spaces, so "smith." ends as "smith".
+				cleanedString = cleanedString.Replace("\'", "").Trim();
 				return new Primitives.Field[] { new Primitives.Field(inputField.Name, cleanedString) };
 			}
 		}

@@ -30,8 +30,8 @@ namespace Spicy.Standardization
 
 			switch (_direction)
 			{
-				case StringDirection.LeftToRight:
-					// LeftToRight pads on the left, e.g. width 5 with '0' turns "42" into "00042".
+				case StringDirection.Left:
+					// Left pads on the left, e.g. width 5 with '0' turns "42" into "00042".
 					return new Field[] { new Field(inputField.Name, inputString.PadLeft(_totalWidth, _paddingChar)) };
 				default:
 					// Any other direction pads on the right.

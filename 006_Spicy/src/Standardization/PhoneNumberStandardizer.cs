@@ -136,12 +136,11 @@ namespace Spicy.Standardization
 			}
 
 			/// <summary>
-			/// Hashing the raw char means 'a' and 'A' usually fall in different buckets, so
-			/// lower-case keys may miss the upper-case entries despite Equals.
+			/// Hashes the lower-case char, so 'a' and 'A' fall in the same bucket as Equals needs.
 			/// </summary>
 			public int GetHashCode(char x)
 			{
-				return x.GetHashCode();
+				return char.ToLower(x).GetHashCode();
 			}
 		}
 		#endregion

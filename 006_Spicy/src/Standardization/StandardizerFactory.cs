@@ -49,7 +49,7 @@ namespace Spicy.Standardization
 
                 // MRN gets no garbage value check at all.
                 case "MRN":
-                    return new NullStandardizer();
+                    return new PassthroughStandardizer();
 
                 // The garbage check runs first here, before street handling, while the other
                 // chains run it last on the standardized value.

@@ -25,8 +25,8 @@ namespace Spicy.Standardization
 
 			switch (_direction)
 			{
-				case StringDirection.LeftToRight:
-					// LeftToRight keeps the leading characters, e.g. width 3 turns "abcdef" into
+				case StringDirection.Left:
+					// Left keeps the leading characters, e.g. width 3 turns "abcdef" into
 					// "abc".
 					return new Field[] { new Field(inputField.Name, inputString.Substring(0, _totalWidth)) };
 				default:
