@@ -44,8 +44,10 @@ namespace Spicy.RecordLinking
             foreach (var field in outputFields)
             {
                 var permutator = _permutatorFactory.Create(field.Name, _compact);
-                // The raw value is hashed, and its permutations are hashed separately below.
-                result.Identifiers.Add(CreateIdentifier(field.Name, field.Value.ToString(), permutator.Permute(field.Value)));
+                // The raw value is hashed, and its permutations are hashed separately below. A date
+                // is hashed in the "MM/dd/yyyy" form of DatePermutator, so it equals its exact variant.
+                var text = field.Value is DateTime ? ((DateTime)field.Value).ToString("MM/dd/yyyy") : field.Value.ToString();
+                result.Identifiers.Add(CreateIdentifier(field.Name, text, permutator.Permute(field.Value)));
             }
 
             return result;

@@ -63,7 +63,9 @@ namespace Spicy.RecordLinking
             {
                 // A blank thumbprint means no key exists yet. A key is generated and reported in
                 // the exception so it can be copied into config; startup still fails until then.
-                if (String.IsNullOrEmpty(hashConfiguration.Key.Thumbprint.Trim())) 
+                // A missing Key element or Thumbprint counts as blank.
+                hashConfiguration.Key = hashConfiguration.Key ?? new PrivateKeyConfiguration();
+                if (String.IsNullOrWhiteSpace(hashConfiguration.Key.Thumbprint)) 
                 {
                     var keyProvider = new PrivateKeyProvider(hashConfiguration.Key);
                     keyProvider.GenerateKey();

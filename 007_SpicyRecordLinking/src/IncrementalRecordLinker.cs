@@ -16,7 +16,7 @@ namespace Spicy.RecordLinking
             // Order matters: definite strategies are added first so an automatic link wins over a
             // possible one for the same pair.
             foreach (var ls in definiteLinkingStrategies)
-                _strategyStatusList.Add(new StrategyStatusPair(ls, LinkType.Automatic));
+                _strategyStatusList.Add(new StrategyStatusPair(ls, LinkType.Definite));
             foreach (var ls in possibleLinkingStrategies)
                 _strategyStatusList.Add(new StrategyStatusPair(ls, LinkType.Possible));
         }

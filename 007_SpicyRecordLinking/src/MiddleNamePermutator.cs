@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Spicy.Primitives;
-using Spicy.Extensions;
 
 namespace Spicy.RecordLinking
 { 

@@ -80,14 +80,14 @@ namespace Spicy.RecordLinking
                 if (sb.Length > 1)
                 {
                     // Each rule checks only the last two characters, and every later rule looks at
-                    // the ending that the earlier rules left.
+                    // the ending that the earlier rules left; once a rule leaves one letter, the rest are skipped.
                     sb.Replace("IX", "IC", sb.Length - 2, 2);
                     sb.Replace("EX", "EC", sb.Length - 2, 2);
                     sb.Replace("YE", "Y", sb.Length - 2, 2);
-                    sb.Replace("EE", "Y", sb.Length - 2, 2);
-                    sb.Replace("IE", "Y", sb.Length - 2, 2);
-                    sb.Replace("NT", "D", sb.Length - 2, 2);
-                    sb.Replace("ND", "D", sb.Length - 2, 2);
+                    if (sb.Length > 1) sb.Replace("EE", "Y", sb.Length - 2, 2);
+                    if (sb.Length > 1) sb.Replace("IE", "Y", sb.Length - 2, 2);
+                    if (sb.Length > 1) sb.Replace("NT", "D", sb.Length - 2, 2);
+                    if (sb.Length > 1) sb.Replace("ND", "D", sb.Length - 2, 2);
                 }
 
                 // Step 3 replace interior characters

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Spicy.Primitives;
-using Spicy.Extensions;
 
 namespace Spicy.RecordLinking
 {

@@ -1,6 +1,5 @@
 using System;
 using Spicy.Primitives;
-using Spicy.Extensions;
 
 namespace Spicy.RecordLinking
 {

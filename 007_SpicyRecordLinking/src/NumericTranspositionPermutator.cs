@@ -1,5 +1,4 @@
 using Spicy.Primitives;
-using Spicy.Extensions;
 
 namespace Spicy.RecordLinking
 {

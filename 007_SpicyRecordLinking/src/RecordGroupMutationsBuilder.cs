@@ -149,6 +149,9 @@ namespace Spicy.RecordLinking
                 if (subsequentIndex >= 0 && subsequentIndex != precedingIndex)
                 {
                     Coalesce(merge, _merges[subsequentIndex]);
+                    // Now folded into the subsequent merge, it leaves the preceding slot, so no
+                    // person is listed in two merges.
+                    _merges.Remove(merge);
                 }
                 // An unrelated merge is added as a new entry; a coalesced merge only changes
                 // existing slots.
@@ -221,9 +224,13 @@ namespace Spicy.RecordLinking
                     Coalesce(split, _splits[subsequentIndex]);
                     _splits[subsequentIndex] = split;
                 }
-                if (precedingIndex >= 0)
+                // The same guard as for merges: a slot already replaced by this split is not
+                // folded into itself.
+                if (precedingIndex >= 0 && precedingIndex != subsequentIndex)
                 {
                     Coalesce(_splits[precedingIndex], split);
+                    // Now folded into the preceding split, it leaves the subsequent slot.
+                    _splits.Remove(split);
                 }
                 if (precedingIndex < 0 && subsequentIndex < 0)
                     _splits.Add(split);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Spicy.Primitives;
-using Spicy.Primitives.Utility;
 
 namespace Spicy.RecordLinking
 {
@@ -150,7 +149,7 @@ namespace Spicy.RecordLinking
                 throw new ArgumentException("recordGroupTwoID not found in the RecordGroupGraph");
             }
 
-            RecordGroupRelation newRelation = new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.DifferentGroup, 0);
+            RecordGroupRelation newRelation = new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.Different, 0);
             // This is recorded even when the graph already marks the pair different, so
             // WasMarkedDifferentInCurrentMutation sees it. A mutation is emitted only when the
             // graph changes.
@@ -160,7 +159,7 @@ namespace Spicy.RecordLinking
             {
                 _recordGroupGraph.InsertRecordGroupRelation(newRelation);
                 BriRecordGroupMutations recordGroupMutations = new BriRecordGroupMutations();
-                recordGroupMutations.Mutations.RecordGroupRelations.Add(new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.DifferentGroup, 0));
+                recordGroupMutations.Mutations.RecordGroupRelations.Add(new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.Different, 0));
                 _builder.AddRecordGroupMutations(recordGroupMutations);
             }
         }
@@ -184,13 +183,13 @@ namespace Spicy.RecordLinking
             // from 0.
             if (!_recordGroupGraph.ContainsRecordGroupRelation(recordGroupOneID, recordGroupTwoID))
             {
-                relation = new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.SimilarGroup, 0);
+                relation = new RecordGroupRelation(recordGroupOneID, recordGroupTwoID, RecordGroupRelationType.Similar, 0);
                 _recordGroupGraph.InsertRecordGroupRelation(relation);
             }
             else
             {
                 relation = _recordGroupGraph.GetRecordGroupRelation(recordGroupOneID, recordGroupTwoID);
-                relation.RelationType = RecordGroupRelationType.SimilarGroup;
+                relation.RelationType = RecordGroupRelationType.Similar;
             }
 
             relation.Score = scorer.AddLinkScoreToRelationScore(relation, _recordGroupGraph.GetRecordGroup(recordGroupOneID), _recordGroupGraph.GetRecordGroup(recordGroupTwoID), linkScore);
@@ -203,7 +202,7 @@ namespace Spicy.RecordLinking
 
         public bool AreMarkedDifferent(Guid recordGroupOneID, Guid recordGroupTwoID)
         {
-            return GetRecordGroupRelation(recordGroupOneID, recordGroupTwoID) == RecordGroupRelationType.DifferentGroup;
+            return GetRecordGroupRelation(recordGroupOneID, recordGroupTwoID) == RecordGroupRelationType.Different;
         }
 
         /// <summary>
@@ -238,7 +237,7 @@ namespace Spicy.RecordLinking
             }
 
             // Having no relation at all is reported as NoGroup.
-            return RecordGroupRelationType.NoGroup;
+            return RecordGroupRelationType.None;
         }
 
         private RecordGroup GetMergedRecordGroup(Guid recordGroupOneID, Guid recordGroupTwoID, BriRecordGroupMutations mutations)
@@ -299,7 +298,7 @@ namespace Spicy.RecordLinking
 
             // Only a SimilarGroup relation gets a recomputed score. A DifferentGroup or NoGroup
             // relation keeps a score of 0.
-            if (mergedRelation.RelationType == RecordGroupRelationType.SimilarGroup)
+            if (mergedRelation.RelationType == RecordGroupRelationType.Similar)
             {
                 mergedRelation.Score = scorer.GetMergedRelationScore(relation, _recordGroupGraph.GetRecordGroup(recordGroupOneID), _recordGroupGraph.GetRecordGroup(recordGroupTwoID));
             }
@@ -311,17 +310,17 @@ namespace Spicy.RecordLinking
             RecordGroupRelationScorer scorer = new RecordGroupRelationScorer();
 
             Guid mergedRelatedRecordGroupID = relationOne.ContainsRecordGroup(recordGroupOneID) ? relationOne.GetRelatedRecordGroup(recordGroupOneID) : relationOne.GetRelatedRecordGroup(recordGroupTwoID);
-            RecordGroupRelation mergedRelation = new RecordGroupRelation(mergedRecordGroupID, mergedRelatedRecordGroupID, RecordGroupRelationType.NoGroup, 0);
+            RecordGroupRelation mergedRelation = new RecordGroupRelation(mergedRecordGroupID, mergedRelatedRecordGroupID, RecordGroupRelationType.None, 0);
 
             // DifferentGroup takes precedence over SimilarGroup, and SimilarGroup over NoGroup.
             // Only the SimilarGroup result gets a combined score.
-            if (relationOne.RelationType == RecordGroupRelationType.DifferentGroup || relationTwo.RelationType == RecordGroupRelationType.DifferentGroup)
+            if (relationOne.RelationType == RecordGroupRelationType.Different || relationTwo.RelationType == RecordGroupRelationType.Different)
             {
-                mergedRelation.RelationType = RecordGroupRelationType.DifferentGroup;
+                mergedRelation.RelationType = RecordGroupRelationType.Different;
             }
-            else if (relationOne.RelationType == RecordGroupRelationType.SimilarGroup || relationTwo.RelationType == RecordGroupRelationType.SimilarGroup)
+            else if (relationOne.RelationType == RecordGroupRelationType.Similar || relationTwo.RelationType == RecordGroupRelationType.Similar)
             {
-                mergedRelation.RelationType = RecordGroupRelationType.SimilarGroup;
+                mergedRelation.RelationType = RecordGroupRelationType.Similar;
                 mergedRelation.Score = scorer.GetMergedRelationScore(relationOne, relationTwo, _recordGroupGraph.GetRecordGroup(recordGroupOneID), _recordGroupGraph.GetRecordGroup(recordGroupTwoID));
             }
 

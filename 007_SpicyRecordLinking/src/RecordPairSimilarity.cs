@@ -42,7 +42,7 @@ namespace Spicy.RecordLinking
         }
 
         /// <summary>
-        /// Integer copies hold scores scaled by 100 for the compiled rule comparisons.
+        /// Integer copies hold scores scaled by 100; rule comparisons read the decimal scores.
         /// </summary>
         public readonly int[] IntSimilarities = new int[RecordPairSimilarity.AllIdentifierTypes.Count];
         private readonly decimal[] _decimalSimilarities = new decimal[AllIdentifierTypes.Count];

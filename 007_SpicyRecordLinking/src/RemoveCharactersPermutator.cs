@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Spicy.Primitives;
-using Spicy.Extensions;
 
 namespace Spicy.RecordLinking
 {

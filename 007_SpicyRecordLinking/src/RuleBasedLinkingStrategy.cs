@@ -33,10 +33,8 @@ namespace Spicy.RecordLinking
             bool.TryParse(ConfigurationStore.Instance.AppSettings["DisableCompiledRuleSets"], out disableCompiledRuleSets);
             if (disableCompiledRuleSets)
             {
-                // Interpreted fallback: compares decimal scores directly, whereas the compiled
-                // path compares the truncated integer copies, so a score like 0.855 against a
-                // threshold of 0.85 can pass on both paths while 0.8549 passes only on the
-                // compiled one.
+                // Interpreted fallback: compares the same decimal scores as the compiled path, so
+                // both give the same links.
                 _compiledRuleSet = rps =>
                 {
                     foreach (var rule in _ruleSet.Rules)
@@ -118,7 +116,6 @@ namespace Spicy.RecordLinking
         private static Func<RecordPairSimilarity, string> CompileRuleSet(LinkingRuleSet ruleSet)
         {
             var paramExpression = Expression.Parameter(typeof(RecordPairSimilarity), "rps");
-            var similaritiesField = Expression.Field(paramExpression, "IntSimilarities");
             var returnTarget = Expression.Label(typeof(string));
 
             var expressions = new List<Expression>();
@@ -131,14 +128,6 @@ namespace Spicy.RecordLinking
                 {
                     int which;
 
-                    int value;
-                    // Thresholds are scaled exactly as SetScore scales stored scores, e.g. 0.85
-                    // becomes 85, so integer comparisons line up.
-                    if (clause.Score > 0)
-                        value = (int)(clause.Score * 100);
-                    else
-                        value = (int)(clause.Score);
-
                     // Clauses naming an unknown identifier are dropped, loosening the rule;
                     // EnsureValidConfig rejects such clauses before this runs.
                     if (RecordPairSimilarity.AllIdentifierTypes.TryGetValue(clause.Identifier, out which))
@@ -146,10 +135,10 @@ namespace Spicy.RecordLinking
                         Expression testClause;
                         if (clause.ComparisonType == LinkingRuleClauseComparison.GreaterThanOrEqual)
                             testClause = Expression.GreaterThanOrEqual(
-                                Expression.ArrayIndex(similaritiesField, Expression.Constant(which)), Expression.Constant(value));
+                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(which)), Expression.Constant(clause.Score));
                         else
                             testClause = Expression.Equal(
-                                Expression.ArrayIndex(similaritiesField, Expression.Constant(which)), Expression.Constant(value));
+                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(which)), Expression.Constant(clause.Score));
 
                         testRule = Expression.AndAlso(testRule, testClause);
                     }

@@ -21,8 +21,8 @@ namespace Spicy.RecordLinking
         {
             // Both queries are deferred and enumerate newLinks once each, so the source must be
             // safe to read twice.
-            var similarLinks = newLinks.Where(l => l.Strength == LinkingGuidanceStrength.Similar);
-            var exactLinks = newLinks.Where(l => l.Strength == LinkingGuidanceStrength.Exact);
+            var similarLinks = newLinks.Where(l => l.Strength == LinkingGuidanceStrength.Weak);
+            var exactLinks = newLinks.Where(l => l.Strength == LinkingGuidanceStrength.Strong);
 
             // Exact links run first, so their merges and separations are in place before similar
             // links are checked.
@@ -46,7 +46,7 @@ namespace Spicy.RecordLinking
 
                 switch (link.LinkType)
                 {
-                    case LinkType.Different:
+                    case LinkType.NoMatch:
                         // Two records already in the same group are never marked different.
                         if (groupIDOne != groupIDTwo)
                         {
@@ -54,20 +54,20 @@ namespace Spicy.RecordLinking
                         }
 
                         break;
-                    case LinkType.Same:
+                    case LinkType.Definite:
                         if (groupIDOne != groupIDTwo &&
                             (!mutator.AreMarkedDifferent(groupIDOne, groupIDTwo) || 
-                             (link.Strength == LinkingGuidanceStrength.Exact && !mutator.WasMarkedDifferentInCurrentMutation(groupIDOne, groupIDTwo))))
+                             (link.Strength == LinkingGuidanceStrength.Strong && !mutator.WasMarkedDifferentInCurrentMutation(groupIDOne, groupIDTwo))))
                         {
                             mutator.Merge(groupIDOne, groupIDTwo);
                         }
 
                         break;
-                    case LinkType.Similar:
+                    case LinkType.Possible:
                         // Similar links follow the same override rule as Same links.
                         if (groupIDOne != groupIDTwo &&
                             (!mutator.AreMarkedDifferent(groupIDOne, groupIDTwo) ||
-                             (link.Strength == LinkingGuidanceStrength.Exact && !mutator.WasMarkedDifferentInCurrentMutation(groupIDOne, groupIDTwo))))
+                             (link.Strength == LinkingGuidanceStrength.Strong && !mutator.WasMarkedDifferentInCurrentMutation(groupIDOne, groupIDTwo))))
                         {
                             mutator.MarkSimilar(groupIDOne, groupIDTwo, link.LinkScore.Score);
                         }
