@@ -32,16 +32,19 @@ namespace IxlaNo.Caching
             // Duplicates are refused; Set replaces and Update requires the key to exist.
             if (ContainsKey(key)) throw new InvalidOperationException("object already in cache");
 
-            // Evicts before inserting, so the count never goes over _maxSize; a maxSize of 0 makes
-            // this hit an empty list.
+            // Evicts before inserting, so the count never goes over _maxSize; a cache of size 0
+            // keeps nothing.
+            if (_maxSize <= 0) return;
             if (_lruQueue.Count >= _maxSize)
             {
                 EvictLRU();
             }
 
-            _lruQueue.AddLast(new KeyValuePair<TKey, TValue>(key, value));
-            // Must follow AddLast, since the map stores the node that was just appended.
-            _keyMap.Add(key, _lruQueue.Last);
+            // The map takes the node before the queue does, so a value that a unique index refuses
+            // leaves the queue as it was.
+            var lruQueueNode = new LinkedListNode<KeyValuePair<TKey, TValue>>(new KeyValuePair<TKey, TValue>(key, value));
+            _keyMap.Add(key, lruQueueNode);
+            _lruQueue.AddLast(lruQueueNode);
             _cacheStatistics.IncrementObjectCount();
         }
 
@@ -77,20 +80,11 @@ namespace IxlaNo.Caching
         {
             if (key == null) throw new ArgumentNullException("key");
 
-            LinkedListNode<KeyValuePair<TKey, TValue>> lruQueueNode;
-            if (_keyMap.TryGetValue(key, out lruQueueNode))
-            {
-                // A new node replaces the old one, so the named indexes are updated with the new
-                // value through _keyMap.Update.
-                var replacementNode = new LinkedListNode<KeyValuePair<TKey, TValue>>(new KeyValuePair<TKey, TValue>(key, value));
-                // Replacing also moves the entry to the most recent end.
-                ReplaceLRUQueueNode(lruQueueNode, replacementNode);
-                _keyMap.Update(key, replacementNode);
-            }
-            else
-            {
-                Add(key, value);
-            }
+            // Like Update, removing and adding again gives a new node, so the named indexes are
+            // updated with the new value, and moves the entry to the most recent end; a value that
+            // a unique index refuses leaves the key out of both the map and the queue.
+            Remove(key);
+            Add(key, value);
         }
 
         public TValue GetValue(TKey key)

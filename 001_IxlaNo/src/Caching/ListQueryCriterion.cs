@@ -120,15 +120,15 @@ namespace IxlaNo.Caching
 
 		/// <summary>
 		/// XOR over the values does not depend on order, so sets that SetEquals treats as equal
-		/// hash the same whatever their insertion order. It uses default hashing, not the comparer;
-		/// an empty set hashes to 0.
+		/// hash the same whatever their insertion order. It hashes with the set's comparer, as
+		/// SetEquals compares, and a null value as 0; an empty set hashes to 0.
 		/// </summary>
 		public override int GetHashCode()
 		{
 			int hashValue = 0;
 			foreach (TPropertyType value in _values)
 			{
-				hashValue ^= value.GetHashCode();
+				hashValue ^= value == null ? 0 : _values.Comparer.GetHashCode(value);
 			}
 			return hashValue;
 		}

@@ -68,9 +68,8 @@ namespace IxlaNo.Caching
             public void Add(Node node)
             {
                 var key = _keyMap(node.Item);
-                // Dictionary.Add throws if another value already maps to this index key. The
-                // primary entry has already been added by then, so the store is left partially
-                // indexed.
+                // Dictionary.Add throws if another value already maps to this index key; AddNode
+                // then takes the node out again.
                 _index.Add(key, node);
             }
 
@@ -451,9 +450,22 @@ namespace IxlaNo.Caching
             // The primary key is added first so a duplicate key throws before any secondary index
             // is touched.
             _primaryIndex.Add(key, node);
-            foreach (var index in _secondaryIndices.Values)
+            var addedIndices = new List<ISecondaryIndex>();
+            try
             {
-                index.Add(node);
+                foreach (var index in _secondaryIndices.Values)
+                {
+                    index.Add(node);
+                    addedIndices.Add(index);
+                }
+            }
+            catch
+            {
+                // A unique index refused the value, so the node leaves the indexes it reached and
+                // the primary index, and the store holds no trace of it.
+                addedIndices.ForEach(index => index.Remove(node));
+                _primaryIndex.Remove(key);
+                throw;
             }
         }
 

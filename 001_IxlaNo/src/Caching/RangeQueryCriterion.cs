@@ -71,12 +71,12 @@ namespace IxlaNo.Caching
 		}
 
 		/// <summary>
-		/// Leaves out the property, so equal ranges on different properties share a hash; Equals
-		/// tells them apart. Hashing uses the default equality and not the comparer.
+		/// Hashes only the property: the comparer that Equals judges the bounds with gives no hash,
+		/// so ranges on the same property share a hash and Equals tells them apart.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return _start.GetHashCode() ^ _end.GetHashCode();
+			return _propertyAccessorString.GetHashCode();
 		}
 
 		public override bool Equals(object obj)

@@ -67,7 +67,7 @@ namespace IxlaNo.Data
             }
             else
             {
-                string xml = IxlaNo.Xml.StringSerializer.ObjectToXml<System.Collections.Generic.List<TObject>>(objList);
+                string xml = IxlaNo.Xml.StringSerializer.ObjectToXml(objList);
                 this.AddInner(name, typeof(string), xml);
             }
         }

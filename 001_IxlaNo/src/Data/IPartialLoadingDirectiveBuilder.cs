@@ -1,5 +1,3 @@
-using IxlaNo.Data.Attributes;
-
 namespace IxlaNo.Data
 {
     internal interface IPartialLoadingDirectiveBuilder

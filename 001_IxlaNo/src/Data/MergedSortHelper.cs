@@ -12,7 +12,7 @@ namespace IxlaNo.Data
         public static Func<TFirst, TSecond, int> ApplyDirection<TFirst, TSecond>(
             Func<TFirst, TSecond, int> baseCompare, OrderByType direction)
         {
-            if (direction == OrderByType.Asc)
+            if (direction == OrderByType.Ascending)
             {
                 return baseCompare;
             }

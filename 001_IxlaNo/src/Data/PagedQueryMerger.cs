@@ -53,7 +53,7 @@ namespace IxlaNo.Data
                 // would throw if it were called on an empty source.
                 if (_first.CanFetch(limit))
                 {
-                    while (result.Count < limit && _second.CanFetch(limit) && _compare(_first.Peek(), _second.Peek()) >= 0)
+                    while (result.Count < limit && _second.CanFetch(limit) && _compare(_first.Peek(), _second.Peek()) > 0)
                     {
                         result.Add(_second.Fetch());
                     }

@@ -33,15 +33,15 @@ namespace IxlaNo.Data
 		}
 
 		/// <summary>
-		/// Builds the body against a fresh ParameterExpression for BodyParameter. When
-		/// BodyParameter names the outer parameter, that is a different instance from the lambda's
-		/// own parameter.
+		/// Builds the body against the lambda's own ParameterExpression when BodyParameter names
+		/// it, so the lambda compiles; any other BodyParameter gets a fresh ParameterExpression.
 		/// </summary>
 		public LambdaExpression ToExpression()
 		{
-			ParameterExpression bodyParameterExpression = BodyParameter.ToExpression();
+			ParameterExpression parameterExpression = Parameter.ToExpression();
+			ParameterExpression bodyParameterExpression = BodyParameter.Name == Parameter.Name ? parameterExpression : BodyParameter.ToExpression();
 			Expression body = Body == null ? bodyParameterExpression : Body.ToExpression( bodyParameterExpression );
-			return Expression.Lambda( body, new [] { Parameter.ToExpression() } );
+			return Expression.Lambda( body, new [] { parameterExpression } );
 		}
 
 		/// <summary>

@@ -30,7 +30,7 @@ namespace IxlaNo.Data
 				var expression = ParseLambdaExpression( _parameterType );
 				// After the top-level lambda the current token must be the end of input, so
 				// trailing text is rejected.
-				if (  _currentToken.Kind != TokenKind.None )
+				if (  _currentToken.Kind != TokenKind.EndOfInput )
 					throw CreateUnexpectedTokenException( "end of input" );
 
 				return expression;
@@ -74,7 +74,7 @@ namespace IxlaNo.Data
 			{
 				// The end of input, ')' or ',' ends a member chain. Null then means the chain
 				// stops at the previous member.
-				if ( _currentToken.Kind == TokenKind.None || _currentToken.Kind == TokenKind.CloseParenthesis || _currentToken.Kind == TokenKind.Comma )
+				if ( _currentToken.Kind == TokenKind.EndOfInput || _currentToken.Kind == TokenKind.CloseParenthesis || _currentToken.Kind == TokenKind.Comma )
 					return new ParseBodyResult( (IParsedNode)null );
 
 				if ( _currentToken.Kind != TokenKind.Dot )
@@ -128,7 +128,7 @@ namespace IxlaNo.Data
 					// Rebuilt calls always pass default values, as ParsedMethod does.
 					do
 						GetNextToken();
-					while ( _currentToken.Kind != TokenKind.CloseParenthesis && _currentToken.Kind != TokenKind.None );
+					while ( _currentToken.Kind != TokenKind.CloseParenthesis && _currentToken.Kind != TokenKind.EndOfInput );
 					SkipCloseParenthesis();
 
 

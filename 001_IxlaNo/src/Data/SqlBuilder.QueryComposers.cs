@@ -94,6 +94,9 @@ namespace IxlaNo.Data
                 }
                 _whereStringBuilder.AppendFormat(" {0} ", GetGroupEnd());
                 _groupTypeStack.Pop();
+                // The closed group is an item of the enclosing group, so what follows it gets a
+                // separator.
+                _newGroup = false;
             }
 
             /// <summary>

@@ -1894,13 +1894,12 @@ order by rownum";
             /// <returns>Join command.</returns>
             public string FormatJoin(List<TableIndexHints> indexHints, bool useSchemaName)
             {
-                // Both left variants give LEFT JOIN; every other type, including Inner, gives
-                // JOIN. No IS NULL filter is added here for exclusion.
+                // Left gives LEFT JOIN; every other type, including Inner and LeftOrInner, gives
+                // JOIN.
                 string joinClause;
                 switch (JoinType)
                 {
-                    case JoinType.LeftByMatching:
-                    case JoinType.LeftByExclusion:
+                    case JoinType.Left:
                         joinClause = "LEFT JOIN";
                         break;
                     default:

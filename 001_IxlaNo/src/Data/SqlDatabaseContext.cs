@@ -83,7 +83,8 @@ namespace IxlaNo.Data
                 DataSource = (string.IsNullOrWhiteSpace(dbConfig.Instance) ? dbConfig.Server : $@"{dbConfig.Server}\{dbConfig.Instance}"),
                 InitialCatalog = dbConfig.Name,
                 IntegratedSecurity = true,
-                MaxPoolSize = minPoolSize ?? 1000
+                MaxPoolSize = 1000,
+                MinPoolSize = minPoolSize ?? 0
             };
 
             // The port is appended after any instance name, e.g. "db01\SALES,1500"; a zero or

@@ -38,7 +38,7 @@ namespace IxlaNo.Data
             Type type = _typeMap[sqlType.SqlDbType];
             // Nullable wrapping applies only to value types; a SqlType value such as SqlString is
             // already nullable and stays as it is.
-            if (type.IsValueType && sqlType.IsNullable)
+            if (type.IsValueType && !typeof(INullable).IsAssignableFrom(type) && sqlType.IsNullable)
                 type = typeof(Nullable<>).MakeGenericType(type);
             return type;
         }
@@ -136,7 +136,7 @@ namespace IxlaNo.Data
                 {SqlDbType.Bit, typeof (bool)},
                 {SqlDbType.Float, typeof (double)},
                 {SqlDbType.Decimal, typeof (decimal)},
-                {SqlDbType.VarBinary, typeof (Bytes)},
+                {SqlDbType.VarBinary, typeof (byte[])},
                 {SqlDbType.NVarChar, typeof (SqlString)},
             };
         }

@@ -66,9 +66,9 @@ namespace IxlaNo.Data.Oracle
         // A null value is sent as DBNull, since the provider does not treat a plain null as SQL
         // NULL.
         sqlParam.Value = parameter.Value ?? (object)DBNull.Value;
-        // Parameters whose Type is typeof(DbType) keep the type the provider infers from the
+        // Parameters whose Type is typeof(DBNull) keep the type the provider infers from the
         // value.
-        if (parameter.Type != typeof(DbType))
+        if (parameter.Type != typeof(DBNull))
           sqlParam.OracleType = GetOracleType(parameter.Type);
         if (parameter.Length.HasValue)
           sqlParam.Size = parameter.Length.Value;

@@ -1,0 +1,6 @@
+namespace IxlaNo.Data
+{
+    public interface IPagedQueryHandler
+    {
+    }
+}
