@@ -45,7 +45,7 @@ namespace IxlaNo.Wcf
                     catch (TargetInvocationException e)
                     {
                         dispose = true;
-                        if (e.InnerException is CommunicationException closeException && _doNotRetry == false)
+                        if (e.InnerException is CommunicationException closeException && !(closeException is FaultException) && _doNotRetry == false)
                         {
                             if (closeException is EndpointNotFoundException endpointException)
                             {
