@@ -24,7 +24,7 @@ namespace Tests
             SystemLog.LogException(new InvalidOperationException("broken"));
 
             var log = new EventLog(EventLog.LogNameFromSourceName(source, "."));
-            var entries = log.Entries.Cast<EventLogEntry>().Where(e => e.Source == source).ToList();
+            var entries = log.Entries.Cast<System.Diagnostics.EventLogEntry>().Where(e => e.Source == source).ToList();
             Assert.Equal(EventLogEntryType.Warning, entries[0].EntryType);
             Assert.Equal("disk nearly full", entries[0].Message);
             Assert.Equal(EventLogEntryType.Error, entries[1].EntryType);
