@@ -608,11 +608,11 @@ namespace Spicy.Primitives
 		public Guid AffectedRecordGroupID { get; set; }
 
 		/// <summary>
-		/// Private but still a DataMember, so it round-trips through the data contract while
-		/// staying hidden from callers.
+		/// Public, since XmlSerializer (see the XmlInclude on ReviewAction) skips private members
+		/// and a split read back without it gives no guidance.
 		/// </summary>
 		[DataMember]
-		private List<Guid> SplitRecordIDs { get; set; }
+		public List<Guid> SplitRecordIDs { get; set; }
 
 		public override IEnumerable<Guid> GetAffectedRecordGroupIDs()
 		{

@@ -107,13 +107,12 @@ namespace Spicy.Primitives
       // Takes the last four bytes of the GUID's byte form, most significant first. A value with
       // the top bit set comes out negative, e.g. bytes 80 00 00 05 give int.MinValue + 5.
       int value = (bytes[12] << 24) | (bytes[13] << 16) | (bytes[14] << 8) | bytes[15];
-      // Negating int.MinValue overflows back to itself in unchecked code, so value can still be
-      // negative after this step.
-      if (value < 0)
-        value *= -1;
       // Keeps the result below 10,000,000 in magnitude, e.g. 123456789 becomes 3456789. Throws if
       // ID is null.
       value %= 10000000;
+      // Negated after the remainder, so int.MinValue cannot overflow back to itself.
+      if (value < 0)
+        value *= -1;
       return value;
     }
 

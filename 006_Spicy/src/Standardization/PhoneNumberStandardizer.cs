@@ -257,6 +257,8 @@ namespace Spicy.Standardization
 				// Case-sensitive, so "EXT" or "Ext" is left as it is.
 				result = result.Replace(extToClean, "#");
 			}
+			// The short "x" counts only when digits alone follow it, so letters of a number stay.
+			result = Regex.Replace(result, @"x\.?(?=\s*\d+\s*$)", "#");
 
 			return result;
 		}
