@@ -8,7 +8,7 @@ using Spicy.Primitives;
 
 namespace Stubs
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single)]
     public class EntityLookupStandIn : IEntityLookup
     {
         private readonly SiteLookupInfo[] _sites;
