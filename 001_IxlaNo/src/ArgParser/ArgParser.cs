@@ -308,13 +308,13 @@ namespace IxlaNo.ArgParser
             }
 
             // Nullable int, decimal and bool are wrapped directly; any other nullable type is
-            // built by reflection around the value.
+            // built by reflection around a value; no value leaves it null.
             if (IsPropertyNullable(prop))
             {
                 if (prop.PropertyType == typeof(Nullable<int>)) { propValue = GetProperNullable<int>(propValue); }
                 else if (prop.PropertyType == typeof(Nullable<decimal>)) { propValue = GetProperNullable<decimal>(propValue); }
                 else if (prop.PropertyType == typeof(Nullable<bool>)) { propValue = GetProperNullable<bool>(propValue); }
-                else
+                else if (propValue != null)
                 {
                     Type innerType = GetInnerTypeOfNullable(prop);
                     propValue = Activator.CreateInstance(typeof(Nullable<>).MakeGenericType(innerType), propValue);

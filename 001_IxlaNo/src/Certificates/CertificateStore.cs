@@ -48,8 +48,8 @@ namespace IxlaNo.Certificates
         }
 
         /// <summary>
-        /// Matches the whole distinguished name case-insensitively, as CertificateStoreReader does;
-        /// of several matches (a renewed certificate beside the old one) the latest issued wins.
+        /// Matches the whole distinguished name case-insensitively; of several matches (a renewed
+        /// certificate beside the old one) the latest issued wins.
         /// </summary>
         internal static X509Certificate2 FindMostRecentByDistinguishedName(IEnumerable<X509Certificate2> certificates, string distinguishedName)
         {

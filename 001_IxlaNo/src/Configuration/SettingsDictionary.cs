@@ -57,23 +57,24 @@ namespace IxlaNo.Configuration
         public string Value { get; set; }
 
         /// <summary>
-        /// A null or non-SettingKeyValue argument throws on the cast instead of returning false.
+        /// A null or non-SettingKeyValue argument is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return Equals((SettingKeyValue)obj);
+            return obj is SettingKeyValue && Equals((SettingKeyValue)obj);
         }
 
         /// <summary>
-        /// XOR of both hashes, so swapping key and value gives the same hash code.
+        /// XOR of both hashes, so swapping key and value gives the same hash code. Hashed as Equals
+        /// compares: ignoring case, with blank strings left out.
         /// </summary>
         public override int GetHashCode()
         {
             int result = 0;
-            if (Key != null)
-                result = result ^ Key.GetHashCode();
-            if (Value != null)
-                result = result ^ Value.GetHashCode();
+            if (!String.IsNullOrWhiteSpace(Key))
+                result = result ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Key);
+            if (!String.IsNullOrWhiteSpace(Value))
+                result = result ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Value);
             return result;
         }
 

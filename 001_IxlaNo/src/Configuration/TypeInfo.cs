@@ -35,8 +35,8 @@ namespace IxlaNo.Configuration
 
         public object CreateInstance(object[] parameters)
         {
-            // The true argument lets non-public constructors be used; a null parameter array
-            // selects the parameterless constructor.
+            // The true argument makes the type name match ignoring case; only public constructors
+            // are used, and a null parameter array selects the parameterless one.
             object result = Activator.CreateInstance(_assembly, _name, true, System.Reflection.BindingFlags.Default, null, parameters, null, null).Unwrap();
             return result;
         }

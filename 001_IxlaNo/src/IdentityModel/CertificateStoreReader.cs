@@ -32,10 +32,10 @@ namespace IxlaNo.IdentityModel
         /// <param name="subjectName">subject name (part before first comma) or full name of the X509Certificate2 subject</param>
         public X509Certificate2 Get(string subjectName)
         {
-            // Matches the whole distinguished name case-insensitively, so a bare common name
-            // without the rest of the subject finds nothing.
+            // Matches the whole distinguished name or its part before the first comma,
+            // case-insensitively.
             var certificates = _store.Certificates.Cast<X509Certificate2>()
-                .Where(c => c.SubjectName.Name != null && c.SubjectName.Name.ToLower() == subjectName.ToLower())
+                .Where(c => c.SubjectName.Name != null && (c.SubjectName.Name.ToLower() == subjectName.ToLower() || c.SubjectName.Name.Split(',')[0].ToLower() == subjectName.ToLower()))
                 .ToArray();
 
 

@@ -62,9 +62,9 @@ namespace IxlaNo.IdentityModel
             short applicationID = 1;
             if (applcationIdClaim != null)
             {
-                // An unparsable applicationId sets it to 0, not the default of 1, because TryParse
-                // overwrites the value on failure.
-                short.TryParse(applcationIdClaim.Value, out applicationID);
+                // An unparsable applicationId keeps the default of 1 (TryParse leaves 0 on failure).
+                if (!short.TryParse(applcationIdClaim.Value, out applicationID))
+                    applicationID = 1;
             }
 
             // optional sessionId
