@@ -62,7 +62,7 @@ namespace IxlaNo.Tasks
                 throw new InvalidOperationException("Poll delay must be at least 1 ms");
 
             if (dispatcherConfig.FailedDispatchDelayMilliseconds < 1)
-                throw new InvalidOperationException("Poll delay must be at least 1 ms");
+                throw new InvalidOperationException("Failed dispatch delay must be at least 1 ms");
 
             string instanceName = dispatcherConfig.InstanceName;
             if (string.IsNullOrEmpty(instanceName))

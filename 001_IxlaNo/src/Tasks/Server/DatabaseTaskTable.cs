@@ -57,9 +57,9 @@ namespace IxlaNo.Tasks.Server
 			_stats.CompletedProcessingTimeInMilliseconds = completedTasksTime;
 			_stats.CompletedCount = completedTasksCount;
 			_stats.ShortestProcessingTimeInMilliseconds = shortestProcessingTime;
-			// The total is cast to int before dividing, and a missing or zero count gives null
-			// rather than a divide by zero. For example, 4500 ms over 3 tasks gives 1500.
-			_stats.AverageProcessingTimeInMilliseconds = (completedTasksTime != null && completedTasksCount != null && completedTasksCount > 0) ? (int)completedTasksTime.Value / completedTasksCount.Value : (int?)null;
+			// The long total is divided before the cast to int, and a missing or zero count gives
+			// null rather than a divide by zero. For example, 4500 ms over 3 tasks gives 1500.
+			_stats.AverageProcessingTimeInMilliseconds = (completedTasksTime != null && completedTasksCount != null && completedTasksCount > 0) ? (int)(completedTasksTime.Value / completedTasksCount.Value) : (int?)null;
 			_stats.LongestProcessingTimeInMilliseconds = longestProcessingTime;
 			_stats.LastCompletedTaskDate = lastCompletedTaskDate;
 
@@ -667,19 +667,19 @@ namespace IxlaNo.Tasks.Server
 				switch (stat.TaskStatus)
 				{
 					case TaskStatus.Ready:
-						stats.ReadyCount = stat.Count;
+						stats.ReadyCount += stat.Count;
 						break;
 					case TaskStatus.InProgress:
-						stats.InProgressCount = stat.Count;
+						stats.InProgressCount += stat.Count;
 						break;
 					case TaskStatus.Failed:
 						stats.FailedCount = stat.Count;
 						break;
-					// Such tasks count toward both Ready and InProgress. Each case assigns rather
-					// than adds, so whichever row arrives last sets the value.
+					// Such tasks count toward both Ready and InProgress, added to the rows of
+					// either status whatever order the rows arrive in.
 					case TaskStatus.InProgressAndReady:
-						stats.InProgressCount = stat.Count;
-						stats.ReadyCount = stat.Count;
+						stats.InProgressCount += stat.Count;
+						stats.ReadyCount += stat.Count;
 						break;
 				}
 			}
@@ -883,8 +883,8 @@ namespace IxlaNo.Tasks.Server
 			cmd.AppendLine();
 			cmd.AppendFormat("WHERE id = {0}", _instanceID);
 			var command = CreateCommandWrapper(cmd.ToString(), CommandType.Text);
-			// The long total is cast to int for the parameter.
-			command.Parameters.Add("completedtime", _stats.CompletedProcessingTimeInMilliseconds == null ? (int?)null : (int)_stats.CompletedProcessingTimeInMilliseconds.Value);
+			// The long total is written as a long, as the factory reads it back.
+			command.Parameters.Add("completedtime", _stats.CompletedProcessingTimeInMilliseconds == null ? (long?)null : _stats.CompletedProcessingTimeInMilliseconds.Value);
 			// A missing count is stored as 0. The timing fields are stored as null when missing.
 			command.Parameters.Add("completed", _stats.CompletedCount == null ? 0 : _stats.CompletedCount.Value);
 			command.Parameters.Add("shortest", _stats.ShortestProcessingTimeInMilliseconds == null ? (int?)null : _stats.ShortestProcessingTimeInMilliseconds.Value);
@@ -953,8 +953,8 @@ namespace IxlaNo.Tasks.Server
 			var taskCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetTableName(), tmcs);
 			var archiveCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetArchiveTableName(), tmcs);
 
-			// The end index is startRowIndex plus maximumRows, and BETWEEN includes both ends. For
-			// example, start 1 with max 10 gives rows 1 through 11.
+			// BETWEEN includes both ends, so the end index is startRowIndex plus maximumRows minus
+			// one. For example, start 1 with max 10 gives rows 1 through 10.
 			var endRow = GetEndRowIndex(startRowIndex, maximumRows);
 
 			var command = new CommandWrapper(string.Format(@"
@@ -1025,7 +1025,7 @@ where rownumber between {4} and {5}",
 			}
 			else
 			{
-				endRow = startRowIndex + maximumRows;
+				endRow = startRowIndex + maximumRows - 1;
 			}
 			return endRow;
 		}
@@ -1057,10 +1057,10 @@ where rownumber between {4} and {5}",
 				cmd.AppendFormat("DELETE FROM {0} ", _taskTableHandle.GetTableName());
 				cmd.AppendLine();
 				// The join prefixes every column after the first with "deleted." and the format
-				// adds the first prefix. The archived copy gets the current time as its modified
-				// date and "Removed: " before its log message.
+				// adds the first prefix. The archived copy gets the current UTC time as its modified
+				// date, as dates are read and purged in UTC, and "Removed: " before its log message.
 				var columns = string.Join(", deleted.", _columnList.ToArray())
-					.Replace("deleted.modifieddate", "GETDATE()")
+					.Replace("deleted.modifieddate", "GETUTCDATE()")
 					.Replace("deleted.logmessage", "'Removed: ' + deleted.logmessage");
 				cmd.AppendFormat("OUTPUT deleted.{0}", columns);
 				cmd.AppendLine();

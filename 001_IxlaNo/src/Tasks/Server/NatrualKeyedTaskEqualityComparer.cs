@@ -10,9 +10,11 @@ namespace IxlaNo.Tasks.Server
 	public class NatrualKeyedTaskEqualityComparer : IEqualityComparer<Task>
 	{
 		private NaturalKeyedTaskComparer _comparer;
+		private TaskTypePropertyReflector _reflector;
 		public NatrualKeyedTaskEqualityComparer(Type taskType)
 		{
 			_comparer = new NaturalKeyedTaskComparer(taskType);
+			_reflector = new TaskTypePropertyReflector(taskType);
 		}
 
 		public bool Equals(Task left, Task right)
@@ -26,8 +28,15 @@ namespace IxlaNo.Tasks.Server
 
 		public int GetHashCode(Task task)
 		{
-			// The hash comes from the task object itself, not from its natural key.
-			return task.GetHashCode();
+			// The hash comes from the natural key's text, as Equals compares it, so tasks with
+			// equal keys meet in Distinct.
+			int hash = 0;
+			foreach (var propInfo in _reflector.GetNaturalKeyConcreteProperties())
+			{
+				var value = propInfo.PropertyInfo.GetValue(task);
+				hash ^= value == null ? 0 : value.ToString().GetHashCode();
+			}
+			return hash;
 		}
 	}
 }

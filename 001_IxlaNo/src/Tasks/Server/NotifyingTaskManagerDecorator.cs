@@ -136,12 +136,9 @@ namespace IxlaNo.Tasks.Server
             return _taskManager.GetArchiveRollUp(taskTableHandle, insertedAfter, insertedBefore);
         }
 
-        /// <summary>
-        /// Unlike the other members, this is not forwarded, so the wrapped manager's statistics
-        /// refresh is never reached through this decorator.
-        /// </summary>
         public void RefreshStatistics(TaskTableHandle taskTableHandle)
         {
+            _taskManager.RefreshStatistics(taskTableHandle);
         }
 
         public void Pause(TaskTableHandle taskTableHandle)
