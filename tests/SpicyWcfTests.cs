@@ -62,6 +62,11 @@ namespace Tests
         [Fact]
         public void EntityLookupClientFeedsACacheAndOneDispatcherPerRemoteSite()
         {
+            OwnThread.Run(EntityLookupClientFeedsACacheAndOneDispatcherPerRemoteSiteOnOwnThread);
+        }
+
+        private void EntityLookupClientFeedsACacheAndOneDispatcherPerRemoteSiteOnOwnThread()
+        {
             var local = Site(1, "LOCAL");
             var east = Site(2, "EAST");
             var west = Site(3, "WEST");
@@ -98,6 +103,11 @@ namespace Tests
 
         [Fact]
         public void InternalIndexClientReadsGroupsAndRelations()
+        {
+            OwnThread.Run(InternalIndexClientReadsGroupsAndRelationsOnOwnThread);
+        }
+
+        private void InternalIndexClientReadsGroupsAndRelationsOnOwnThread()
         {
             var groupOne = new RecordGroup(new Guid(1, 0, 0, new byte[8]));
             groupOne.Members.Add(new Spicy.Primitives.Record { ID = new Guid(11, 0, 0, new byte[8]), SiteID = new Guid(7, 0, 0, new byte[8]) });
@@ -146,6 +156,11 @@ namespace Tests
 
         [Fact]
         public void DistinguishedNameExtractorRunsBeforeEveryOperation()
+        {
+            OwnThread.Run(DistinguishedNameExtractorRunsBeforeEveryOperationOnOwnThread);
+        }
+
+        private void DistinguishedNameExtractorRunsBeforeEveryOperationOnOwnThread()
         {
             const string uri = "net.tcp://127.0.0.1:18503/CallerProbe";
             var host = new InsecureServiceHostBuilder(uri).CreateServiceHost<ICallerProbe>(new CallerProbe());
