@@ -38,5 +38,15 @@ namespace IxlaNo.Data
         public string RelationshipSourceColumnName { get; set; }
         public string RelationshipTargetColumnName { get; set; }
         public int? MaxLength { get; set; }
+
+        /// <summary>
+        /// Attribute syntax cannot set a nullable property, so a length is written as
+        /// [Column("name", MaxLengthValue = 50)]; MaxLength stays null while it is unset.
+        /// </summary>
+        public int MaxLengthValue
+        {
+            get { return MaxLength ?? 0; }
+            set { MaxLength = value; }
+        }
     }
 }
