@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
-using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
@@ -10,9 +8,9 @@ using System.Xml;
 namespace IxlaNo.Wcf
 {
     /// <summary>
-    /// Serializes the operation's messages with the NetDataContractSerializer, which writes the
-    /// CLR types, so subclasses of the declared parameter types travel without known types. Both
-    /// the client and the service must carry it (it sits on the shared contract).
+    /// Serializes the operation's parameters and return value with the NetDataContractSerializer,
+    /// which writes the CLR types, so subclasses of the declared parameter types travel without
+    /// known types. Both the client and the service must carry it (it sits on the shared contract).
     /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class NetDataContractFormatAttribute : Attribute, IOperationBehavior
@@ -23,59 +21,81 @@ namespace IxlaNo.Wcf
 
         public void ApplyClientBehavior(OperationDescription description, ClientOperation proxy)
         {
-            var serializerBehavior = ReplaceDataContractSerializerOperationBehavior(description);
-            if (serializerBehavior != null)
-            {
-                // The data contract behavior may already have set its formatter, which it would keep.
-                proxy.Formatter = null;
-                serializerBehavior.ApplyClientBehavior(description, proxy);
-            }
+            proxy.Formatter = new Formatter(description);
         }
 
         public void ApplyDispatchBehavior(OperationDescription description, DispatchOperation dispatch)
         {
-            var serializerBehavior = ReplaceDataContractSerializerOperationBehavior(description);
-            if (serializerBehavior != null)
-            {
-                dispatch.Formatter = null;
-                serializerBehavior.ApplyDispatchBehavior(description, dispatch);
-            }
+            dispatch.Formatter = new Formatter(description);
         }
 
         public void Validate(OperationDescription description)
         {
         }
 
-        private static IOperationBehavior ReplaceDataContractSerializerOperationBehavior(OperationDescription description)
+        /// <summary>
+        /// The request body holds the input parameters one by one (an object[] would lose the item
+        /// types under Mono), the reply body the return value.
+        /// </summary>
+        private sealed class Formatter : IClientMessageFormatter, IDispatchMessageFormatter
         {
-            var serializerBehavior = description.Behaviors.Find<DataContractSerializerOperationBehavior>();
-            if (serializerBehavior == null || serializerBehavior is NetDataContractSerializerOperationBehavior)
+            private readonly string _requestAction;
+            private readonly string _replyAction;
+
+            public Formatter(OperationDescription description)
             {
-                return serializerBehavior;
+                _requestAction = description.Messages[0].Action;
+                _replyAction = description.IsOneWay ? null : description.Messages[1].Action;
             }
 
-            var netSerializerBehavior = new NetDataContractSerializerOperationBehavior(description, serializerBehavior.DataContractFormatAttribute);
-            description.Behaviors.Remove(serializerBehavior);
-            description.Behaviors.Add(netSerializerBehavior);
-            return netSerializerBehavior;
+            public Message SerializeRequest(MessageVersion messageVersion, object[] parameters)
+            {
+                return Message.CreateMessage(messageVersion, _requestAction, new ParametersWriter(parameters));
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                using (var reader = message.GetReaderAtBodyContents())
+                {
+                    reader.ReadStartElement(ParametersElement);
+                    for (var i = 0; i < parameters.Length; i++)
+                    {
+                        parameters[i] = new NetDataContractSerializer().ReadObject(reader, false);
+                    }
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return Message.CreateMessage(messageVersion, _replyAction, result, new NetDataContractSerializer());
+            }
+
+            public object DeserializeReply(Message message, object[] parameters)
+            {
+                return message.GetBody<object>(new NetDataContractSerializer());
+            }
         }
 
-        private sealed class NetDataContractSerializerOperationBehavior : DataContractSerializerOperationBehavior
+        private sealed class ParametersWriter : BodyWriter
         {
-            public NetDataContractSerializerOperationBehavior(OperationDescription description, DataContractFormatAttribute dataContractFormatAttribute)
-                : base(description, dataContractFormatAttribute)
+            private readonly object[] _parameters;
+
+            public ParametersWriter(object[] parameters) : base(true)
             {
+                _parameters = parameters;
             }
 
-            public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
+            protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
             {
-                return new NetDataContractSerializer(name, ns);
-            }
-
-            public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes)
-            {
-                return new NetDataContractSerializer(name, ns);
+                writer.WriteStartElement(ParametersElement);
+                foreach (var parameter in _parameters)
+                {
+                    new NetDataContractSerializer().WriteObject(writer, parameter);
+                }
+                writer.WriteEndElement();
             }
         }
+
+        private const string ParametersElement = "Parameters";
     }
 }

@@ -58,7 +58,7 @@ namespace IxlaNo.WindowsService
                             {
                                 Task.Delay(TimeSpan.FromSeconds(10 + _random.Next(10)), _cts.Token).Wait(); // wait 10 - 20 seconds
                             }
-                            catch (TaskCanceledException)
+                            catch (AggregateException) // Wait() wraps the TaskCanceledException of a stop during the delay
                             {
                                 break;
                             }

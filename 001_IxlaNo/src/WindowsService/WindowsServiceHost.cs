@@ -72,7 +72,7 @@ namespace IxlaNo.WindowsService
 
                 // Strip off extensions as a preventive measure
                 var moduleName = Process.GetCurrentProcess().MainModule.ModuleName;
-                var dotIndex = moduleName.IndexOf('.');
+                var dotIndex = moduleName.LastIndexOf('.');
                 AppDomain.CurrentDomain.SetData("PackageKey", moduleName.Substring(0, dotIndex));
             }
             catch
