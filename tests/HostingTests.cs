@@ -153,4 +153,98 @@ namespace Tests
             }
         }
     }
+
+    public class ServiceControlTests
+    {
+        /// <summary>
+        /// WMI answers: one property value for every query, no management objects.
+        /// </summary>
+        private sealed class WmiAnswers : IxlaNo.Wmi.IWmiExecutor
+        {
+            public string Value;
+            public readonly System.Collections.Generic.List<string> Queries = new System.Collections.Generic.List<string>();
+
+            public string MachineAddress { get { return "."; } }
+
+            public System.Collections.Generic.IEnumerable<System.Management.ManagementObject> GetManagementObjects(string query, string ns)
+            {
+                Queries.Add(query);
+                return new System.Management.ManagementObject[0];
+            }
+
+            public System.Management.ManagementClass GetManagementClass(string path, string ns) { throw new NotSupportedException(); }
+
+            public string GetManagementObjectProperty(string query, string propertyName, string ns)
+            {
+                Queries.Add(query + " -> " + propertyName);
+                return Value;
+            }
+        }
+
+        [Theory]
+        [InlineData("Running", IxlaNo.WindowsService.WindowsServiceStates.Running)]
+        [InlineData(" Stop Pending ", IxlaNo.WindowsService.WindowsServiceStates.StopPending)]
+        [InlineData("Unknown", IxlaNo.WindowsService.WindowsServiceStates.NotFound)]
+        [InlineData(null, IxlaNo.WindowsService.WindowsServiceStates.NotFound)]
+        public void ServiceStateIsReadFromWin32Service(string state, IxlaNo.WindowsService.WindowsServiceStates expected)
+        {
+            var wmi = new WmiAnswers { Value = state };
+            var controller = new IxlaNo.WindowsService.WindowsServiceController(".", wmi);
+
+            Assert.Equal(expected, controller.GetServiceState(@"O'Neil\Svc"));
+            Assert.Equal(expected != IxlaNo.WindowsService.WindowsServiceStates.NotFound, controller.ServiceExists("Svc"));
+            Assert.Equal(@"SELECT * FROM Win32_Service WHERE Name='O\'Neil\\Svc' -> State", wmi.Queries[0]);
+        }
+
+        [Fact]
+        public void StoppingAStoppedServiceDoesNothing()
+        {
+            var wmi = new WmiAnswers { Value = "Stopped" };
+            new IxlaNo.WindowsService.WindowsServiceController(".", wmi).StopService("Svc");
+            Assert.Single(wmi.Queries);
+        }
+
+        [Theory]
+        [InlineData(false, false, "Unable to start service because the following file was not found: ")]
+        [InlineData(true, true, "Failed to start 'Svc' service with result 'ServiceNotFound'.")]
+        [InlineData(true, false, "Failed to start 'Svc' service with result 'ServiceNotFound'.")]
+        public void FailedStartNamesAMissingProgramFile(bool exists, bool quoted, string message)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "svc " + Guid.NewGuid().ToString("N") + ".exe");
+            if (exists) File.WriteAllText(file, "");
+            var wmi = new WmiAnswers { Value = quoted ? "\"" + file + "\" -run" : file };
+
+            var error = Assert.Throws<InvalidOperationException>(() => new IxlaNo.WindowsService.WindowsServiceController(".", wmi).StartService("Svc"));
+
+            Assert.StartsWith(message, error.Message);
+            if (exists) File.Delete(file);
+        }
+    }
+
+    public class EventLogReaderTests
+    {
+        [Fact]
+        public void QueryCombinesTheFiltersAsXPath()
+        {
+            AppDomain.CurrentDomain.SetData("DeploymentKey", "ab");
+            try
+            {
+                var reader = new IxlaNo.Logging.WindowsEventLogReader(true);
+                var buildQuery = typeof(IxlaNo.Logging.WindowsEventLogReader).GetMethod("BuildQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+                var from = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                var filter = new IxlaNo.Logging.EventLogFilter("localhost", "IxlaNoLog") { Source = "Svc", From = from, To = from.AddHours(1), Level = IxlaNo.Logging.EventLogLevel.Information };
+
+                Assert.Equal("*[EventData/Binary=\"6162\" and System/Provider[@Name=\"Svc\"] and System/TimeCreated[@SystemTime>='2020-01-02T03:04:05.0000000Z'] and System/TimeCreated[@SystemTime<='2020-01-02T04:04:05.0000000Z'] and System[(Level=0 or Level=4)]]", buildQuery.Invoke(reader, new object[] { filter }));
+                Assert.Equal("*[*]", buildQuery.Invoke(new IxlaNo.Logging.WindowsEventLogReader(false), new object[] { new IxlaNo.Logging.EventLogFilter("localhost", "IxlaNoLog") }));
+
+                // GetEntries itself does not load under Mono (no System.Diagnostics.Eventing.Reader).
+                filter.To = from.AddHours(-1);
+                Assert.IsType<InvalidOperationException>(Assert.Throws<TargetInvocationException>(() => buildQuery.Invoke(reader, new object[] { filter })).InnerException);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData("DeploymentKey", null);
+            }
+        }
+    }
 }

@@ -26,7 +26,11 @@ namespace Tests
 
         [OperationContract]
         [NetDataContractFormat]
-        Shape Grow(Shape shape, int by);
+        Shape Grow(Shape[] shapes, int by);
+
+        [OperationContract]
+        [NetDataContractFormat]
+        void Keep(Shape shape);
     }
 
     [DataContract]
@@ -64,10 +68,17 @@ namespace Tests
             return (user == null ? "" : user.UserID + "/" + user.ApplicationID + "/" + user.SessionID) + "|" + (claim == null ? Thread.CurrentPrincipal.GetType().Name : claim.Value);
         }
 
-        public Shape Grow(Shape shape, int by)
+        public Shape Grow(Shape[] shapes, int by)
         {
-            shape.Size += by;
-            return shape;
+            shapes[0].Size += by;
+            return shapes[0];
+        }
+
+        public static Shape Kept;
+
+        public void Keep(Shape shape)
+        {
+            Kept = shape;
         }
     }
 
@@ -114,7 +125,8 @@ namespace Tests
 
             public void Fail(string message) { }
             public string Who() { return null; }
-            public Shape Grow(Shape shape, int by) { return null; }
+            public Shape Grow(Shape[] shapes, int by) { return null; }
+            public void Keep(Shape shape) { }
         }
 
         [Theory]
@@ -266,9 +278,11 @@ namespace Tests
             using (Host(uri))
             using (var client = new InsecureClientProvider<IEchoService>(uri))
             {
-                var result = client.GetClient().Grow(new Circle { Size = 1, Colour = "red" }, 2);
+                var result = client.GetClient().Grow(new Shape[] { new Circle { Size = 1, Colour = "red" } }, 2);
+                client.GetClient().Keep(new Circle());
                 Assert.Equal("red", Assert.IsType<Circle>(result).Colour);
                 Assert.Equal(3, result.Size);
+                Assert.IsType<Circle>(EchoService.Kept);
             }
         }
     }

@@ -72,7 +72,8 @@ namespace IxlaNo.Wcf
 
             public object DeserializeReply(Message message, object[] parameters)
             {
-                return message.GetBody<object>(new NetDataContractSerializer());
+                // Mono writes no body at all for a null result (a void operation).
+                return message.IsEmpty ? null : message.GetBody<object>(new NetDataContractSerializer());
             }
         }
 

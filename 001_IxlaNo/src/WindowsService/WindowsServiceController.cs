@@ -291,7 +291,8 @@ namespace IxlaNo.WindowsService
         default:
           string path = _wmiExecutor.GetManagementObjectProperty(string.Format("SELECT PathName FROM Win32_Service WHERE Name = '{0}'", EscapeWqlString(serviceName)), "PathName", WmiNamespace);
 
-          if (!string.IsNullOrEmpty(path) && !File.Exists(path))
+          // A PathName with spaces is quoted, and may carry arguments after the quotes.
+          if (!string.IsNullOrEmpty(path) && !File.Exists(path.StartsWith("\"") ? path.Split('"')[1] : path))
             throw new InvalidOperationException(string.Format("Unable to start service because the following file was not found: {0}", path));
 
           throw new InvalidOperationException(string.Format("Failed to start '{0}' service with result '{1}'.", serviceName, returnValues));
