@@ -104,6 +104,13 @@ namespace Tests
                 Assert.Equal("echo a", client.GetClient().Echo("a"));
                 Assert.Equal("echo b", client.GetClient().Echo("b"));
             }
+
+            // The wrapper closed the first host, so the address is free again.
+            using (Host(uri))
+            using (var client = new InsecureClientProvider<IEchoService>(uri))
+            {
+                Assert.Equal("echo c", client.GetClient().Echo("c"));
+            }
         }
 
         private sealed class FlakyPool : IChannelPool<IEchoService>, IEchoService
