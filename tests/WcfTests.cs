@@ -97,6 +97,11 @@ namespace Tests
         [Fact]
         public void ClientProviderCallsTheHostedServiceThroughThePool()
         {
+            OwnThread.Run(ClientProviderCallsTheHostedServiceThroughThePoolOnOwnThread);
+        }
+
+        private void ClientProviderCallsTheHostedServiceThroughThePoolOnOwnThread()
+        {
             const string uri = "net.tcp://127.0.0.1:18301/echo";
             using (Host(uri))
             using (var client = new InsecureClientProvider<IEchoService>(uri))
@@ -165,6 +170,11 @@ namespace Tests
         [Fact]
         public void PoolReusesReturnedChannelsAndFlushesThemOnACommunicationFailure()
         {
+            OwnThread.Run(PoolReusesReturnedChannelsAndFlushesThemOnACommunicationFailureOnOwnThread);
+        }
+
+        private void PoolReusesReturnedChannelsAndFlushesThemOnACommunicationFailureOnOwnThread()
+        {
             const string uri = "net.tcp://127.0.0.1:18302/echo";
             using (Host(uri))
             using (var factory = ChannelPool<IEchoService>.CreateTcpChannelFactory(new Uri(uri), new IChannelFactoryConfiguration[0]))
@@ -186,6 +196,11 @@ namespace Tests
         [Fact]
         public void MulticastPoolFallsBackToTcpAndFlushesOnSocketErrors()
         {
+            OwnThread.Run(MulticastPoolFallsBackToTcpAndFlushesOnSocketErrorsOnOwnThread);
+        }
+
+        private void MulticastPoolFallsBackToTcpAndFlushesOnSocketErrorsOnOwnThread()
+        {
             const string uri = "net.tcp://127.0.0.1:18303/echo";
             using (Host(uri))
             using (var pool = new MulticastChannelPool<IEchoService>(new Uri(uri)) { SkipPipe = true })
@@ -204,6 +219,11 @@ namespace Tests
 
         [Fact]
         public void ServerExceptionIsLoggedAndMarshalledAsItsOwnType()
+        {
+            OwnThread.Run(ServerExceptionIsLoggedAndMarshalledAsItsOwnTypeOnOwnThread);
+        }
+
+        private void ServerExceptionIsLoggedAndMarshalledAsItsOwnTypeOnOwnThread()
         {
             const string uri = "net.tcp://127.0.0.1:18304/echo";
             var log = TestEventLog.Start();
@@ -247,6 +267,11 @@ namespace Tests
         [Fact]
         public void ActivityAndIdentityHeaderReachTheService()
         {
+            OwnThread.Run(ActivityAndIdentityHeaderReachTheServiceOnOwnThread);
+        }
+
+        private void ActivityAndIdentityHeaderReachTheServiceOnOwnThread()
+        {
             const string uri = "net.tcp://127.0.0.1:18305/echo";
             var header = new IdentityHeader { UserId = Guid.NewGuid(), ApplicationId = 7, SessionId = Guid.NewGuid() };
             var activity = Guid.NewGuid();
@@ -280,6 +305,11 @@ namespace Tests
 
         [Fact]
         public void NetDataContractFormatCarriesADerivedType()
+        {
+            OwnThread.Run(NetDataContractFormatCarriesADerivedTypeOnOwnThread);
+        }
+
+        private void NetDataContractFormatCarriesADerivedTypeOnOwnThread()
         {
             const string uri = "net.tcp://127.0.0.1:18306/echo";
             using (Host(uri))
