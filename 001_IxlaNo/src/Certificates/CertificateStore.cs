@@ -13,25 +13,21 @@ namespace IxlaNo.Certificates
     {
         public X509Certificate2 GetByThumbprint(StoreName storeName, StoreLocation storeLocation, string thumbprint)
         {
-            var store = new X509Store(storeName, storeLocation);
-            store.Open(OpenFlags.ReadOnly);
-            try
-            {
-                return FindByThumbprint(store.Certificates.Cast<X509Certificate2>(), thumbprint);
-            }
-            finally
-            {
-                store.Close();
-            }
+            return Find(storeName, storeLocation, certificates => FindByThumbprint(certificates, thumbprint));
         }
 
         public X509Certificate2 GetMostRecentDistinguishedNameCertificate(StoreName storeName, StoreLocation storeLocation, string distinguishedName)
+        {
+            return Find(storeName, storeLocation, certificates => FindMostRecentByDistinguishedName(certificates, distinguishedName));
+        }
+
+        private static X509Certificate2 Find(StoreName storeName, StoreLocation storeLocation, Func<IEnumerable<X509Certificate2>, X509Certificate2> find)
         {
             var store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
             try
             {
-                return FindMostRecentByDistinguishedName(store.Certificates.Cast<X509Certificate2>(), distinguishedName);
+                return find(store.Certificates.Cast<X509Certificate2>());
             }
             finally
             {

@@ -26,11 +26,7 @@ namespace IxlaNo.Wcf
             Bindings.ApplyDefaults(binding);
 
             var uri = new UriBuilder(_uri) { Scheme = _serverCertificate == null ? Uri.UriSchemeHttp : Uri.UriSchemeHttps }.Uri;
-            var address = _isService || _serverCertificate == null
-                ? new EndpointAddress(uri)
-                : new EndpointAddress(uri, EndpointIdentity.CreateX509CertificateIdentity(_serverCertificate));
-
-            return new ServiceEndpoint(description, binding, address);
+            return new ServiceEndpoint(description, binding, Bindings.CreateAddress(uri, _isService, _serverCertificate));
         }
 
         private readonly Uri _uri;

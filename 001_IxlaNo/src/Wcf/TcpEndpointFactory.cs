@@ -25,11 +25,7 @@ namespace IxlaNo.Wcf
             binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
             Bindings.ApplyDefaults(binding);
 
-            var address = _isService || _serverCertificate == null
-                ? new EndpointAddress(_uri)
-                : new EndpointAddress(_uri, EndpointIdentity.CreateX509CertificateIdentity(_serverCertificate));
-
-            return new ServiceEndpoint(description, binding, address);
+            return new ServiceEndpoint(description, binding, Bindings.CreateAddress(_uri, _isService, _serverCertificate));
         }
 
         private readonly Uri _uri;
