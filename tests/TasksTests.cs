@@ -13,8 +13,10 @@ using IxlaNo.Configuration;
 using IxlaNo.Data;
 using IxlaNo.Tasks;
 using IxlaNo.Tasks.Configuration;
+using IxlaNo.Tasks.Proxies;
 using IxlaNo.Tasks.Server;
 using IxlaNo.Tasks.Utilities;
+using IxlaNo.Wcf;
 using Spicy.Tasks;
 using Xunit;
 using Task = IxlaNo.Tasks.Task;
@@ -367,6 +369,46 @@ namespace Tests
             var config = new TaskDispatcherConfiguration { TaskName = taskName, EmptyPollDelayMilliseconds = pollDelay, FailedDispatchDelayMilliseconds = failedDelay };
             var error = Assert.Throws<InvalidOperationException>(() => new TaskDispatcher<RecordLinkingTask>(config, new TaskTableProvider(null), new DelegateProcessor<RecordLinkingTask>(t => { })));
             Assert.Equal(message, error.Message);
+        }
+    }
+
+    public class TaskManagerWcfTests
+    {
+        [Fact]
+        public void DispatcherProcessesTasksOfTheTaskManagerOverNetTcp()
+        {
+            const string uri = "net.tcp://127.0.0.1:18701/TaskManager";
+            var factory = new MemoryTaskTableFactory();
+            var service = new TaskManagerService(new[] { typeof(RecordLinkingTask) }, null, new List<TaskDispatcherConfiguration>(), factory, new InMemoryDemultiplexingOutputStore());
+            var config = new TaskConfiguration { TaskDispatchers = new TaskDispatcherConfigurationCollection
+            {
+                new TaskDispatcherConfiguration { TaskName = "RecordLinkingTask", InstanceName = "east", EmptyPollDelayMilliseconds = 10, FailedDispatchDelayMilliseconds = 10 }
+            } };
+            var recordID = Guid.NewGuid();
+            var processed = new List<Guid>();
+            try
+            {
+                OwnThread.Run(() =>
+                {
+                    using (new ServiceHostWrapper(typeof(ITaskManager), service, new InsecureServiceHostBuilder(uri)))
+                    using (var client = new TaskManagerClientProvider(uri))
+                    {
+                        client.GetClient().InsertTask(new RecordLinkingTask { RecordID = recordID, InstanceName = "east" });
+                        using (new ConfigTaskDispatcherFactory(config).Create("east", new TaskManagerTaskTableProvider(client.GetClient()),
+                            new DelegateProcessor<RecordLinkingTask>(task => { lock (processed) processed.Add(task.RecordID); })))
+                        {
+                            var table = factory[typeof(RecordLinkingTask), "east"];
+                            Wait.Until(() => table.Completed.Count == 1);
+                        }
+                    }
+                });
+
+                Assert.Equal(new[] { recordID }, processed);
+            }
+            finally
+            {
+                service.Dispose();
+            }
         }
     }
 
