@@ -238,6 +238,30 @@ namespace Tests
             Assert.Equal(new[] { 1 }, cache.Keys.ToArray());
             Assert.Equal("one", cache.GetByUniqueNamedIndex("Text", "one"));
         }
+
+        [Fact]
+        public void TransactionSeesSharedEntriesLessItsOwnRemovalsAndWrites()
+        {
+            var cache = new TransactionalCacheDecorator<int, string>(new LRUCache<int, string>(10));
+            cache.AddUniqueNamedIndex("Text", s => s);
+            cache.AddNonUniqueNamedIndex("Length", s => s.Length);
+            cache.Add(1, "one");
+            cache.Add(2, "two");
+            cache.Add(3, "six");
+
+            using (new TransactionScope())
+            {
+                Assert.True(cache.Remove(1));
+                cache.Set(2, "zwei");
+                Assert.Equal(new[] { 2, 3 }, cache.Keys.OrderBy(k => k).ToArray());
+                Assert.Equal("six", cache.GetValue(3));
+                Assert.Equal(new[] { "six" }, cache.GetByNonUniqueNamedIndex("Length", 3));
+                Assert.False(cache.ContainsNamedIndexKey("Text", "two"));
+                Assert.Equal("zwei", cache.GetByUniqueNamedIndex("Text", "zwei"));
+                cache.Clear();
+                Assert.Empty(cache.Values);
+            }
+        }
     }
 
     public class CachingStoreTests
@@ -311,6 +335,48 @@ namespace Tests
         }
 
         private class DeclinedFilter : IQueryFilter { public void Validate() { } }
+
+        [Fact]
+        public void TransactionQueriesTheSharedCacheAndARollbackLeavesNoQueryWithoutItsItems()
+        {
+            var inner = NewStore();
+            var store = Decorate(new CachingManager(), inner);
+            var all = new PartialLoadingDirective<CachedPatient>();
+            store.Query(Wards("A"), all);
+
+            using (new TransactionScope())
+            {
+                Assert.Equal(new[] { 1, 2 }, Ids(store.Query(Wards("A"), all)));
+                Assert.Equal("M1", store.Get(1).Mrn);
+                Assert.Equal(new[] { 3 }, Ids(store.Query(Wards("B"), all)));
+            }
+
+            Assert.Equal(0, inner.Gets);
+            Assert.Equal(2, inner.Queries);
+            Assert.Equal(new[] { 3 }, Ids(store.Query(Wards("B"), all)));
+        }
+
+        [Fact]
+        public void WritesInATransactionReachTheSharedCacheOnlyOnCommit()
+        {
+            var inner = NewStore();
+            var store = Decorate(new CachingManager(), inner);
+            using (var scope = new TransactionScope())
+            {
+                store.Persist(new CachedPatient { Mrn = "M5", Ward = "D" });
+                scope.Complete();
+            }
+            using (new TransactionScope())
+            {
+                store.Persist(new CachedPatient { Mrn = "M6", Ward = "D" });
+            }
+            inner.Gets = 0;
+
+            Assert.Equal("M5", store.Get(5).Mrn);
+            Assert.Equal(0, inner.Gets);
+            Assert.Equal("M6", store.Get(6).Mrn);
+            Assert.Equal(1, inner.Gets);
+        }
 
         [Fact]
         public void RangeAndListCriteriaAnswerFromTheCacheWhateverTheirOrder()

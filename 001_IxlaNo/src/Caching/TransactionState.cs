@@ -1,14 +1,17 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Transactions;
 
 namespace IxlaNo.Caching
 {
     /// <summary>
-    /// The cache as seen by one ambient transaction. It starts empty and holds only what the
-    /// transaction reads and writes, so the shared cache is left untouched meanwhile. When the
-    /// transaction commits its removals and entries are applied to the shared cache; on any outcome
+    /// The cache as seen by one ambient transaction: the shared cache's entries together with the
+    /// transaction's own writes, less what it removed or cleared. Only the writes and removals are
+    /// held here, so the shared cache is left untouched meanwhile. When the transaction commits
+    /// they are applied to the shared cache; when it does not, its own entries are reported through
+    /// OnEviction, so no query stays marked as cached without them. On any outcome
     /// OnTransactionComplete reports the transaction's hit and miss counts.
     /// </summary>
     public class TransactionState<TKey, TValue> : IMultiIndexKeyValueStore<TKey, TValue>
@@ -17,10 +20,13 @@ namespace IxlaNo.Caching
         private MultiIndexKeyValueStore<TKey, TValue> _store = new MultiIndexKeyValueStore<TKey, TValue>();
         private HashSet<TKey> _removedKeys = new HashSet<TKey>();
         private bool _cleared;
+        private HashSet<string> _uniqueIndexNames = new HashSet<string>();
         private CacheStatistics _cacheStatistics;
         private string _transactionID;
 
         public event TransactionCompleteEventHandler OnTransactionComplete;
+
+        public event Action<ICache<TKey, TValue>, KeyValuePair<TKey, TValue>> OnEviction;
 
         public TransactionState(ICache<TKey, TValue> cache)
         {
@@ -32,7 +38,7 @@ namespace IxlaNo.Caching
 
         public bool ContainsKey(TKey key)
         {
-            return _store.ContainsKey(key);
+            return _store.ContainsKey(key) || (IsShared(key) && _cache.ContainsKey(key));
         }
 
         public TValue GetValue(TKey key)
@@ -49,28 +55,31 @@ namespace IxlaNo.Caching
                 _cacheStatistics.RegisterHit();
                 return true;
             }
+            // A read of the shared cache is counted there, so each read is counted once.
+            if (IsShared(key))
+                return _cache.TryGetValue(key, out value);
             _cacheStatistics.RegisterMiss();
             return false;
         }
 
         public IEnumerable<TValue> Values
         {
-            get { return _store.Values; }
+            get { return VisibleEntries().Select(e => e.Value); }
         }
 
         public IEnumerable<TKey> Keys
         {
-            get { return _store.Keys; }
+            get { return VisibleEntries().Select(e => e.Key); }
         }
 
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
-            return _store.GetEnumerator();
+            return VisibleEntries().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return _store.GetEnumerator();
+            return VisibleEntries().GetEnumerator();
         }
 
         public void Add(TKey key, TValue value)
@@ -95,8 +104,10 @@ namespace IxlaNo.Caching
         /// </summary>
         public bool Remove(TKey key)
         {
+            bool seen = ContainsKey(key);
             _removedKeys.Add(key);
-            return _store.Remove(key);
+            _store.Remove(key);
+            return seen;
         }
 
         public void Update(TKey key, TValue value)
@@ -113,19 +124,25 @@ namespace IxlaNo.Caching
 
         public bool ContainsNamedIndexKey<TIndexType>(string name, TIndexType key)
         {
-            return _store.ContainsNamedIndexKey(name, key);
+            TValue value;
+            List<TValue> values;
+            return _uniqueIndexNames.Contains(name)
+                ? TryGetByUniqueNamedIndex(name, key, out value)
+                : TryGetByNonUniqueNamedIndex(name, key, out values);
         }
 
         public void AddUniqueNamedIndex<TIndexType>(string name, Func<TValue, TIndexType> indexMap)
             where TIndexType : IEquatable<TIndexType>
         {
             _store.AddUniqueNamedIndex(name, indexMap);
+            _uniqueIndexNames.Add(name);
         }
 
         public void AddUniqueNamedIndex<TIndexType>(string name, Func<TValue, TIndexType> indexMap,
             IEqualityComparer<TIndexType> comparer)
         {
             _store.AddUniqueNamedIndex(name, indexMap, comparer);
+            _uniqueIndexNames.Add(name);
         }
 
         public void AddNonUniqueNamedIndex<TIndexType>(string name, Func<TValue, TIndexType> indexMap)
@@ -142,22 +159,62 @@ namespace IxlaNo.Caching
 
         public List<TValue> GetByNonUniqueNamedIndex<TIndexType>(string name, TIndexType indexValue)
         {
-            return _store.GetByNonUniqueNamedIndex(name, indexValue);
+            List<TValue> values;
+            if (TryGetByNonUniqueNamedIndex(name, indexValue, out values)) return values;
+            throw new KeyNotFoundException();
         }
 
         public TValue GetByUniqueNamedIndex<TIndexType>(string name, TIndexType indexValue)
         {
-            return _store.GetByUniqueNamedIndex(name, indexValue);
+            TValue value;
+            if (TryGetByUniqueNamedIndex(name, indexValue, out value)) return value;
+            throw new KeyNotFoundException();
         }
 
+        /// <summary>
+        /// The transaction's own entry comes first; the shared cache's counts only while the
+        /// transaction has not written, removed or cleared its key.
+        /// </summary>
         public bool TryGetByUniqueNamedIndex<TIndexType>(string name, TIndexType indexValue, out TValue value)
         {
-            return _store.TryGetByUniqueNamedIndex(name, indexValue, out value);
+            if (_store.TryGetByUniqueNamedIndex(name, indexValue, out value))
+                return true;
+            if (_cache.TryGetByUniqueNamedIndex(name, indexValue, out value) && VisibleShared(new[] { value }).Count > 0)
+                return true;
+            value = default(TValue);
+            return false;
         }
 
         public bool TryGetByNonUniqueNamedIndex<TIndexType>(string name, TIndexType indexValue, out List<TValue> values)
         {
-            return _store.TryGetByNonUniqueNamedIndex(name, indexValue, out values);
+            List<TValue> shared;
+            if (!_store.TryGetByNonUniqueNamedIndex(name, indexValue, out values))
+                values = new List<TValue>();
+            if (_cache.TryGetByNonUniqueNamedIndex(name, indexValue, out shared))
+                values.AddRange(VisibleShared(shared));
+            if (values.Count > 0)
+                return true;
+            values = null;
+            return false;
+        }
+
+        /// <summary>
+        /// A shared entry is seen unless the transaction cleared the cache or wrote or removed its key.
+        /// </summary>
+        private bool IsShared(TKey key)
+        {
+            return !_cleared && !_removedKeys.Contains(key) && !_store.ContainsKey(key);
+        }
+
+        private IEnumerable<KeyValuePair<TKey, TValue>> VisibleEntries()
+        {
+            return _store.Concat(_cache.Where(e => IsShared(e.Key)));
+        }
+
+        private List<TValue> VisibleShared(IEnumerable<TValue> sharedValues)
+        {
+            var hidden = new HashSet<TValue>(_cache.Where(e => !IsShared(e.Key)).Select(e => e.Value));
+            return sharedValues.Where(v => !hidden.Contains(v)).ToList();
         }
 
         /// <summary>
@@ -176,6 +233,13 @@ namespace IxlaNo.Caching
                 foreach (var entry in _store)
                 {
                     _cache.Set(entry.Key, entry.Value);
+                }
+            }
+            else if (OnEviction != null)
+            {
+                foreach (var entry in _store)
+                {
+                    OnEviction(_cache, entry);
                 }
             }
 

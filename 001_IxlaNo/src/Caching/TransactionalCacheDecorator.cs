@@ -262,6 +262,7 @@ namespace IxlaNo.Caching
                     // state supports the same named lookups as the shared cache.
                     this._transactionStateInitActions.ForEach((a) => a(state));
                     state.OnTransactionComplete += TransactionState_OnTransactionComplete;
+                    state.OnEviction += FireOnEvictionEvent;
                     this._stateDictionary.Add(tranId, state);
                 }
 
