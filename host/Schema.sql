@@ -143,9 +143,8 @@ GROUP BY taskstatus, logmessage'),
 SELECT modifieddate, id FROM $ts WHERE instance_id = @instance_id AND taskstatus = @taskstatus AND modifieddate > @lastmodified
 UNION ALL
 SELECT modifieddate, id FROM $ts_archive WHERE instance_id = @instance_id AND taskstatus = @taskstatus AND modifieddate > @lastmodified'),
--- This plain form leaves nothing to tidy (it never merges tasks into InProgressAndReady rows).
 ('CREATE PROCEDURE tasks_$t_cleanup @instance_id int AS
-RETURN'),
+UPDATE $ts SET taskstatus = 0, modifieddate = GETUTCDATE() WHERE instance_id = @instance_id AND taskstatus = 1'),
 -- Deletes at most 100000 rows per call; the caller repeats while it gets 100000.
 ('CREATE PROCEDURE tasks_$t_removearchived @oldestalloweddate datetime AS
 SET NOCOUNT ON

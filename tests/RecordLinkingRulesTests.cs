@@ -185,6 +185,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AMergeOfTwoEarlierMergesCoalescesIntoOneMerge()
+        {
+            _graph.GetRecordGroup(_groups[3]).PersonID = _persons[3];
+
+            var mutations = new SimpleRecordGrouper().GroupRecord(new IPairwiseLink[] { System(0, 5, LinkType.Definite), System(0, 1, LinkType.Definite), System(2, 3, LinkType.Definite), System(1, 3, LinkType.Definite) }, _graph, true);
+
+            Assert.Equal(_persons.Take(4).OrderBy(p => p), mutations.Mutations.MpiMerges.Single().MergedPersonIDs.Distinct().OrderBy(p => p));
+        }
+
+        [Fact]
         public void MergedGroupsKeepTheirRelationsDifferentBeforeSimilar()
         {
             var mutator = new RecordGroupMutator(_graph);

@@ -231,6 +231,13 @@ namespace Tests
             Assert.NotEqual(key, config.Key);
             Assert.Equal(key, Convert.ToBase64String(new PrivateKeyProvider(config).GetKey()));
         }
+
+        [Fact]
+        public void AKeyWithoutThumbprintDoesNotMatch()
+        {
+            var error = Assert.Throws<InvalidOperationException>(() => new PrivateKeyProvider(new PrivateKeyConfiguration { Key = "AQID" }).GetKey());
+            Assert.Contains("did not match", error.Message);
+        }
     }
 
     public class BlindedRecordBuilderTests

@@ -533,6 +533,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ManyTasksWithoutANaturalKeyAreSerializedAsTheirOwnType()
+        {
+            var db = new CapturingSqlDatabaseContext();
+            var table = new DatabaseTaskTable(db, "east", 7, false, typeof(SendLinkingGuidanceTask), null, null, null, null, null, null, null, null);
+            db.Reply = c => Rows(new object[] { "readycountchange", "inprogresscountchange", "failedcountchange" }, new object[] { 2, 0, 0 });
+
+            table.InsertManyTasks(new Task[] { new SendLinkingGuidanceTask { GuidanceXml = "one" }, new SendLinkingGuidanceTask { GuidanceXml = "two" } });
+
+            Assert.Contains("<GuidanceXml>two</GuidanceXml>", (string)db.Last("insertmany").Parameters["tasksxml"].Value);
+        }
+
+        [Fact]
         public void RequeuedCompletedTasksAreDistinctByNaturalKey()
         {
             var recordID = Guid.NewGuid();

@@ -45,7 +45,7 @@ namespace Spicy.RecordLinking
             {
                 // The SHA-1 of the decrypted key must match the stored thumbprint, which catches a
                 // wrong certificate or a damaged key before use. Whitespace around the configured thumbprint is ignored.
-                if (!Convert.ToBase64String(sha1.ComputeHash(key)).Equals(_config.Thumbprint.Trim()))
+                if (!Convert.ToBase64String(sha1.ComputeHash(key)).Equals(_config.Thumbprint?.Trim()))
                 {
                     throw new InvalidOperationException("Decrypted key's thumbprint did not match configured thumbprint.");
                 }

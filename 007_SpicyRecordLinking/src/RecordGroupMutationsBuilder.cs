@@ -130,32 +130,24 @@ namespace Spicy.RecordLinking
             }
 
             /// <summary>
-            /// Chains merges through person IDs. If an earlier merge produced a person that this
-            /// merge consumes, this merge absorbs it and takes its slot. If an earlier merge
+            /// Chains merges through person IDs. Every earlier merge that produced a person that
+            /// this merge consumes is absorbed by this merge and dropped. If an earlier merge
             /// consumes the person this merge produces, that merge absorbs this one. For example,
             /// A+B-&gt;C then C+D-&gt;E becomes A+B+D-&gt;E.
             /// </summary>
             public void Add(MpiMerge merge)
             {
-                var subsequentIndex = GetSubsequentMergeIndex(merge);
-                var precedingIndex = GetPrecedingMergeIndex(merge);
-                if (precedingIndex >= 0)
+                int precedingIndex;
+                while ((precedingIndex = GetPrecedingMergeIndex(merge)) >= 0)
                 {
                     Coalesce(_merges[precedingIndex], merge);
-                    _merges[precedingIndex] = merge;
+                    _merges.RemoveAt(precedingIndex);
                 }
-                // When both lookups find the same entry, the slot has already been replaced by
-                // this merge, so coalescing again would fold the merge into itself.
-                if (subsequentIndex >= 0 && subsequentIndex != precedingIndex)
-                {
+                // Folded into an earlier merge that consumes its person, or else added as a new entry.
+                var subsequentIndex = GetSubsequentMergeIndex(merge);
+                if (subsequentIndex >= 0)
                     Coalesce(merge, _merges[subsequentIndex]);
-                    // Now folded into the subsequent merge, it leaves the preceding slot, so no
-                    // person is listed in two merges.
-                    _merges.Remove(merge);
-                }
-                // An unrelated merge is added as a new entry; a coalesced merge only changes
-                // existing slots.
-                if (precedingIndex < 0 && subsequentIndex < 0)
+                else
                     _merges.Add(merge);
             }
 

@@ -1372,7 +1372,9 @@ where rownumber between {4} and {5}",
 		CommandWrapper CreateInsertManyTasksCommand(Task[] tasks)
 		{
 			var command = CreateCommandWrapper(_dbTaskTableHandle.GetStoredProcedureName("insertmany"));
-			var xmlArray = IxlaNo.Xml.StringSerializer.ObjectToXml(tasks);
+			var array = Array.CreateInstance(_taskType, tasks.Length);
+			tasks.CopyTo(array, 0);
+			var xmlArray = IxlaNo.Xml.StringSerializer.ObjectToXml(array);
 			command.Parameters.Add("instance_id", InstanceID);
 			command.Parameters.Add("tasksxml", xmlArray);
 
