@@ -545,6 +545,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSchemasCleanupPutsTheInstancesClaimedTasksBackToReady()
+        {
+            var schema = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "/../../../../host/Schema.sql");
+            var cleanup = System.Text.RegularExpressions.Regex.Match(schema, @"tasks_\$t_cleanup @instance_id int AS\s+([^']*)").Groups[1].Value;
+
+            Assert.Equal("UPDATE $ts SET taskstatus = 0, modifieddate = GETUTCDATE() WHERE instance_id = @instance_id AND taskstatus = 1", cleanup);
+        }
+
+        [Fact]
         public void RequeuedCompletedTasksAreDistinctByNaturalKey()
         {
             var recordID = Guid.NewGuid();
