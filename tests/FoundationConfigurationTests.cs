@@ -56,6 +56,19 @@ namespace Tests
         }
 
         [Fact]
+        public void SectionsInTheFileAreRewrittenAndRemoved()
+        {
+            var store = ConfigurationStore.Instance;
+            store.WriteSection<PluginSettingsSection, PluginSettings>("pluginsLevel", new PluginSettings { Factory = "9" });
+            store.WriteSection<PluginSettingsSection, PluginSettings>("pluginsLevel", new PluginSettings { Factory = "10" });
+            Assert.Equal("10", store.GetSerializableSection<PluginSettings>("pluginsLevel").Factory);
+
+            store.RemoveSection("pluginsLevel");
+            Assert.False(store.HasSection("pluginsLevel"));
+            Assert.Throws<ConfigurationErrorsException>(() => store.GetSerializableSection<PluginSettings>("pluginsLevel"));
+        }
+
+        [Fact]
         public void MissingSectionsThrowOrComeBackNull()
         {
             var store = ConfigurationStore.Instance;
@@ -148,8 +161,32 @@ namespace Tests
         }
     }
 
+    public interface IJournal
+    {
+        void Log(object entry);
+        void Log(string entry);
+        void Log(int entry);
+    }
+
+    public class Journal : IJournal
+    {
+        public readonly List<string> Calls = new List<string>();
+        public void Log(object entry) { Calls.Add("object"); }
+        public void Log(string entry) { Calls.Add("string"); }
+        public void Log(int entry) { Calls.Add("int"); }
+    }
+
     public class InvocationLogTests
     {
+        [Fact]
+        public void PlaybackCallsTheRecordedOverload()
+        {
+            var log = new MethodInvocationCollection(new object[] { "text", 5, 2.5 }.Select(a => new MethodInvocation { MethodName = "Log", Parameters = { new MethodParameter { Item = a } } }));
+            var journal = new Journal();
+            new InvocationLogPlayer<IJournal>().Playback(journal, log);
+            Assert.Equal(new[] { "string", "int", "object" }, journal.Calls);
+        }
+
         [Fact]
         public void CallsAreRecordedToXmlReplayedAndTimed()
         {

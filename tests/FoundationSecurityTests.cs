@@ -158,6 +158,15 @@ namespace Tests
             Assert.Null(session.SessionID);
             Assert.Null(session.UserName);
         }
+
+        [Fact]
+        public void EqualRelyingPartiesHashAlike()
+        {
+            var upper = new IxlaNo.IdentityModel.Configuration.RelyingPartyConfiguration { Uri = "HTTP://A", IssuerUri = " " };
+            var lower = new IxlaNo.IdentityModel.Configuration.RelyingPartyConfiguration { Uri = "http://a" };
+            Assert.True(upper.Equals(lower));
+            Assert.Single(new HashSet<IxlaNo.IdentityModel.Configuration.RelyingPartyConfiguration> { upper, lower });
+        }
     }
 
     public class CertificateTests : IDisposable

@@ -295,5 +295,15 @@ namespace Tests
             Assert.False(offset.SqlEquals(offset.AddTicks(6000)));
             Assert.Equal(offset.GetSqlHashCode(), ((DateTimeOffset?)offset.AddTicks(4000)).GetSqlHashCode());
         }
+
+        [Fact]
+        public void BinaryComparesAndHashesByContent()
+        {
+            byte[] one = { 1, 2, 3 }, two = { 1, 2, 3 };
+            Assert.True(one.SqlEquals(two));
+            Assert.False(one.SqlEquals(new byte[] { 1, 2 }));
+            Assert.Equal(one.GetSqlHashCode(), two.GetSqlHashCode());
+            Assert.Equal(one.GetSqlHashCode<byte[]>(), two.GetSqlHashCode<byte[]>());
+        }
     }
 }

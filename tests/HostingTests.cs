@@ -197,6 +197,13 @@ namespace Tests
         }
 
         [Fact]
+        public void AnAutoStartModeReadsAsAutomatic()
+        {
+            var controller = new IxlaNo.WindowsService.WindowsServiceController(".", new WmiAnswers { Value = "Auto" });
+            Assert.Equal(IxlaNo.WindowsService.WindowsServiceStartModes.Automatic, controller.GetServiceStartMode("Svc"));
+        }
+
+        [Fact]
         public void StoppingAStoppedServiceDoesNothing()
         {
             var wmi = new WmiAnswers { Value = "Stopped" };

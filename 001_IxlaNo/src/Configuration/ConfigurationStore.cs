@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace IxlaNo.Configuration
 {
@@ -67,14 +68,18 @@ namespace IxlaNo.Configuration
 				configuration.Sections.Add( sectionName, section );
 			}
 			section.SetConfiguration( value );
-			configuration.Save( ConfigurationSaveMode.Modified );
+			configuration.Save( ConfigurationSaveMode.Modified, true );
 		}
 
 		public void RemoveSection( string sectionName )
 		{
 			var configuration = OpenExeConfiguration();
 			configuration.Sections.Remove( sectionName );
-			configuration.Save( ConfigurationSaveMode.Modified );
+			configuration.Save( ConfigurationSaveMode.Modified, true );
+			// Mono keeps the section's declaration, by which GetSection still finds the section.
+			var document = XDocument.Load( configuration.FilePath );
+			document.Root.Elements( "configSections" ).Elements( "section" ).Where( s => (string)s.Attribute( "name" ) == sectionName ).Remove();
+			document.Save( configuration.FilePath );
 		}
 
 		public bool HasSection<TClassInAddOn>( string sectionName )

@@ -73,9 +73,10 @@ namespace IxlaNo.Diagnostics
 
             foreach (var type in _types)
             {
-                // A null argument has no type to look the method up by, so the parameters are
-                // matched one by one.
-                var method = type.GetMethods().FirstOrDefault(m => m.Name == methodToInvoke.MethodName && Accepts(m.GetParameters(), callParams));
+                // The argument types pick the overload; a null argument has no type to look the
+                // method up by, so then the parameters are matched one by one.
+                var method = (callParams.Contains(null) ? null : type.GetMethod(methodToInvoke.MethodName, callParams.Select(cp => cp.GetType()).ToArray()))
+                    ?? type.GetMethods().FirstOrDefault(m => m.Name == methodToInvoke.MethodName && Accepts(m.GetParameters(), callParams));
                 if (method != default(System.Reflection.MethodInfo))
                 {
                     try

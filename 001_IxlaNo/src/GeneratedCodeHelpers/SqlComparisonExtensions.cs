@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 
@@ -26,7 +27,7 @@ namespace IxlaNo.GeneratedCodeHelpers
         {
             if (item == null) return 0;
 
-            return item.GetHashCode();
+            return StructuralComparisons.StructuralEqualityComparer.GetHashCode(item);
         }
 
         /// <summary>
@@ -72,6 +73,7 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>
         public static int GetSqlHashCode<T>(this T t)
         {
+            if (t is byte[]) return GetSqlHashCode(t as byte[]);
             return t.GetHashCode();
         }
 
@@ -205,6 +207,8 @@ namespace IxlaNo.GeneratedCodeHelpers
         /// </summary>
         public static bool SqlEquals<T>(this T one, T two)
         {
+            // varbinary compares by content.
+            if (one is byte[]) return StructuralComparisons.StructuralEqualityComparer.Equals(one, two);
             return EqualityComparer<T>.Default.Equals(one, two);
         }
 

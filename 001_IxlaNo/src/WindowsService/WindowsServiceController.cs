@@ -367,6 +367,7 @@ namespace IxlaNo.WindowsService
 
       switch (startMode.ToLower().Trim())
       {
+        case "auto":
         case "automatic":
           return WindowsServiceStartModes.Automatic;
 

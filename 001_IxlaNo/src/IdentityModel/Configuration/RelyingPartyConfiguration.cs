@@ -40,19 +40,18 @@ namespace IxlaNo.IdentityModel.Configuration
         }
 
         /// <summary>
-        /// Hashes the raw strings, so null and "" hash differently even though Equals treats them
-        /// as equal; such pairs can land in different hash buckets.
+        /// Hashed as Equals compares: ignoring case, with blank strings hashed as missing ones.
         /// </summary>
         public override int GetHashCode()
         {
             unchecked
             {
-                var hashCode = (Uri?.GetHashCode() ?? 0);
+                var hashCode = string.IsNullOrWhiteSpace(Uri) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(Uri);
                 // 397 is an odd multiplier that spreads the combined field hashes; unchecked lets
                 // the product wrap instead of throwing.
-                hashCode = (hashCode * 397) ^ (IssuerUri?.GetHashCode() ?? 0);
-                hashCode = (hashCode * 397) ^ (ClientCertificateName?.GetHashCode() ?? 0);
-                hashCode = (hashCode * 397) ^ (IssuerCertificateName?.GetHashCode() ?? 0);
+                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(IssuerUri) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(IssuerUri));
+                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(ClientCertificateName) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(ClientCertificateName));
+                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(IssuerCertificateName) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(IssuerCertificateName));
                 return hashCode;
             }
         }
