@@ -77,9 +77,9 @@ namespace IxlaNo.Configuration
 			configuration.Sections.Remove( sectionName );
 			configuration.Save( ConfigurationSaveMode.Modified, true );
 			// Mono keeps the section's declaration, by which GetSection still finds the section.
-			var document = XDocument.Load( configuration.FilePath );
+			var document = XDocument.Load( configuration.FilePath, LoadOptions.PreserveWhitespace );
 			document.Root.Elements( "configSections" ).Elements( "section" ).Where( s => (string)s.Attribute( "name" ) == sectionName ).Remove();
-			document.Save( configuration.FilePath );
+			document.Save( configuration.FilePath, SaveOptions.DisableFormatting );
 		}
 
 		public bool HasSection<TClassInAddOn>( string sectionName )
