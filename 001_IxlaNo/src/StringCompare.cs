@@ -19,5 +19,13 @@ namespace IxlaNo
 
       return false;
     }
+
+    /// <summary>
+    /// Hashes as EqualTreatingNullOrWhiteSpaceAsEmpty compares: ignoring case, a blank string as 0.
+    /// </summary>
+    public static int HashTreatingNullOrWhiteSpaceAsEmpty(string a)
+    {
+      return String.IsNullOrWhiteSpace(a) ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(a);
+    }
   }
 }

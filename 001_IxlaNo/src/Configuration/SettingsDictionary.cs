@@ -70,12 +70,7 @@ namespace IxlaNo.Configuration
         /// </summary>
         public override int GetHashCode()
         {
-            int result = 0;
-            if (!String.IsNullOrWhiteSpace(Key))
-                result = result ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Key);
-            if (!String.IsNullOrWhiteSpace(Value))
-                result = result ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Value);
-            return result;
+            return StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(Key) ^ StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(Value);
         }
 
         /// <summary>

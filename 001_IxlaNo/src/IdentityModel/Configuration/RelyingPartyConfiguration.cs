@@ -46,12 +46,12 @@ namespace IxlaNo.IdentityModel.Configuration
         {
             unchecked
             {
-                var hashCode = string.IsNullOrWhiteSpace(Uri) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(Uri);
+                var hashCode = StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(Uri);
                 // 397 is an odd multiplier that spreads the combined field hashes; unchecked lets
                 // the product wrap instead of throwing.
-                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(IssuerUri) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(IssuerUri));
-                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(ClientCertificateName) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(ClientCertificateName));
-                hashCode = (hashCode * 397) ^ (string.IsNullOrWhiteSpace(IssuerCertificateName) ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(IssuerCertificateName));
+                hashCode = (hashCode * 397) ^ StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(IssuerUri);
+                hashCode = (hashCode * 397) ^ StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(ClientCertificateName);
+                hashCode = (hashCode * 397) ^ StringCompare.HashTreatingNullOrWhiteSpaceAsEmpty(IssuerCertificateName);
                 return hashCode;
             }
         }
