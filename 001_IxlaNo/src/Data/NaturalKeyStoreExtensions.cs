@@ -91,7 +91,8 @@ namespace IxlaNo.Data
           var result = this.ProducePrimitive(item, producers);
           // Cached under the key of the returned item, which may be the stored one rather than the
           // submitted one.
-          producedItemCache[result.Item.NaturalKey] = result.Item;
+          if (result.Item.NaturalKey != null)
+            producedItemCache[result.Item.NaturalKey] = result.Item;
           results.Add(result);
         }
       }
