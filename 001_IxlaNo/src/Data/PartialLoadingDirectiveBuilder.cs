@@ -153,7 +153,7 @@ namespace IxlaNo.Data
             {
                 return false;
             }
-            return _subObjectDirectives.Values.All(d => d.IsEmpty());
+            return _subObjectDirectives.Values.All(d => d.IsEmpty() && d.ExcludeAll == ExcludeAll);
         }
 
         IPartialLoadingDirective IPartialLoadingDirectiveBuilder.GetDirective()
