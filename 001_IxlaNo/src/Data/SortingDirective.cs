@@ -125,9 +125,9 @@ namespace IxlaNo.Data
 
         public SubObjectSortingDirectiveBuilder<TConcept, TSubConcept> By(string expressionString, OrderByType direction, SortColumnFunction function = SortColumnFunction.None)
         {
-            // The string is parsed against TConcept, not TSubConcept, yet its columns are placed
+            // The string is parsed against TSubConcept, and its columns are placed
             // under this builder's table or join.
-            var parsedSortingExpression = ParsedExpression.Parse(typeof(TConcept), expressionString);
+            var parsedSortingExpression = ParsedExpression.Parse(typeof(TSubConcept), expressionString);
             AddExpressionColumns(parsedSortingExpression, direction, function, _baseTableOrJoin);
             return this;
         }
