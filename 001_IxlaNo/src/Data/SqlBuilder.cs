@@ -51,6 +51,7 @@ END
         private string _topString = string.Empty;
         private readonly string _parameterPrepend = "@";
         private readonly SqlBuilder _primaryTableQuery;
+        private bool _primaryTableParametersMerged;
         private readonly string _primaryTableName;
         /// <summary>
         /// {0} receives the inner query. Rows with rownum from offset + 1 to offset + limit are
@@ -128,6 +129,7 @@ order by rownum";
             _joinAliasBuilder = new JoinAliasBuilder(tableAlias);
 
             _primaryTableQuery = tableQuery;
+            _temporaryTables.AddRange(tableQuery._temporaryTables);
             // The level is copied only when the inner builder set one, since the inner query is
             // rendered without its own SET statements.
             if (tableQuery.IsolationLevelIsSet)
@@ -1167,10 +1169,10 @@ order by rownum";
                 query = $"{isolationText}{Environment.NewLine}{temporaryTablesText}{Environment.NewLine}{query}{Environment.NewLine}{isolationEnd}";
             }
 
-            // The wrapper is this builder's own command object, so the paged text and the offset
-            // and limit parameters stay on it after this returns.
+            // The offset and limit parameters are added to a copy, so this builder's own command
+            // object does not keep them after this returns.
             commandWrapper.CommandText = query;
-            CommandWrapper pagedQuery = commandWrapper;
+            CommandWrapper pagedQuery = commandWrapper.Clone();
             pagedQuery.Parameters.Add("offset", offset);
             pagedQuery.Parameters.Add("limit", limit);
             return pagedQuery;
@@ -1756,11 +1758,15 @@ order by rownum";
             else
             {
                 // The nested builder is rendered without ORDER BY, isolation or temporary table
-                // text. Its parameters are appended to this command under their own names.
+                // text. Its parameters are appended to this command once, under their own names.
                 query.AppendFormat(" FROM ({0}) AS {1} ", _primaryTableQuery.GetAsSubQueryCommand(false, false), GetTableString(PrimaryTableAlias, false));
-                foreach (CommandParameter param in _primaryTableQuery._command.Parameters)
+                if (!_primaryTableParametersMerged)
                 {
-                    _command.Parameters.Add(param);
+                    foreach (CommandParameter param in _primaryTableQuery._command.Parameters)
+                    {
+                        _command.Parameters.Add(param);
+                    }
+                    _primaryTableParametersMerged = true;
                 }
             }
 
