@@ -194,9 +194,16 @@ namespace IxlaNo.Data
                         throw new InvalidOperationException($"Invalid SQL server options: index hint with path '{path}' does not specify an index");
 
                     // Enforce the validity of the path by requiring it to contain the index table at a key boundary.
-                    var index = path.IndexOf(indexTable, StringComparison.OrdinalIgnoreCase);
-                    var beforeIndex = index - 1;
-                    var afterIndex = index + indexTable.Length;
+                    var index = -1;
+                    int beforeIndex, afterIndex;
+                    do
+                    {
+                        index = path.IndexOf(indexTable, index + 1, StringComparison.OrdinalIgnoreCase);
+                        beforeIndex = index - 1;
+                        afterIndex = index + indexTable.Length;
+                    } while (index >= 0 &&
+                        (beforeIndex >= 0 && path[beforeIndex] != ')' ||
+                        afterIndex < path.Length && path[afterIndex] != '.'));
                     if (index < 0 ||
                         beforeIndex >= 0 && path[beforeIndex] != ')' ||
                         afterIndex < path.Length && indexHint.Path[afterIndex] != '.')
