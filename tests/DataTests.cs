@@ -744,7 +744,7 @@ namespace Tests
         public void MapsClrAndSqlTypesBothWays()
         {
             Assert.Throws<InvalidOperationException>(() => SqlType.Parse("number(5)"));
-            Assert.Throws<FormatException>(() => SqlType.Parse("nvarchar(MAX)"));
+            Assert.True(SqlType.Parse("nvarchar(MAX)").IsMaxLength);
 
             Assert.Equal(SqlDbType.Int, SqlTypeMapper.GetSqlType(typeof(int?)));
             Assert.Equal(SqlDbType.Structured, SqlTypeMapper.GetSqlType(typeof(DataTable)));

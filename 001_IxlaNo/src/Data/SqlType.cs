@@ -91,9 +91,8 @@ namespace IxlaNo.Data
             var lengthGroup = match.Groups[3];
             if (lengthGroup.Success)
             {
-                // Only lowercase "max" is treated as max length; "MAX" goes on to int.Parse and
-                // throws.
-                if (lengthGroup.Value == "max")
+                // "max" in any case is treated as max length.
+                if (string.Equals(lengthGroup.Value, "max", StringComparison.OrdinalIgnoreCase))
                     return int.MaxValue;
                 // A length that is not numeric throws FormatException.
                 return int.Parse(lengthGroup.Value);
