@@ -143,9 +143,9 @@ namespace IxlaNo.Logging
 
             if (!string.IsNullOrEmpty(filter.Source))
             {
-                // The source name is inserted into the XPath unescaped, so a quote in it changes
-                // the query.
-                queryParts.Add(string.Format("System/Provider[@Name=\"{0}\"]", filter.Source));
+                // The source name is quoted in the XPath with a quote character it does not
+                // contain.
+                queryParts.Add(string.Format("System/Provider[@Name={0}]", QuoteXPathLiteral(filter.Source)));
             }
 
             if (filter.From != null)
@@ -189,6 +189,15 @@ namespace IxlaNo.Logging
         public bool FilterByDeploymentKey { get; }
 
         public string DeploymentKey { get; }
+
+        private static string QuoteXPathLiteral(string value)
+        {
+            if (!value.Contains("\""))
+                return "\"" + value + "\"";
+            if (!value.Contains("'"))
+                return "'" + value + "'";
+            throw new ArgumentException("The source name cannot contain both single and double quotes.");
+        }
 
         private static string ConvertToHex(string str)
         {
