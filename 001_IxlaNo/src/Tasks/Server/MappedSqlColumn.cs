@@ -86,6 +86,10 @@ namespace IxlaNo.Tasks.Server
 		public object GetSqlValue(Object parent)
 		{
 			var propertyValue = this.PropertyInfo.GetValue(parent);
+			if (propertyValue == null)
+			{
+				return null;
+			}
 			return ConvertToSqlValueCore(propertyValue);
 		}
 
@@ -170,7 +174,6 @@ namespace IxlaNo.Tasks.Server
 	{
 		protected override object ConvertToSqlValueCore(object propertyValue)
 		{
-			// A null value throws here, because GetType is called on it.
 			if (propertyValue.GetType() != typeof(string))
 			{
 				throw new InvalidOperationException();
