@@ -126,7 +126,7 @@ namespace IxlaNo.Threading
             int interval = SuccessInterval;
             lock (_lockObject)
             {
-                if (_execute)
+                if (_execute && !_executing)
                 {
                     shouldExecute = true;
                     _executing = true;
