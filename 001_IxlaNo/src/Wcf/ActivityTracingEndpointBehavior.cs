@@ -45,20 +45,21 @@ namespace IxlaNo.Wcf
         private sealed class CallContextInitializer : ICallContextInitializer
         {
             static readonly XmlObjectSerializer _serializer = new DataContractSerializer(typeof(Guid), "TraceActivityID", "http://ixlano.com");
-            static readonly object _state = new object();
 
             public object BeforeInvoke(InstanceContext instanceContext, System.ServiceModel.IClientChannel channel, Message message)
             {
                 var index = message.Headers.FindHeader("TraceActivityID", "http://ixlano.com");
+                var previous = Trace.CorrelationManager.ActivityId;
                 if (index >= 0)
                 {
                     Trace.CorrelationManager.ActivityId = message.Headers.GetHeader<Guid>(index, _serializer);
                 }
-                return _state;
+                return previous;
             }
 
             public void AfterInvoke(object correlationState)
             {
+                Trace.CorrelationManager.ActivityId = (Guid)correlationState;
             }
         }
 
