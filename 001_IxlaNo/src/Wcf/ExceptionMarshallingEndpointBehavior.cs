@@ -73,7 +73,7 @@ namespace IxlaNo.Wcf
                         return null;
                     }
 
-                    var serializer = new NetDataContractSerializer();
+                    var serializer = new NetDataContractSerializer { Binder = new ExceptionBinder() };
                     try
                     {
                         return serializer.ReadObject(bodyReader);
@@ -82,6 +82,31 @@ namespace IxlaNo.Wcf
                     {
                         return null;
                     }
+                }
+            }
+
+            private sealed class ExceptionBinder : SerializationBinder
+            {
+                public override Type BindToType(string assemblyName, string typeName)
+                {
+                    // The serializer names mscorlib "0".
+                    var type = assemblyName == "0"
+                        ? typeof(object).Assembly.GetType(typeName, false)
+                        : Type.GetType(typeName + ", " + assemblyName, false);
+                    if (type == null || !IsAllowed(type))
+                    {
+                        throw new SerializationException("Type is not permitted in fault detail.");
+                    }
+                    return type;
+                }
+
+                private static bool IsAllowed(Type type)
+                {
+                    while (type.IsArray) type = type.GetElementType();
+                    return type.IsPrimitive || type.IsEnum || type == typeof(string)
+                        || typeof(Exception).IsAssignableFrom(type)
+                        || (type.Assembly == typeof(Exception).Assembly && type.FullName != null
+                            && type.FullName.StartsWith("System.Collections.ListDictionaryInternal", StringComparison.Ordinal));
                 }
             }
         }
