@@ -99,27 +99,29 @@ namespace IxlaNo.Wcf
         {
             if (!SkipPipe && _disablePipe == 0)
             {
+                var channel = _pipeChannelFactory.CreateChannel();
                 try
                 {
-                    var channel = _pipeChannelFactory.CreateChannel();
                     (channel as IChannel).Open();
                     return new ChannelPoolItem<T>(_pipeChannelFactory, channel);
                 }
                 catch (EndpointNotFoundException)
                 {
+                    (channel as IChannel).Abort();
                 }
             }
 
             if (_disableTcp == 0)
             {
+                var channel = _tcpChannelFactory.Value.CreateChannel();
                 try
                 {
-                    var channel = _tcpChannelFactory.Value.CreateChannel();
                     (channel as IChannel).Open();
                     return new ChannelPoolItem<T>(_tcpChannelFactory.Value, channel);
                 }
                 catch (EndpointNotFoundException)
                 {
+                    (channel as IChannel).Abort();
                 }
             }
 
