@@ -72,7 +72,7 @@ namespace IxlaNo.WindowsService
             }
             finally
             {
-                FreeSid(pSid);
+                Marshal.FreeHGlobal(pSid);
             }
 
             return winErrorCode == 0;
@@ -143,14 +143,11 @@ namespace IxlaNo.WindowsService
         );
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern long LsaAddAccountRights(
+        private static extern uint LsaAddAccountRights(
             IntPtr PolicyHandle,
             IntPtr AccountSid,
             LSA_UNICODE_STRING[] UserRights,
-            long CountOfRights);
-
-        [DllImport("advapi32")]
-        private static extern void FreeSid(IntPtr pSid);
+            uint CountOfRights);
 
         //http://msdn.microsoft.com/en-us/library/windows/desktop/aa379601.aspx
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -169,13 +166,13 @@ namespace IxlaNo.WindowsService
 
         //http://msdn.microsoft.com/en-us/library/windows/desktop/ms721790.aspx
         [DllImport("advapi32.dll")]
-        private static extern long LsaClose(IntPtr ObjectHandle);
+        private static extern uint LsaClose(IntPtr ObjectHandle);
 
         [DllImport("kernel32.dll")]
         private static extern int GetLastError();
 
         //http://msdn.microsoft.com/en-us/library/windows/desktop/ms721936.aspx
         [DllImport("advapi32.dll")]
-        private static extern long LsaNtStatusToWinError(long status);
+        private static extern uint LsaNtStatusToWinError(uint status);
     }
 }
