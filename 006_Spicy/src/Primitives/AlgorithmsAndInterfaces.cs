@@ -133,10 +133,10 @@ namespace Spicy.Primitives
     }
 
     /// <summary>
-    /// ConfigurationName matches IIndexRequest's, so both contracts resolve to the same endpoint
+    /// ConfigurationName differs from IIndexRequest's, so each contract resolves to its own endpoint
     /// configuration name.
     /// </summary>
-    [ServiceContract(Namespace = "http://records.example", ConfigurationName = "Spicy.Primitives.IIndexRequest")]
+    [ServiceContract(Namespace = "http://records.example", ConfigurationName = "Spicy.Primitives.IBlindedRecordIndex")]
     public interface IBlindedRecordIndex
     {
         #region try method
