@@ -83,8 +83,9 @@ namespace Spicy.Primitives
             }
             else
             {
-                // Re-adding rebuilds the record index from the remaining members only.
-                _groups.Add(group);
+                // Re-adding rebuilds the record index from the remaining members only, leaving
+                // members already mapped to another group with that group.
+                _groups.AddWithoutRemapping(group);
             }
         }
 
@@ -259,6 +260,16 @@ namespace Spicy.Primitives
                 }
             }
 
+            public void AddWithoutRemapping(RecordGroup group)
+            {
+                _groups[group.ID.Value] = group;
+                foreach (var record in group.Members)
+                {
+                    if (!_groupsByRecordID.ContainsKey(record.ID.Value))
+                        _groupsByRecordID[record.ID.Value] = group;
+                }
+            }
+
             public void Remove(Guid recordGroupID)
             {
                 RecordGroup group;
@@ -268,7 +279,9 @@ namespace Spicy.Primitives
                     _groups.Remove(recordGroupID);
                     foreach (var record in group.Members)
                     {
-                        _groupsByRecordID.Remove(record.ID.Value);
+                        RecordGroup mapped;
+                        if (_groupsByRecordID.TryGetValue(record.ID.Value, out mapped) && mapped.ID.Value == recordGroupID)
+                            _groupsByRecordID.Remove(record.ID.Value);
                     }
                 }
             }
