@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using IxlaNo.Configuration;
 using IxlaNo.Encryption;
@@ -46,7 +47,7 @@ namespace Spicy.RecordLinking
                 var permutator = _permutatorFactory.Create(field.Name, _compact);
                 // The raw value is hashed, and its permutations are hashed separately below. A date
                 // is hashed in the "MM/dd/yyyy" form of DatePermutator, so it equals its exact variant.
-                var text = field.Value is DateTime ? ((DateTime)field.Value).ToString("MM/dd/yyyy") : field.Value.ToString();
+                var text = field.Value is DateTime ? ((DateTime)field.Value).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) : field.Value.ToString();
                 result.Identifiers.Add(CreateIdentifier(field.Name, text, permutator.Permute(field.Value)));
             }
 

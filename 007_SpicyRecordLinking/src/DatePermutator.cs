@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Spicy.Primitives;
 
 namespace Spicy.RecordLinking
@@ -20,8 +21,8 @@ namespace Spicy.RecordLinking
             List<PlainTextPermutation> perms = new List<PlainTextPermutation>();
 
             // The US day-month order is the exact form; the day-month swap scores 0.65.
-            perms.Add(new PlainTextPermutation(date.Value.ToString("MM/dd/yyyy"), 1.0M));
-            perms.Add(new PlainTextPermutation(date.Value.ToString("dd/MM/yyyy"), 0.65M));
+            perms.Add(new PlainTextPermutation(date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 1.0M));
+            perms.Add(new PlainTextPermutation(date.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), 0.65M));
 
             int decade = 0;
 
@@ -31,14 +32,14 @@ namespace Spicy.RecordLinking
             // minus one years always added.
             if (decade == 0)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(9).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(9).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             else if (decade == 9)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-9).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-9).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
-            perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(1).ToString("MM/dd/yyyy"), 0.65M));
-            perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-1).ToString("MM/dd/yyyy"), 0.65M));
+            perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
+            perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
 
             // transpose a decade
             decade = DatePermutator.GetNthDecimalDigit(date.Value.Year, 1);
@@ -46,48 +47,48 @@ namespace Spicy.RecordLinking
             // and down by ten.
             if (decade == 0)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(10).ToString("MM/dd/yyyy"), 0.65M));
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(90).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(90).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             else if (decade == 9)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-10).ToString("MM/dd/yyyy"), 0.65M));
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-90).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-90).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             else
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(10).ToString("MM/dd/yyyy"), 0.65M));
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-10).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
 
             // transpose a month
             if (date.Value.Month == 12)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(-1).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             else if (date.Value.Month == 1)
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(1).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             else
             {
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(1).ToString("MM/dd/yyyy"), 0.65M));
-                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(-1).ToString("MM/dd/yyyy"), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
+                perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddMonths(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
 
             // transpose a day
             DateTime tAddDay = new DateTime(date.Value.Ticks).AddDays(1);
             // Day shifts that would cross into another month are dropped.
-            if (tAddDay.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tAddDay.ToString("MM/dd/yyyy"), 0.65M)); }
+            if (tAddDay.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tAddDay.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M)); }
 
             DateTime tSubDay = new DateTime(date.Value.Ticks).AddDays(-1);
-            if (tSubDay.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tSubDay.ToString("MM/dd/yyyy"), 0.65M)); }
+            if (tSubDay.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tSubDay.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M)); }
 
             DateTime tAddTenth = new DateTime(date.Value.Ticks).AddDays(10);
-            if (tAddTenth.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tAddTenth.ToString("MM/dd/yyyy"), 0.65M)); }
+            if (tAddTenth.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tAddTenth.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M)); }
 
             DateTime tSubTenth = new DateTime(date.Value.Ticks).AddDays(-10);
-            if (tSubTenth.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tSubTenth.ToString("MM/dd/yyyy"), 0.65M)); }
+            if (tSubTenth.Month == date.Value.Month) { perms.Add(new PlainTextPermutation(tSubTenth.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M)); }
 
             // Units digit of the day: the 10th gains the 19th and the 29th gains the 20th, if
             // still in the same month.
@@ -97,7 +98,7 @@ namespace Spicy.RecordLinking
                 DateTime tAdd = new DateTime(date.Value.Ticks).AddDays(9);
                 if (tAdd.Month == date.Value.Month)
                 {
-                    perms.Add(new PlainTextPermutation(tAdd.ToString("MM/dd/yyyy"), 0.65M));
+                    perms.Add(new PlainTextPermutation(tAdd.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
                 }
             }
             else if (decade == 9)
@@ -105,11 +106,11 @@ namespace Spicy.RecordLinking
                 DateTime tSub = new DateTime(date.Value.Ticks).AddDays(-9);
                 if (tSub.Month == date.Value.Month)
                 {
-                    perms.Add(new PlainTextPermutation(tSub.ToString("MM/dd/yyyy"), 0.65M));
+                    perms.Add(new PlainTextPermutation(tSub.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
                 }
             }
 
-            char[] partial = date.Value.ToString("MM/dd/yyyy").ToCharArray();
+            char[] partial = date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture).ToCharArray();
 
             // Blanks one month, day or last two year digits at a time, e.g. "x3/15/1980", at 0.78.
             int[] indices = new int[] { 0, 1, 3, 4, 8, 9 };
