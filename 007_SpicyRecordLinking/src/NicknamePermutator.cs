@@ -68,9 +68,24 @@ namespace Spicy.RecordLinking
             {
                 foreach (var name in nameGroup.Names)
                 {
-                    // A name listed in several groups keeps only the last group read, so only that
-                    // group's nicknames are ever returned for it.
-                    _nameGroups[name] = nameGroup;
+                    // A name listed in several groups maps to the names of all those groups.
+                    NameGroup existing;
+                    if (_nameGroups.TryGetValue(name, out existing) && existing != nameGroup)
+                    {
+                        var merged = new List<string>(existing.Names);
+                        foreach (var other in nameGroup.Names)
+                        {
+                            if (!merged.Exists(n => StringComparer.OrdinalIgnoreCase.Equals(n, other)))
+                            {
+                                merged.Add(other);
+                            }
+                        }
+                        _nameGroups[name] = new NameGroup { Names = merged.ToArray() };
+                    }
+                    else
+                    {
+                        _nameGroups[name] = nameGroup;
+                    }
                 }
             }
         }
