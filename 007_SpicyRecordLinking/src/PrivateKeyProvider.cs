@@ -73,6 +73,18 @@ namespace Spicy.RecordLinking
             else
             {
                 key = Convert.FromBase64String(_config.Key);
+                var existingCert = GetCert();
+                if (existingCert != null && !string.IsNullOrEmpty(_config.Thumbprint))
+                {
+                    using (var sha1 = SHA1.Create())
+                    {
+                        // A stored key whose bytes do not match the thumbprint is already encrypted.
+                        if (!Convert.ToBase64String(sha1.ComputeHash(key)).Equals(_config.Thumbprint.Trim()))
+                        {
+                            key = ((RSACryptoServiceProvider) existingCert.PrivateKey).Decrypt(key, false);
+                        }
+                    }
+                }
             }
 
             using (var sha1 = SHA1.Create())
