@@ -81,9 +81,9 @@ namespace Spicy.RecordLinking
                     if (!_recordGroupGraph.ContainsRecordGroup(rid))
                         _deletedRecordGroups.Add(rid);
                     
-                    // The record is dropped from the deleted set here, so it is not reported on
+                    // The record stays in the deleted set here, so it is reported on
                     // top of the change to its group.
-                    _deletedRecords.Remove(r);
+                    _deletedRecords.Add(r);
                 }
         }
 
