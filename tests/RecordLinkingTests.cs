@@ -26,7 +26,7 @@ namespace Tests
         [InlineData("Smyth", "S530", "SNATH", "SNATH")]
         [InlineData("MacDonald", "M235", "MCDANALD", "MCDANALD")]
         [InlineData("Knight", "K523", "NAGT", "NAGT")]
-        [InlineData("Pfister", "P123", "FASTAR", "FASTAR")]
+        [InlineData("Pfister", "P236", "FASTAR", "FASTAR")]
         [InlineData("Evans", "E152", "EVAN", "EVAN")]
         [InlineData("Bernie", "B650", "BARNY", "BARNY")]
         [InlineData("YE", "Y000", "Y", "Y")]

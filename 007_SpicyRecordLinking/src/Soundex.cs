@@ -26,10 +26,10 @@ namespace Spicy.RecordLinking
             }
 
             input = input.ToUpper();
-            // The first letter is kept as a letter and is not coded, so it is not compared against
-            // the letter that follows it.
+            // The first letter is kept as a letter, and its code is compared against the letter
+            // that follows it.
             var output = input.Substring(0, 1); // copy first character
-            var previousLetterCode = "7"; // some symbol that's not a valid letter code
+            var previousLetterCode = this.Map(output);
 
             // start at 2nd letter copy all but ignorables
             for (var i = 1; i < input.Length; i++)
@@ -58,9 +58,14 @@ namespace Spicy.RecordLinking
 
         public string Map(string letter)
         {
-            // A character outside A to Z gives IndexOf -1, and Substring throws
-            // ArgumentOutOfRangeException.
-            return _letterMap.Substring(_alphabet.IndexOf(letter), 1);
+            // A character outside A to Z is treated as a skipped letter.
+            var index = _alphabet.IndexOf(letter);
+            if (index < 0)
+            {
+                return "0";
+            }
+
+            return _letterMap.Substring(index, 1);
         }
     }
 }
