@@ -510,6 +510,9 @@ namespace Tests
             var table = (DataTable)query.Parameters["Param3_"].Value;
             Assert.Equal(151, table.Rows.Count);
             Assert.Equal(typeof(int), table.ExtendedProperties["Type"]);
+
+            // The next page takes its own offset.
+            Assert.Equal(30, builder.GetPagedQuery(30, 10).Parameters["offset"].Value);
         }
 
         [Fact]

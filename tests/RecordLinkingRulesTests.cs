@@ -237,6 +237,24 @@ namespace Tests
             return mutations;
         }
 
+        [Fact]
+        public void ARecordDeletedFromItsGroupIsReportedAsDeleted()
+        {
+            var kept = new Spicy.Primitives.Record { ID = Guid.NewGuid() };
+            var deleted = new Spicy.Primitives.Record { ID = Guid.NewGuid() };
+            var grouped = new BriRecordGroupMutations();
+            grouped.Mutations.RecordGroups.Add(new RecordGroup(Guid.NewGuid()) { Members = { kept, deleted } });
+            var deletion = new BriRecordGroupMutations();
+            deletion.Mutations.DeletedRecords.Add(deleted);
+            var builder = new RecordGroupMutationsBuilder();
+            builder.AddRecordGroupMutations(grouped);
+            builder.AddRecordGroupMutations(deletion);
+
+            var result = builder.GetRecordGroupMutations().Mutations;
+            Assert.Equal(new[] { deleted.ID }, result.DeletedRecords.Select(r => r.ID));
+            Assert.Equal(new[] { kept.ID }, result.RecordGroups.Single().Members.Select(r => r.ID));
+        }
+
         // A+B->C, X+D->E and C+F->X chain into one A+B+D+F->E, in any arrival order; splits chain
         // the other way round.
         [Theory]

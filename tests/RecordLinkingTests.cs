@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -28,6 +29,7 @@ namespace Tests
         [InlineData("Knight", "K523", "NAGT", "NAGT")]
         [InlineData("Pfister", "P236", "FASTAR", "FASTAR")]
         [InlineData("Evans", "E152", "EVAN", "EVAN")]
+        [InlineData("O'Brien", "O165", "OBRAN", "O'BRAN")]
         [InlineData("Bernie", "B650", "BARNY", "BARNY")]
         [InlineData("YE", "Y000", "Y", "Y")]
         [InlineData("EE", "E000", "EY", "Y")]
@@ -74,6 +76,17 @@ namespace Tests
             Assert.Equal(0.65M, Similarity("DOB", dob, "31/01/1990"));
             Assert.Equal(0.65M, Similarity("DOB", dob, "01/31/1999"));
             Assert.Empty(_factory.Create("DOB", false).Permute(new DateTime(1700, 1, 1)));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                // The separator is a slash under every culture.
+                Assert.Equal(1.0M, Similarity("DOB", dob, "01/31/1990"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             // Numbers: swapped, ignored and off-by-one digits, each scaled down from the text rules.
             Assert.Equal((11 - 2.0M) / 11 * 0.8M, Similarity("SSN", "123-45-6789", "213-45-6789"));
@@ -229,6 +242,10 @@ namespace Tests
             new PrivateKeyProvider(config).GenerateKey();
 
             Assert.NotEqual(key, config.Key);
+            Assert.Equal(key, Convert.ToBase64String(new PrivateKeyProvider(config).GetKey()));
+
+            // A key already wrapped is unwrapped before it is wrapped again.
+            new PrivateKeyProvider(config).GenerateKey();
             Assert.Equal(key, Convert.ToBase64String(new PrivateKeyProvider(config).GetKey()));
         }
 

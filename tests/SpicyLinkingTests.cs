@@ -84,6 +84,20 @@ namespace Tests
         }
 
         [Fact]
+        public void RemovingAGroupOrARecordLeavesRecordsThatALaterGroupTookWithIt()
+        {
+            var graph = new RecordGroupGraph();
+            graph.InsertRecordGroups(new[] { Group(1, 101, 102), Group(2, 201, 202) });
+            graph.InsertRecordGroup(Group(3, 102, 202));
+
+            graph.RemoveRecord(G(101));
+            graph.RemoveRecordGroup(G(2));
+
+            Assert.Equal(G(3), graph.GetRecordGroupByRecordID(G(102)).ID);
+            Assert.Equal(G(3), graph.GetRecordGroupByRecordID(G(202)).ID);
+        }
+
+        [Fact]
         public void RelationCollectionKeysPairsInEitherOrderAndReplacesInPlace()
         {
             var relations = new RecordGroupRelationCollection();
