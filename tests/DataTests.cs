@@ -510,6 +510,9 @@ namespace Tests
             var table = (DataTable)query.Parameters["Param3_"].Value;
             Assert.Equal(151, table.Rows.Count);
             Assert.Equal(typeof(int), table.ExtendedProperties["Type"]);
+
+            // The next page takes its own offset.
+            Assert.Equal(30, builder.GetPagedQuery(30, 10).Parameters["offset"].Value);
         }
 
         [Fact]
@@ -744,7 +747,7 @@ namespace Tests
         public void MapsClrAndSqlTypesBothWays()
         {
             Assert.Throws<InvalidOperationException>(() => SqlType.Parse("number(5)"));
-            Assert.Throws<FormatException>(() => SqlType.Parse("nvarchar(MAX)"));
+            Assert.True(SqlType.Parse("nvarchar(MAX)").IsMaxLength);
 
             Assert.Equal(SqlDbType.Int, SqlTypeMapper.GetSqlType(typeof(int?)));
             Assert.Equal(SqlDbType.Structured, SqlTypeMapper.GetSqlType(typeof(DataTable)));
