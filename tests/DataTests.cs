@@ -320,7 +320,7 @@ namespace Tests
         public ClinicCode NaturalKey { get { return Key; } }
     }
 
-    /// <summary>The caller's inner store for J31, in memory.</summary>
+    /// <summary>The caller's inner store for the natural-key store, in memory.</summary>
     public class ClinicStore : INaturalKeyedStore<Clinic, int, ClinicCode>
     {
         public readonly Dictionary<int, Clinic> Rows = new Dictionary<int, Clinic>();

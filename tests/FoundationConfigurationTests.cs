@@ -106,7 +106,7 @@ namespace Tests
             Assert.Throws<FormatException>(() => settings.HasFlag("Mode"));
             Assert.Throws<ArgumentException>(() => new SettingsDictionary(new[] { new SettingKeyValue { Key = "a" }, new SettingKeyValue { Key = "a" } }));
 
-            // Equal settings (case and blanks aside) hash alike, so sets collapse them (GAPS 6.4).
+            // Equal settings (case and blanks aside) hash alike, so sets collapse them.
             var upper = new SettingKeyValue { Key = "Mode", Value = "FAST" };
             var lower = new SettingKeyValue { Key = "mode", Value = "fast" };
             var blank = new SettingKeyValue { Key = "Mode", Value = " " };

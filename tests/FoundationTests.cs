@@ -87,7 +87,7 @@ namespace Tests
             Assert.Equal(new[] { "a", "B" }, seen.Tags);
             Assert.Equal(9000000000L, seen.Size);
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, 8080), seen.Endpoint);
-            // A switch given without a value keeps its default (GAPS 6.4, ArgParser.cs:397).
+            // A switch given without a value keeps its default.
             Assert.Equal("none", seen.Label);
             Assert.Equal("", output);
         }

@@ -26,7 +26,7 @@ namespace Tests
                     throw new InvalidOperationException("first poll fails");
             }, 20))
             {
-                // GAPS 6.3: a throwing handler used to skip the re-arm and stop polling.
+                // A throwing handler does not stop the polling.
                 Assert.True(Within(() => Volatile.Read(ref calls) >= 3));
             }
         }
