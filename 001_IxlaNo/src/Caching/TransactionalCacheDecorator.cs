@@ -308,7 +308,7 @@ namespace IxlaNo.Caching
             return _stateDictionaryLockObject;
         }
 
-        private object GetTransactionCacheStasticslLock()
+        private object GetTransactionCacheStatisticsLock()
         {
             return _transactionCacheStatisticsLockObject;
         }

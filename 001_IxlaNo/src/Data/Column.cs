@@ -37,11 +37,11 @@ namespace IxlaNo.Data
 
         public override String FormatColumn()
         {
-            String tableColumn = (Type == OrderByType.Ascending ? "ASC" : "DESC");
+            String direction = (Type == OrderByType.Ascending ? "ASC" : "DESC");
             // The alias is used when set, so ORDER BY refers to the select-list name rather than
             // the expression.
             String columnNameClause = TableColumn.ColumnAlias ?? TableColumn.FormatColumn();
-            return String.Format("{0} {1}", columnNameClause, tableColumn);
+            return String.Format("{0} {1}", columnNameClause, direction);
         }
     }
 

@@ -39,9 +39,9 @@ namespace IxlaNo.Diagnostics
             var type = typeof(TType);
             var interfaces = type.GetInterfaces();
             var methods = type.GetMethods().ToList();
-            foreach (var int1 in interfaces)
+            foreach (var interfaceType in interfaces)
             {
-                methods.AddRange(int1.GetMethods());
+                methods.AddRange(interfaceType.GetMethods());
             }
 
             var extraTypes = new List<Type>();
@@ -61,10 +61,10 @@ namespace IxlaNo.Diagnostics
                     extraTypes.Add(GenerateListType(arrayType.GetElementType()));
                 }
 
-                var interfaceTypes = parameterTypes.Where(p => p.GetProperties().Count(pi => pi.CanWrite) != p.GetProperties().Count());
-                foreach (var iType in interfaceTypes)
+                var typesWithReadOnlyProperties = parameterTypes.Where(p => p.GetProperties().Count(pi => pi.CanWrite) != p.GetProperties().Count());
+                foreach (var readOnlyType in typesWithReadOnlyProperties)
                 {
-                    extraTypes.Remove(iType);
+                    extraTypes.Remove(readOnlyType);
                 }
             }
 

@@ -58,12 +58,12 @@ namespace IxlaNo.IdentityModel
             }
 
             // application defaults to 1
-            var applcationIdClaim = claimCollection.FirstOrDefault(c => c.Type == "http://ixlano.com/applicationId");
+            var applicationIdClaim = claimCollection.FirstOrDefault(c => c.Type == "http://ixlano.com/applicationId");
             short applicationID = 1;
-            if (applcationIdClaim != null)
+            if (applicationIdClaim != null)
             {
                 // An unparsable applicationId keeps the default of 1 (TryParse leaves 0 on failure).
-                if (!short.TryParse(applcationIdClaim.Value, out applicationID))
+                if (!short.TryParse(applicationIdClaim.Value, out applicationID))
                     applicationID = 1;
             }
 

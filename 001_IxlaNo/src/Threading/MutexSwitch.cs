@@ -11,16 +11,16 @@ namespace IxlaNo.Threading
     {
         class Ticket : IDisposable
         {
-            private readonly MutexSwitch _synchronizedState;
+            private readonly MutexSwitch _mutexSwitch;
 
-            public Ticket(MutexSwitch synchronizedState)
+            public Ticket(MutexSwitch mutexSwitch)
             {
-                _synchronizedState = synchronizedState;
+                _mutexSwitch = mutexSwitch;
             }
 
             public void Dispose()
             {
-                _synchronizedState.Leave();
+                _mutexSwitch.Leave();
             }
         }
 

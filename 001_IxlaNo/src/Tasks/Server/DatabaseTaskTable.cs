@@ -947,11 +947,11 @@ namespace IxlaNo.Tasks.Server
 
 
 			filters = filterList.ToArray();
-			var tmcs = _typeDataProvider.GetAllMappedColumns().ToArray();
-			var tmcColumns = Array.ConvertAll(tmcs, m => m.ColumnName);
+			var mappedColumns = _typeDataProvider.GetAllMappedColumns().ToArray();
+			var mappedColumnNames = Array.ConvertAll(mappedColumns, m => m.ColumnName);
 
-			var taskCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetTableName(), tmcs);
-			var archiveCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetArchiveTableName(), tmcs);
+			var taskCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetTableName(), mappedColumns);
+			var archiveCommand = GetTaskQueryCommand(filters, _dbTaskTableHandle.GetArchiveTableName(), mappedColumns);
 
 			// BETWEEN includes both ends, so the end index is startRowIndex plus maximumRows minus
 			// one. For example, start 1 with max 10 gives rows 1 through 10.
@@ -968,7 +968,7 @@ from
 	) as it
 ) as t
 where rownumber between {4} and {5}",
-					string.Join(", ", tmcColumns),
+					string.Join(", ", mappedColumnNames),
 					orderReverseChronological ? "DESC" : "ASC",
 					twoTableQuery ? archiveCommand.CommandText : taskCommand.CommandText,
 					includeArchivedTasks && !twoTableQuery ? string.Format(@"
