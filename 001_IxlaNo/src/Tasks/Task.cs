@@ -52,7 +52,7 @@ namespace IxlaNo.Tasks
         [DataMember]
         public TaskStatus? TaskStatus { get; set; }
 
-        [SqlColumn("logmessage"), SqlLength(int.MaxValue), SqlNullable]
+        [SqlColumn("logmessage"), SqlLength(SqlLengthAttribute.Max), SqlNullable]
         [DataMember]
         public string LogMessage // (Can be used for error messages)
         {

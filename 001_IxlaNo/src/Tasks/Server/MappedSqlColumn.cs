@@ -134,7 +134,7 @@ namespace IxlaNo.Tasks.Server
 			if (this.Length != null)
 			{
 				// SqlLengthAttribute.Max equals Int32.MaxValue and becomes "(max)".
-				if (this.Length == Int32.MaxValue)
+				if (this.Length == SqlLengthAttribute.Max)
 				{
 					lengthString = "(max)";
 				}
