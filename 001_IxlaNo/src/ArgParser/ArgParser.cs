@@ -333,8 +333,7 @@ namespace IxlaNo.ArgParser
 
         private static Type GetInnerTypeOfNullable(PropertyInfo prop)
         {
-            Type someNullableType = prop.PropertyType;
-            return Nullable.GetUnderlyingType(someNullableType);
+            return Nullable.GetUnderlyingType(prop.PropertyType);
         }
 
         static private bool IsPropertyNullable(PropertyInfo prop)

@@ -37,8 +37,7 @@ namespace IxlaNo.Configuration
         {
             // The true argument makes the type name match ignoring case; only public constructors
             // are used, and a null parameter array selects the parameterless one.
-            object result = Activator.CreateInstance(_assembly, _name, true, System.Reflection.BindingFlags.Default, null, parameters, null, null).Unwrap();
-            return result;
+            return Activator.CreateInstance(_assembly, _name, true, System.Reflection.BindingFlags.Default, null, parameters, null, null).Unwrap();
         }
     }
 }

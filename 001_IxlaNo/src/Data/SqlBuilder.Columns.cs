@@ -55,9 +55,7 @@ namespace IxlaNo.Data
                     return string.Empty;
                 }
 
-                var commaSeparated = columns.Select(s => s.FormatColumn()).ToList();
-
-                return String.Join(", ", commaSeparated);
+                return String.Join(", ", columns.Select(s => s.FormatColumn()));
             }
         }
 

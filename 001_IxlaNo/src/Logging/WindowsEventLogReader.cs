@@ -210,7 +210,7 @@ namespace IxlaNo.Logging
             {
                 // Each character becomes at least two lowercase hex digits from its code point;
                 // values above 0xFF give more digits.
-                sb.Append(string.Format("{0:x2}", System.Convert.ToUInt32(((int)c).ToString())));
+                sb.Append(string.Format("{0:x2}", (int)c));
             }
 
             return sb.ToString();

@@ -55,7 +55,7 @@ namespace IxlaNo.Data.Oracle
       var oracleCommand = new OracleCommand(command.CommandText);
 
       oracleCommand.CommandTimeout = command.Timeout;
-      oracleCommand.CommandType = (System.Data.CommandType)command.CommandType;
+      oracleCommand.CommandType = command.CommandType;
 
       foreach (CommandParameter parameter in command.Parameters)
       {
@@ -65,7 +65,7 @@ namespace IxlaNo.Data.Oracle
         sqlParam.ParameterName = ":" + parameter.Name;
         // A null value is sent as DBNull, since the provider does not treat a plain null as SQL
         // NULL.
-        sqlParam.Value = parameter.Value ?? (object)DBNull.Value;
+        sqlParam.Value = parameter.Value ?? DBNull.Value;
         // Parameters whose Type is typeof(DBNull) keep the type the provider infers from the
         // value.
         if (parameter.Type != typeof(DBNull))

@@ -1009,8 +1009,7 @@ where rownumber between {4} and {5}",
 				filter.ProcessFilter(builder);
 			}
 
-			var taskCommand = builder.GetQuery();
-			return taskCommand;
+			return builder.GetQuery();
 		}
 
 		private static int GetEndRowIndex(int startRowIndex, int maximumRows)
