@@ -8,8 +8,8 @@ namespace IxlaNo.Logging
 {
     public class SystemEventLogger
     {
-        private readonly string _deploymenyKeyFromAppDomain;
-        private readonly string _projectUniqueKeyFromAppDomain;
+        private readonly string _deploymentKeyFromBaseDirectory;
+        private readonly string _projectUniqueKeyFromBaseDirectory;
         private readonly string _entryAssemblyName;
 
         public SystemEventLogger()
@@ -20,10 +20,10 @@ namespace IxlaNo.Logging
             // (case-insensitive) sets the keys; otherwise both stay null.
             if (string.Equals(baseDirectory.Parent?.Parent?.Parent?.Name, "Deployments", StringComparison.OrdinalIgnoreCase))
             {
-                _projectUniqueKeyFromAppDomain = baseDirectory.Name;
+                _projectUniqueKeyFromBaseDirectory = baseDirectory.Name;
                 // The deployment key is the grandparent folder name, skipping the immediate
                 // parent.
-                _deploymenyKeyFromAppDomain = baseDirectory.Parent.Parent.Name;
+                _deploymentKeyFromBaseDirectory = baseDirectory.Parent.Parent.Name;
             }
 
             _entryAssemblyName = Assembly.GetEntryAssembly()?.GetName().Name;
@@ -34,7 +34,7 @@ namespace IxlaNo.Logging
             // The AppDomain data value wins; then the folder-derived key; then the fixed
             // "IxlaNo" fallback.
             return AppDomain.CurrentDomain.GetData("DeploymentKey") as string ??
-                _deploymenyKeyFromAppDomain ??
+                _deploymentKeyFromBaseDirectory ??
                 "IxlaNo";
         }
 
@@ -54,7 +54,7 @@ namespace IxlaNo.Logging
             }
             else if (IsDeployment)
             {
-                return $"{_deploymenyKeyFromAppDomain}.{_projectUniqueKeyFromAppDomain}";
+                return $"{_deploymentKeyFromBaseDirectory}.{_projectUniqueKeyFromBaseDirectory}";
             }
 
             // Null when there is no entry assembly and no keys were found.
@@ -68,18 +68,18 @@ namespace IxlaNo.Logging
 
         private bool IsDeployment
         {
-            get { return _deploymenyKeyFromAppDomain != null && _projectUniqueKeyFromAppDomain != null; }
+            get { return _deploymentKeyFromBaseDirectory != null && _projectUniqueKeyFromBaseDirectory != null; }
         }
 
         public void SendMessage(EventLogEntryType type, string message)
         {
             var applicationName = GetApplicationName();
-            var application = GetDeploymentKey();
+            var deploymentKey = GetDeploymentKey();
             //I think the max length of a message for Event Log is 32,766, not sure why, perhaps i18n related, so we trim.
             message = message.Length > 31839 ? $"{message.Substring(0, 31836)}..." : message;
             // The deployment key goes into the raw data as ASCII bytes, so non-ASCII characters
             // become '?'.
-            EventLog.WriteEntry(applicationName, message, type, 0, 0, Encoding.ASCII.GetBytes(application));
+            EventLog.WriteEntry(applicationName, message, type, 0, 0, Encoding.ASCII.GetBytes(deploymentKey));
         }
     }
 

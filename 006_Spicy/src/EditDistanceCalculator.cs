@@ -101,7 +101,7 @@ namespace Spicy
             // figure out which string is longest
             var longStr = one.Length >= two.Length ? one : two;
             var shortStr = one.Length >= two.Length ? two : one;
-            var longStrLen = longStr.Length;
+            var previousRowEndCol = longStr.Length;
 
             // Here the array is indexed [long, short], transposed from the full method; both
             // lengths are at most the maximum, so either way fits.
@@ -124,7 +124,7 @@ namespace Spicy
 
                     // get the value of the cell above as set before,
                     //  but if we're past the end of the previous band, that cell lies outside the band, so use the max distance + 1
-                    var delete = (j > longStrLen ? maxDistance : distanceArray[j, i - 1]) + 1;
+                    var delete = (j > previousRowEndCol ? maxDistance : distanceArray[j, i - 1]) + 1;
                     var match = distanceArray[j - 1, i - 1] + cost;
 
                     // Set the array cell as the minimum of the 3; this will record the distance to this point
@@ -144,7 +144,7 @@ namespace Spicy
 
                 // Remembers how far this row reached, so the next row treats cells beyond it as
                 // outside the band.
-                longStrLen = endCol;
+                previousRowEndCol = endCol;
             }
 
             // Once we get here, we finally get the distance from the value set in the last cell and return that

@@ -694,7 +694,7 @@ namespace Spicy.Primitives
 	[DataContract]
 	public class RecordGroupReview
 	{
-		private List<ReviewAction> _mutatorActions = new List<ReviewAction>();
+		private List<ReviewAction> _reviewActions = new List<ReviewAction>();
 
 		[DataMember]
 		public string Message { get; set; }
@@ -708,8 +708,8 @@ namespace Spicy.Primitives
 		[DataMember]
 		public List<ReviewAction> ReviewActions
 		{
-			get => _mutatorActions;
-			set => _mutatorActions = value;
+			get => _reviewActions;
+			set => _reviewActions = value;
 		}
 
 

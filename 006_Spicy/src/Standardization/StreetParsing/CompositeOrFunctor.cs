@@ -14,9 +14,9 @@ namespace Spicy.Standardization.StreetParsing
     /// </summary>
     public bool Match(StreetToken token)
     {
-      foreach (IStreetTokenFunctor funcf in _funcs)
+      foreach (IStreetTokenFunctor functor in _funcs)
       {
-        if (funcf.Match(token))
+        if (functor.Match(token))
           return true;
       }
       return false;

@@ -10,14 +10,14 @@ namespace Spicy.Standardization.StreetParsing
     /// Maps the names accepted in edit-distance patterns to their helper delegates; other names
     /// throw KeyNotFoundException in the constructor.
     /// </summary>
-    private static Dictionary<string, EditDistanceNoMoreThanDelegate> _cache;
+    private static Dictionary<string, EditDistanceNoMoreThanDelegate> _delegatesByName;
     
     static EditDistanceFunctor()
     {
-      _cache = new Dictionary<string, EditDistanceNoMoreThanDelegate>();
-      _cache.Add("StreetType", StreetTokenHelper.StreetTypeEditDistanceNoMoreThan);
-      _cache.Add("UnitType", StreetTokenHelper.UnitTypeEditDistanceNoMoreThan);
-      _cache.Add("Ordinal", StreetTokenHelper.OrdinalEditDistanceNoMoreThan);
+      _delegatesByName = new Dictionary<string, EditDistanceNoMoreThanDelegate>();
+      _delegatesByName.Add("StreetType", StreetTokenHelper.StreetTypeEditDistanceNoMoreThan);
+      _delegatesByName.Add("UnitType", StreetTokenHelper.UnitTypeEditDistanceNoMoreThan);
+      _delegatesByName.Add("Ordinal", StreetTokenHelper.OrdinalEditDistanceNoMoreThan);
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ namespace Spicy.Standardization.StreetParsing
     public EditDistanceFunctor(string name, int dist)
     {
       _maxDist = dist;
-      _del = _cache[name];
+      _del = _delegatesByName[name];
     }
 
     public bool Match(StreetToken token)

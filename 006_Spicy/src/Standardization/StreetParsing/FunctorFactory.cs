@@ -14,15 +14,15 @@ namespace Spicy.Standardization.StreetParsing
     /// "&lt;A|B&gt;" builds an OR of named or edit-distance matchers, "{...}" builds a regex
     /// matcher; any other form returns null.
     /// </summary>
-    public IStreetTokenFunctor CreateMatchTokenFunctor(string m)
+    public IStreetTokenFunctor CreateMatchTokenFunctor(string matchString)
     {
       IStreetTokenFunctor returnFunctor = null;
-      if (m.StartsWith("<") && m.EndsWith(">"))
+      if (matchString.StartsWith("<") && matchString.EndsWith(">"))
       {
-        m = m.Substring(1, m.Length - 2);
-        if (m.Contains("|"))
+        matchString = matchString.Substring(1, matchString.Length - 2);
+        if (matchString.Contains("|"))
         {
-          string[] split = m.Split('|');
+          string[] split = matchString.Split('|');
           IStreetTokenFunctor[] internalFunctors = new IStreetTokenFunctor[split.Length];
           for (int i = 0; i < internalFunctors.Length; i++)
           {
@@ -32,13 +32,13 @@ namespace Spicy.Standardization.StreetParsing
         }
         else
         {
-          returnFunctor = GetNonCompositeFunctor(m);
+          returnFunctor = GetNonCompositeFunctor(matchString);
         }
       }
-      else if (m.StartsWith("{") && m.EndsWith("}"))
+      else if (matchString.StartsWith("{") && matchString.EndsWith("}"))
       {
-        m = m.Substring(1, m.Length - 2);
-        returnFunctor = _regexFactory.CreateStreetRegex(m);
+        matchString = matchString.Substring(1, matchString.Length - 2);
+        returnFunctor = _regexFactory.CreateStreetRegex(matchString);
       }
 
       return returnFunctor;

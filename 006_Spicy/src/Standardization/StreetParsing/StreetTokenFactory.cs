@@ -106,9 +106,9 @@ namespace Spicy.Standardization.StreetParsing
     /// <summary>
     /// Creates a token from a substring of the streetstring
     /// </summary>
-    public StreetToken CreateStreetToken(string stuff)
+    public StreetToken CreateStreetToken(string tokenString)
     {
-      return new StreetToken(stuff, this);
+      return new StreetToken(tokenString, this);
     }
   }
 }
