@@ -87,13 +87,13 @@ namespace Spicy.Standardization
 				new Tuple<char, string>('7', "PQRS"),
 				new Tuple<char, string>('8', "TUV"),
 				new Tuple<char, string>('9', "WXYZ") };
-			Dictionary<char, char> lm =
-				new Dictionary<char, char>(36, new CaseInsenstiveCharComparer());
+			Dictionary<char, char> letterMap =
+				new Dictionary<char, char>(36, new CaseInsensitiveCharComparer());
 
 			// Convert.ToChar(int) maps 0..9 to control characters, not '0'..'9', so these entries
 			// never match a digit in the input.
 			for (int i = 0; i <= 9; i++)
-				lm.Add(Convert.ToChar(i), Convert.ToChar(i));
+				letterMap.Add(Convert.ToChar(i), Convert.ToChar(i));
 
 			// Each letter maps to its keypad digit, e.g. 'S' to '7'; lower case matches through
 			// the comparer.
@@ -103,12 +103,12 @@ namespace Spicy.Standardization
 				for (int i = 0; i < letters.Length; i++)
 				{
 					char letter = letters[i];
-					lm.Add(letter, numAndLet.Item1);
+					letterMap.Add(letter, numAndLet.Item1);
 				}
 			}
 
 
-			return lm;
+			return letterMap;
 		}
 
 		#endregion
@@ -127,7 +127,7 @@ namespace Spicy.Standardization
 			return sb.ToString();
 		}
 
-		private class CaseInsenstiveCharComparer : IEqualityComparer<char>
+		private class CaseInsensitiveCharComparer : IEqualityComparer<char>
 		{
 
 			public bool Equals(char x, char y)
@@ -163,7 +163,6 @@ namespace Spicy.Standardization
 			if (match.Success)
 			{
 				List<Field> goodFields = new List<Field>();
-				GroupCollection matches = match.Groups;
 				Group areaCodePrefix = match.Groups[1];
 				Group areaCode = match.Groups[2];
 				Group exchange = match.Groups[3];
@@ -197,7 +196,6 @@ namespace Spicy.Standardization
 			if (match.Success)
 			{
 				List<Field> goodFields = new List<Field>();
-				GroupCollection matches = match.Groups;
 				Group countryCode = match.Groups[1];
 				Group prefix = match.Groups[2];
 				Group areaCode = match.Groups[3];

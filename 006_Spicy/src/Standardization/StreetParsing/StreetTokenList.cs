@@ -344,13 +344,11 @@ namespace Spicy.Standardization.StreetParsing
             }
         }
 
-        private void GenerateJoinsRecursive(StreetTokenList tokens, int parentToken, bool onlyGood, List<StreetTokenList> joins)
+        private void GenerateJoinsRecursive(StreetTokenList tokens, int startIndex, bool onlyGood, List<StreetTokenList> joins)
         {
-            for (int i = parentToken; i < tokens.Count - 1; i++)
+            for (int i = startIndex; i < tokens.Count - 1; i++)
             {
                 StreetToken tok = tokens[i].Join(tokens[i + 1]);
-
-                bool leftAndRightTokensHaveGoodChars = tokens[i].HasProbableToken && tokens[i + 1].HasProbableToken;
 
                 bool joinHasGoodChars = tok.HasProbableToken;
 
@@ -391,9 +389,9 @@ namespace Spicy.Standardization.StreetParsing
             }
         }
 
-        private void GenerateSplitsRecursive(StreetTokenList tokens, int parentToken, bool onlyGood, List<StreetTokenList> splits)
+        private void GenerateSplitsRecursive(StreetTokenList tokens, int startIndex, bool onlyGood, List<StreetTokenList> splits)
         {
-            for (int i = parentToken; i < tokens.Count; i++)
+            for (int i = startIndex; i < tokens.Count; i++)
             {  
                 if (onlyGood ? tokens[i].IsGoodSplittable : tokens[i].IsSplittable)
                 {

@@ -266,9 +266,9 @@ namespace Spicy.Standardization.StreetParsing
 		/// </summary>
 		public bool MatchTokens(StreetTokenList tokens)
 		{
-            LinkedList<CurrentState> _currStates = new LinkedList<CurrentState>();
+            LinkedList<CurrentState> currStates = new LinkedList<CurrentState>();
 
-            LinkedList<CurrentState> _acceptStates = new LinkedList<CurrentState>();
+            LinkedList<CurrentState> acceptStates = new LinkedList<CurrentState>();
 
 			NFAState autoAdvState = _nfa[StartState];
 			NFAState targetState  = null;
@@ -278,8 +278,8 @@ namespace Spicy.Standardization.StreetParsing
             // added in increasing start order, and the early break below relies on that.
             for (int i = 0; i < tokens.Count; i++)
             {
-                CurrentState tmpCurState = new CurrentState(_nfa[StartState], i);
-                _currStates.AddLast(tmpCurState);
+                CurrentState newState = new CurrentState(_nfa[StartState], i);
+                currStates.AddLast(newState);
                 autoAdvState = _nfa[StartState];
 
                 // this should now be initialized to hold the first 
@@ -288,9 +288,9 @@ namespace Spicy.Standardization.StreetParsing
                 {
                     // Get the state-advancing target state
                     targetState = _nfa[autoAdvState.AutoTargetNum];
-                    tmpCurState = new CurrentState(targetState, i);
-                    tmpCurState.MatchIndex = targetState.MatchTokenNum;
-                    _currStates.AddLast(tmpCurState);
+                    newState = new CurrentState(targetState, i);
+                    newState.MatchIndex = targetState.MatchTokenNum;
+                    currStates.AddLast(newState);
 
                     autoAdvState  = targetState;
                 }
@@ -304,7 +304,7 @@ namespace Spicy.Standardization.StreetParsing
 				StreetToken curToken = tokens[tokIdx];
 
                 // for every current state
-                currNode = _currStates.First;
+                currNode = currStates.First;
 
                 while (currNode != null)         
 				{
@@ -317,7 +317,6 @@ namespace Spicy.Standardization.StreetParsing
                     }
 
                     int        currStateNum = currNode.Value.StateNum;
-                    List<StreetTokenType>  currTypes    = currNode.Value.SeenTypes;
 
 					NFAState            currState    = _nfa[currStateNum];
 					CurrentState        currStateObj = currNode.Value;
@@ -329,7 +328,7 @@ namespace Spicy.Standardization.StreetParsing
 						if (curToken.TokenType != StreetTokenType.None)
 						{
                             // a token that already has a type cannot be matched again
-                            currNode = RemoveThisStateNode(_currStates, currNode);
+                            currNode = RemoveThisStateNode(currStates, currNode);
                             continue;
 						}
 
@@ -339,7 +338,7 @@ namespace Spicy.Standardization.StreetParsing
                         if (curToken.TokenTypeConstraint != StreetTokenType.None &&
                             (curToken.TokenTypeConstraint & matchedType) != matchedType)
                         {
-                            currNode = RemoveThisStateNode(_currStates, currNode);
+                            currNode = RemoveThisStateNode(currStates, currNode);
                             continue;
                         }
 
@@ -350,7 +349,7 @@ namespace Spicy.Standardization.StreetParsing
                         // path that survives.
                         if (ViolatesMatchTypeConstraints(tokens, currStateObj, matchedType))
                         {
-                            currNode = RemoveThisStateNode(_currStates, currNode);
+                            currNode = RemoveThisStateNode(currStates, currNode);
                             continue;
                         }
 
@@ -374,9 +373,9 @@ namespace Spicy.Standardization.StreetParsing
 						if (currStateObj.StateNum == AcceptState)
 						{
 							// just moved this CS to the Accept state, move into the separate list
-							_acceptStates.AddFirst(new LinkedListNode<CurrentState>(currStateObj));
+							acceptStates.AddFirst(new LinkedListNode<CurrentState>(currStateObj));
 
-                            currNode = RemoveThisStateNode(_currStates, currNode);
+                            currNode = RemoveThisStateNode(currStates, currNode);
 
 							if (!currState.AutoAdvance) continue;
 						}
@@ -389,29 +388,29 @@ namespace Spicy.Standardization.StreetParsing
 						{
 							// Get the state-advancing target state
 							targetState = _nfa[currState.AutoTargetNum];							
-							CurrentState tmpCurState = new CurrentState(targetState);
-                            tmpCurState.SeenTypes = newTypes;
-                            tmpCurState.NumDefMatches = currStateObj.NumDefMatches;
-                            tmpCurState.TokenStartIndex = currStateObj.TokenStartIndex;
+							CurrentState newState = new CurrentState(targetState);
+                            newState.SeenTypes = newTypes;
+                            newState.NumDefMatches = currStateObj.NumDefMatches;
+                            newState.TokenStartIndex = currStateObj.TokenStartIndex;
 
 							currState				= targetState;
 
 							if (targetState.StateNum == AcceptState)
 							{
-                                tmpCurState.MatchIndex  = currStateObj.MatchIndex;
-								_acceptStates.AddFirst(new LinkedListNode<CurrentState>(tmpCurState));
+                                newState.MatchIndex  = currStateObj.MatchIndex;
+								acceptStates.AddFirst(new LinkedListNode<CurrentState>(newState));
 							}
 							else
 							{
-							    tmpCurState.MatchIndex  = targetState.MatchTokenNum;
-								_currStates.AddFirst(new LinkedListNode<CurrentState>(tmpCurState));
+							    newState.MatchIndex  = targetState.MatchTokenNum;
+								currStates.AddFirst(new LinkedListNode<CurrentState>(newState));
 							}
 						}
 					}
 					else
 					{
 						// this state failed to match, remove this currState and go on
-                        currNode = RemoveThisStateNode(_currStates, currNode);
+                        currNode = RemoveThisStateNode(currStates, currNode);
 						continue;
 					}
 
@@ -421,21 +420,21 @@ namespace Spicy.Standardization.StreetParsing
             
 			// Picks the accepted path with the most definite matches, breaking ties by the most
 			// tokens consumed. On equal scores the first path seen is kept.
-			int stateWithMostDefMatches = -1;
+			int mostDefMatches = -1;
 			int currHighAcceptCount     = -1;
 			CurrentState accState       = null;
 
-			// find state in _acceptStates with the largest number of SeenTypes
+			// find state in acceptStates with the largest number of SeenTypes
 			// among the states with the highest number of defMatches
-			foreach (CurrentState cs in _acceptStates)
+			foreach (CurrentState cs in acceptStates)
 			{
-				if (cs.NumDefMatches > stateWithMostDefMatches)
+				if (cs.NumDefMatches > mostDefMatches)
 				{   
-                    stateWithMostDefMatches = cs.NumDefMatches;
+                    mostDefMatches = cs.NumDefMatches;
 					currHighAcceptCount = cs.SeenTypes.Count;
 					accState            = cs;
 				}
-				else if (cs.NumDefMatches == stateWithMostDefMatches && cs.SeenTypes.Count > currHighAcceptCount)
+				else if (cs.NumDefMatches == mostDefMatches && cs.SeenTypes.Count > currHighAcceptCount)
 				{                
 					currHighAcceptCount = cs.SeenTypes.Count;
 					accState            = cs;
@@ -557,7 +556,7 @@ namespace Spicy.Standardization.StreetParsing
                     if (i == matchStrings.Length - 1)
                     {
                         //1-index to indicate accept state
-                        autoTargetNum = 1;
+                        autoTargetNum = AcceptState;
                     }
                     else
                     {
@@ -599,7 +598,7 @@ namespace Spicy.Standardization.StreetParsing
                     if (i == matchStrings.Length - 1)
                     {
                         // 1-index to indicate accept state
-                        autoTargetNum = 1;
+                        autoTargetNum = AcceptState;
                     }
                     else
                     {
@@ -726,10 +725,9 @@ namespace Spicy.Standardization.StreetParsing
         private static LinkedListNode<CurrentState> RemoveThisStateNode(LinkedList<CurrentState> statesList,
                                                                LinkedListNode<CurrentState> currentNode)
         {
-            LinkedListNode<CurrentState> tmpNode = currentNode.Next;
+            LinkedListNode<CurrentState> nextNode = currentNode.Next;
             statesList.Remove(currentNode);
-            currentNode = tmpNode;
-            return currentNode;
+            return nextNode;
         }
 
 	}
