@@ -15,7 +15,7 @@ namespace Spicy.Tasks
         /// </summary>
         [SqlColumn("recordgroupmutationsxml")]
         [SqlVarChar]
-        [SqlLength(2147483647)]
+        [SqlLength(SqlLengthAttribute.Max)]
         [DataMember]
         public string RecordGroupMutationsXml
         {

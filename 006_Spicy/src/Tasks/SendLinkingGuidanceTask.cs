@@ -14,7 +14,7 @@ namespace Spicy.Tasks
         /// </summary>
         [SqlColumn("guidancexml")]
         [SqlVarChar]
-        [SqlLength(2147483647)]
+        [SqlLength(SqlLengthAttribute.Max)]
         [DataMember]
         public string GuidanceXml
         {

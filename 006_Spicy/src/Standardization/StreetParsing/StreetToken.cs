@@ -103,7 +103,7 @@ namespace Spicy.Standardization.StreetParsing
       // Cannot have bit flags, exactly one flag is set, and "None" would be zero
       get { return _tokenType;}
       // The setter does not enforce the single-flag rule; callers must keep it.
-      set { _tokenType = (StreetTokenType) value;}
+      set { _tokenType = value;}
     }
 
     /// <summary>
