@@ -22,9 +22,7 @@ namespace Spicy.RecordLinking
 
         public PlainTextPermutation[] Permute(object val)
         {
-            // Uses the 0.66 literal rather than MinimumScore; changing that field alone has no
-            // effect here.
-            var bigramSets = Bigrammer.CreateBigramSets(val.ToString(), 0.66M, this._compact);
+            var bigramSets = Bigrammer.CreateBigramSets(val.ToString(), MinimumScore, this._compact);
             return Array.ConvertAll(
                 bigramSets,
                 b => new PlainTextPermutation(b.Text, b.Similarity)
@@ -84,9 +82,9 @@ namespace Spicy.RecordLinking
                 for (int gramSetLength = gramCount; gramSetLength >= smallestGramSetLength && bigramSets.Count < MaximumPermutations; gramSetLength--)
                 {
                     CombinationsPicker picker = new CombinationsPicker(gramCount, gramSetLength);
-                    foreach (var dimensions in picker.Pick())
+                    foreach (var combination in picker.Pick())
                     {
-                        bigramSets.Add(BuildGram(gramList, dimensions, compact));
+                        bigramSets.Add(BuildGram(gramList, combination, compact));
                     }
                 }
 
@@ -102,13 +100,13 @@ namespace Spicy.RecordLinking
 
                 // Indices are taken in reverse, so the text lists grams in descending sorted
                 // order.
-                foreach (int dim in combination.Reverse())
+                foreach (int index in combination.Reverse())
                 {
                     if (actualSetLength != 0 && !compact)
                     {
                         gram.Append(", ");
                     }
-                    gram.Append(gramList[dim]);
+                    gram.Append(gramList[index]);
                     actualSetLength++;
                 }
                 if (!compact)

@@ -77,8 +77,7 @@ namespace Spicy.RecordLinking
                             hashConfiguration.Key.Thumbprint));
                 }
 
-                PrivateKeyProvider keyProvider2 = new PrivateKeyProvider(hashConfiguration.Key);
-                var key = keyProvider2.GetKey();
+                var key = new PrivateKeyProvider(hashConfiguration.Key).GetKey();
 
                 provider = new HmacHashAlgorithmProvider(hashConfiguration.Type, key);
                 // Iterations of exactly 1 use plain HMAC; above 1 the HMAC provider is wrapped for
