@@ -24,33 +24,33 @@ namespace Spicy.RecordLinking
             perms.Add(new PlainTextPermutation(date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 1.0M));
             perms.Add(new PlainTextPermutation(date.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), 0.65M));
 
-            int decade = 0;
+            int digit = 0;
 
             // transpose a year
-            decade = DatePermutator.GetNthDecimalDigit(date.Value.Year, 0);
+            digit = DatePermutator.GetNthDecimalDigit(date.Value.Year, 0);
             // Units digit of the year: 1990 gains 1999, 1999 gains 1990, alongside the plus and
             // minus one years always added.
-            if (decade == 0)
+            if (digit == 0)
             {
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(9).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
-            else if (decade == 9)
+            else if (digit == 9)
             {
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-9).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
             perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
 
-            // transpose a decade
-            decade = DatePermutator.GetNthDecimalDigit(date.Value.Year, 1);
+            // transpose a digit
+            digit = DatePermutator.GetNthDecimalDigit(date.Value.Year, 1);
             // Tens digit: 1905 gains 1915 and 1995, 1995 gains 1985 and 1905; other decades go up
             // and down by ten.
-            if (decade == 0)
+            if (digit == 0)
             {
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(90).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
             }
-            else if (decade == 9)
+            else if (digit == 9)
             {
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-10).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
                 perms.Add(new PlainTextPermutation(new DateTime(date.Value.Ticks).AddYears(-90).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
@@ -92,8 +92,8 @@ namespace Spicy.RecordLinking
 
             // Units digit of the day: the 10th gains the 19th and the 29th gains the 20th, if
             // still in the same month.
-            decade = DatePermutator.GetNthDecimalDigit(date.Value.Day, 0);
-            if (decade == 0)
+            digit = DatePermutator.GetNthDecimalDigit(date.Value.Day, 0);
+            if (digit == 0)
             {
                 DateTime tAdd = new DateTime(date.Value.Ticks).AddDays(9);
                 if (tAdd.Month == date.Value.Month)
@@ -101,7 +101,7 @@ namespace Spicy.RecordLinking
                     perms.Add(new PlainTextPermutation(tAdd.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 0.65M));
                 }
             }
-            else if (decade == 9)
+            else if (digit == 9)
             {
                 DateTime tSub = new DateTime(date.Value.Ticks).AddDays(-9);
                 if (tSub.Month == date.Value.Month)

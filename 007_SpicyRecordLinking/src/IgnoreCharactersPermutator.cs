@@ -39,11 +39,11 @@ namespace Spicy.RecordLinking
             for (var i = 0; i < count; ++i)
             {
                 // A fresh copy is taken each pass so only one character is masked in each variant.
-                var trigram = valueString.ToCharArray();
-                trigram[i] = _ignoreChar;
+                var maskedChars = valueString.ToCharArray();
+                maskedChars[i] = _ignoreChar;
                 // The weight is 1 - 1/length, so longer values score closer to 1: length 4 gives
                 // 0.75 and length 10 gives 0.9.
-                permutations.Add(new PlainTextPermutation(new string(trigram), 1 - 1 / (decimal) count));
+                permutations.Add(new PlainTextPermutation(new string(maskedChars), 1 - 1 / (decimal) count));
             }
 
             return permutations.ToArray();

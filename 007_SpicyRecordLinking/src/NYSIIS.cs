@@ -109,11 +109,11 @@ namespace Spicy.RecordLinking
                 var LastChar = "";
                 Name = "";
                 // Only adjacent repeats collapse: "AAB" becomes "AB" but "ABA" is unchanged.
-                for (var A = 0; A < Out.Length; A++)
+                for (var i = 0; i < Out.Length; i++)
                 {
-                    if (LastChar != Out.Substring(A, 1))
+                    if (LastChar != Out.Substring(i, 1))
                     {
-                        LastChar = Out.Substring(A, 1);
+                        LastChar = Out.Substring(i, 1);
                         Name += LastChar;
                     }
                 }

@@ -72,14 +72,14 @@ namespace Spicy.RecordLinking
                 {
                     // The group ID is read before the record is removed, because afterwards the
                     // record no longer leads to its group.
-                    var rid = _recordGroupGraph.GetRecordGroupByRecordID(r.ID.Value).ID.Value;
+                    var recordGroupID = _recordGroupGraph.GetRecordGroupByRecordID(r.ID.Value).ID.Value;
 
                     _recordGroupGraph.RemoveRecord(r.ID.Value);
                     
                     // If removing the record emptied its group out of the graph, the group itself
                     // is reported as deleted.
-                    if (!_recordGroupGraph.ContainsRecordGroup(rid))
-                        _deletedRecordGroups.Add(rid);
+                    if (!_recordGroupGraph.ContainsRecordGroup(recordGroupID))
+                        _deletedRecordGroups.Add(recordGroupID);
                     
                     // The record stays in the deleted set here, so it is reported on
                     // top of the change to its group.

@@ -202,7 +202,7 @@ namespace Spicy.RecordLinking
 
         public bool AreMarkedDifferent(Guid recordGroupOneID, Guid recordGroupTwoID)
         {
-            return GetRecordGroupRelation(recordGroupOneID, recordGroupTwoID) == RecordGroupRelationType.Different;
+            return GetRecordGroupRelationType(recordGroupOneID, recordGroupTwoID) == RecordGroupRelationType.Different;
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace Spicy.RecordLinking
             return _builder.GetRecordGroupMutations();
         }
 
-        private RecordGroupRelationType GetRecordGroupRelation(Guid recordGroupOneID, Guid recordGroupTwoID)
+        private RecordGroupRelationType GetRecordGroupRelationType(Guid recordGroupOneID, Guid recordGroupTwoID)
         {
             if (_recordGroupGraph.ContainsRecordGroupRelation(recordGroupOneID, recordGroupTwoID))
             {

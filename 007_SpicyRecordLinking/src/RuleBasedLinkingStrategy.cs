@@ -53,9 +53,9 @@ namespace Spicy.RecordLinking
             // evaluating any rule.
             if (RulesApplyToDataSources(recordPairSimilarity.RecordOneDataSource, recordPairSimilarity.RecordTwoDataSource))
             {
-                var ruleSetID = _compiledRuleSet(recordPairSimilarity);
-                if (!string.IsNullOrEmpty(ruleSetID))
-                    return new LinkingResult(_scorer.GetScore(recordPairSimilarity), 0M, string.Format("{0}.{1}", _ruleSet.ID, ruleSetID));
+                var ruleID = _compiledRuleSet(recordPairSimilarity);
+                if (!string.IsNullOrEmpty(ruleID))
+                    return new LinkingResult(_scorer.GetScore(recordPairSimilarity), 0M, string.Format("{0}.{1}", _ruleSet.ID, ruleID));
             }
             return new LinkingResult();
         }
@@ -126,19 +126,19 @@ namespace Spicy.RecordLinking
                 Expression testRule = Expression.Constant(true);
                 foreach (var clause in rule.RuleClauses)
                 {
-                    int which;
+                    int identifierIndex;
 
                     // Clauses naming an unknown identifier are dropped, loosening the rule;
                     // EnsureValidConfig rejects such clauses before this runs.
-                    if (RecordPairSimilarity.AllIdentifierTypes.TryGetValue(clause.Identifier, out which))
+                    if (RecordPairSimilarity.AllIdentifierTypes.TryGetValue(clause.Identifier, out identifierIndex))
                     {
                         Expression testClause;
                         if (clause.ComparisonType == LinkingRuleClauseComparison.GreaterThanOrEqual)
                             testClause = Expression.GreaterThanOrEqual(
-                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(which)), Expression.Constant(clause.Score));
+                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(identifierIndex)), Expression.Constant(clause.Score));
                         else
                             testClause = Expression.Equal(
-                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(which)), Expression.Constant(clause.Score));
+                                Expression.Call(paramExpression, "GetScore", null, Expression.Constant(identifierIndex)), Expression.Constant(clause.Score));
 
                         testRule = Expression.AndAlso(testRule, testClause);
                     }

@@ -120,26 +120,26 @@ namespace Spicy.RecordLinking
             var city = rps.GetScore(_cityIndex);
             var state = rps.GetScore(_stateIndex);
 
-            decimal streetNameScoreValue;
+            decimal streetScore;
             // A nonzero PO box score replaces the street and unit scores entirely.
             if (poBox != 0.0M)
             {
-                streetNameScoreValue = poBox;
+                streetScore = poBox;
             }
             else
             {
                 // E.g. street number 1.0 and street name 0.5 give 0.6 + 0.2 = 0.8.
-                streetNameScoreValue = 0.6M * streetNumberScore + 0.4M * streetNameScore; // street family, i.e., streetname + streetnumber
+                streetScore = 0.6M * streetNumberScore + 0.4M * streetNameScore; // street family, i.e., streetname + streetnumber
                 if (unit != 0.0M)
                 {
                     // A known unit score is averaged equally with the street score.
-                    streetNameScoreValue = unit * 0.5M + streetNameScoreValue * 0.5M;
+                    streetScore = unit * 0.5M + streetScore * 0.5M;
                 }
             }
 
             // Weights sum to 1, so the result stays within -1 to 1; e.g. street 0.8, city 1, state
             // 1 gives 0.64 + 0.15 + 0.05 = 0.84.
-            var addressScore = streetNameScoreValue * 0.8M + city * 0.15M + state * 0.05M;
+            var addressScore = streetScore * 0.8M + city * 0.15M + state * 0.05M;
             rps.SetScore(_addressScoreIndex, addressScore);
 
         }
@@ -147,10 +147,10 @@ namespace Spicy.RecordLinking
         private static void SetAddressPhoneScores(RecordPairSimilarity rps)
         {
             var addressScore = rps.GetScore(_addressScoreIndex);
-            var phoneSore = rps.GetScore(_phoneNumberIndex);
+            var phoneScore = rps.GetScore(_phoneNumberIndex);
 
-            var lowerScore = Math.Min(addressScore, phoneSore);
-            var higherScore = Math.Max(addressScore, phoneSore);
+            var lowerScore = Math.Min(addressScore, phoneScore);
+            var higherScore = Math.Max(addressScore, phoneScore);
 
             rps.SetScore(_minAddressPhoneScoreIndex, lowerScore);
             rps.SetScore(_maxAddressPhoneScoreIndex, higherScore);
