@@ -6,7 +6,7 @@ namespace BitFieldLibrary
         {
             // Bit 0 is All, so any source with it set reports every area chosen; otherwise every
             // bit of compareTo must be present.
-            return ((source & 1) == 1) || ((source & (int)compareTo) == (int)compareTo);
+            return ((source & (int)ModularityType.All) == (int)ModularityType.All) || ((source & (int)compareTo) == (int)compareTo);
         }
 
         public static int merge(int a, int b)
