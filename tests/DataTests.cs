@@ -23,22 +23,22 @@ namespace Tests
     /// </summary>
     public class SqliteStandInContext : SqlDatabaseContext
     {
-        private const string Assembly = ", Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
-        private static readonly Type ConnectionType = Type.GetType("Mono.Data.Sqlite.SqliteConnection" + Assembly, true);
-        private static readonly Type CommandType = Type.GetType("Mono.Data.Sqlite.SqliteCommand" + Assembly, true);
+        private const string SqliteAssembly = ", Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
+        private static readonly Type SqliteConnectionType = Type.GetType("Mono.Data.Sqlite.SqliteConnection" + SqliteAssembly, true);
+        private static readonly Type SqliteCommandType = Type.GetType("Mono.Data.Sqlite.SqliteCommand" + SqliteAssembly, true);
         private readonly string _file = Path.Combine(Path.GetTempPath(), "ctx-" + Guid.NewGuid().ToString("N") + ".db");
 
         public SqliteStandInContext() : base(new SqlConnectionStringBuilder()) { }
 
         public override DbConnection CreateConnection()
         {
-            return (DbConnection)Activator.CreateInstance(ConnectionType, "Data Source=" + _file);
+            return (DbConnection)Activator.CreateInstance(SqliteConnectionType, "Data Source=" + _file);
         }
 
         public override DbCommand CreateCommand(CommandWrapper command)
         {
             var sqlCommand = (SqlCommand)base.CreateCommand(command);
-            var standIn = (DbCommand)Activator.CreateInstance(CommandType);
+            var standIn = (DbCommand)Activator.CreateInstance(SqliteCommandType);
             standIn.CommandText = sqlCommand.CommandText;
             foreach (SqlParameter p in sqlCommand.Parameters)
             {
