@@ -204,9 +204,8 @@ namespace IxlaNo.Data
                     } while (index >= 0 &&
                         (beforeIndex >= 0 && path[beforeIndex] != ')' ||
                         afterIndex < path.Length && path[afterIndex] != '.'));
-                    if (index < 0 ||
-                        beforeIndex >= 0 && path[beforeIndex] != ')' ||
-                        afterIndex < path.Length && indexHint.Path[afterIndex] != '.')
+                    // The loop stops only at a match on a key boundary, or at -1 when there is none.
+                    if (index < 0)
                         throw new InvalidOperationException($"Invalid SQL server options: the index hint table '{indexTable}' is not referenced in its path '{path}'");
 
                     // Paths are compared without regard to case, so paths that differ only in case
