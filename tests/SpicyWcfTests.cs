@@ -71,7 +71,8 @@ namespace Tests
             var east = Site(2, "EAST");
             var west = Site(3, "WEST");
             var indexRequest = new SecureWebServiceLookupInfo { Uri = "net.tcp://127.0.0.1:18599/index", DistinguishedName = "CN=Index", Certificate = new byte[] { 1, 2 } };
-            var service = new EntityLookupStandIn(new[] { local, east, west }, indexRequest, null);
+            var blindedRecordIndex = new SecureWebServiceLookupInfo { Uri = "net.tcp://127.0.0.1:18598/bri", DistinguishedName = "CN=BRI" };
+            var service = new EntityLookupStandIn(new[] { local, east, west }, indexRequest, blindedRecordIndex);
             const string uri = "net.tcp://127.0.0.1:18501/EntityLookup";
 
             using (service.Host(uri))
@@ -81,9 +82,9 @@ namespace Tests
 
                 Assert.Equal("WEST", cache.GetSiteLookupInfoByDistinguishedName("CN=WEST").Code);
                 Assert.Equal("WEST", cache.GetSiteLookupInfoBySiteID(west.SiteID).Code);
-                Assert.Equal("CN=Index", cache.GetBRILookupInfo().DistinguishedName);
+                Assert.Equal("CN=BRI", cache.GetBRILookupInfo().DistinguishedName);
                 Assert.Equal(new byte[] { 1, 2 }, cache.GetIndexRequestServiceLookupInfo().Certificate);
-                Assert.Equal(2, service.Calls);
+                Assert.Equal(3, service.Calls);
 
                 var factory = new RecordingDispatcherFactory();
                 using (new SiteBasedDispatcherCollection<DeleteRecordTask>(factory, null, null, cache, local.SiteID, false))
@@ -92,7 +93,7 @@ namespace Tests
                 }
                 Assert.Empty(factory.InstanceNames);
                 Assert.Equal("EAST", cache.GetSiteLookupInfoBySiteID(east.SiteID).Code);
-                Assert.Equal(3, service.Calls);
+                Assert.Equal(4, service.Calls);
 
                 using (new SiteBasedDispatcherCollection<DeleteRecordTask>(factory, null, null, cache, true))
                 {

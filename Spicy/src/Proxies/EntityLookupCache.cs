@@ -27,7 +27,7 @@ namespace Spicy.Proxies
 
         public BRILookupInfo GetBRILookupInfo()
         {
-            return ConvertToBriLookupInfo(GetIndexRequestServiceLookupInfo());
+            return ConvertToBriLookupInfo(GetBlindedRecordIndexServiceLookupInfo());
         }
 
         public SecureWebServiceLookupInfo GetIndexRequestServiceLookupInfo()
@@ -118,7 +118,7 @@ namespace Spicy.Proxies
         }
 
         /// <summary>
-        /// Built from the index request service info, not from the blinded record index info.
+        /// Built from the blinded record index service info.
         /// </summary>
         private static BRILookupInfo ConvertToBriLookupInfo(SecureWebServiceLookupInfo info)
         {
