@@ -280,6 +280,7 @@ namespace Tests
             var fromString = ParsedExpression.ExpressionFromString<DbPatient, IEnumerable<string>>("p => p.Visits.Select(v => v.Ward.Name)").Compile();
             var patient = new DbPatient { Visits = new[] { new DbVisit { Ward = new DbWard { Name = "A" } }, new DbVisit { Ward = new DbWard { Name = "B" } } } };
             Assert.Equal(new[] { "A", "B" }, fromString(patient));
+            Assert.Equal("one", ParsedExpression.ApplyExpressionFromString<DbPatient, object, string>("p => p.Ward", one => "one", many => "many"));
             Assert.Equal("p => p.Ward.Name", toOne.ToString());
         }
 

@@ -190,8 +190,9 @@ namespace IxlaNo.Data
 			if ( enumerableExpression != null )
 				return fromMultiExpression( enumerableExpression );
 
-			if ( ToTyped<T, TResult>( expression ) != null )
-				return fromExpression( (Expression<Func<T, TResult>>)expression );
+			Expression<Func<T, TResult>> typedExpression = ToTyped<T, TResult>( expression );
+			if ( typedExpression != null )
+				return fromExpression( typedExpression );
 
 			throw new ExpressionParsingException( expressionString, "its return type is {0} instead of {1} or IEnumerable<{1}> as expected", bodyType.Name, typeof( TResult ).Name );
 		}
