@@ -154,6 +154,7 @@ namespace Tests
         public void ErrorNumbersDecideDuplicateKeysAndRetries()
         {
             Assert.True(SqlDatabaseContext.IsDuplicateKeyException(MakeSqlException(2601)));
+            Assert.True(SqlDatabaseContext.IsDuplicateKeyException(MakeSqlException(2627)));
             Assert.False(SqlDatabaseContext.IsDuplicateKeyException(MakeSqlException(547)));
             Assert.True(SqlDatabaseContext.IsForeignKeyViolationException(MakeSqlException(547)));
             Assert.False(SqlDatabaseContext.IsDuplicateKeyException(new InvalidOperationException()));

@@ -216,9 +216,9 @@ namespace IxlaNo.Data
         /// <returns>True or false</returns>
         public static bool IsDuplicateKeyException(System.Exception exception)
         {
-            // SQL Server error 2601 is a duplicate key row in a unique index. Error 2627, a unique
-            // constraint violation, is not matched here.
-            return exception is SqlException sqlException && sqlException.Number == 2601;
+            // SQL Server error 2601 is a duplicate key row in a unique index, and error 2627 a
+            // primary key or unique constraint violation.
+            return exception is SqlException sqlException && (sqlException.Number == 2601 || sqlException.Number == 2627);
         }
 
         /// <summary>
