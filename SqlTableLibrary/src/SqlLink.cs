@@ -208,10 +208,10 @@ namespace SqlTableLibrary
             string sql = "SELECT TOP 0 * FROM " + table.TableName;
 
             // SetAdded only works on rows whose RowState is Unchanged (for example, after Fill or
-            // AcceptChanges). A row already Added, Modified or Deleted throws here.
+            // AcceptChanges); rows the caller added are already Added.
             foreach (DataRow row in table.Rows)
             {
-                row.SetAdded();
+                if (row.RowState == DataRowState.Unchanged) row.SetAdded();
             }
 
             using (SqlDataAdapter sqlDumpAdapter = new SqlDataAdapter(sql, _conn))
@@ -240,7 +240,7 @@ namespace SqlTableLibrary
 
             foreach (DataRow row in table.Rows)
             {
-                row.SetAdded();
+                if (row.RowState == DataRowState.Unchanged) row.SetAdded();
             }
 
             using (SqlDataAdapter sqlDumpAdapter = new SqlDataAdapter(sql, _conn))
