@@ -563,6 +563,19 @@ namespace Tests
                 .Distinct(new NatrualKeyedTaskEqualityComparer(typeof(RecordLinkingTask))).ToArray();
 
             Assert.Equal(new int?[] { 1, 3 }, distinct.Select(t => t.ID));
+
+            var db = new CapturingSqlDatabaseContext();
+            var table = Create(db);
+            var transactions = new List<string>();
+            db.Reply = c =>
+            {
+                transactions.Add(System.Transactions.Transaction.Current?.TransactionInformation.LocalIdentifier);
+                return c.CommandText.Contains("insertmany") ? Rows(new object[] { "readycountchange", "inprogresscountchange", "failedcountchange" }, new object[] { 0, 0, 0 }) : new DataTable();
+            };
+            table.RequeueCompletedTasks(new TaskFilter[0]);
+            Assert.Equal(2, transactions.Count);
+            Assert.NotNull(transactions[0]);
+            Assert.Equal(transactions[0], transactions[1]);
         }
     }
 

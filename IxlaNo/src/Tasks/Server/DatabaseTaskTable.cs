@@ -128,9 +128,15 @@ namespace IxlaNo.Tasks.Server
 
 		public void RequeueCompletedTasks(TaskFilter[] taskFilters)
 		{
-			var tasks = GetAndDeleteCompletedTasks(taskFilters);
-			var command = CreateInsertManyExistingTasksCommand(tasks);
-			var statMutation = _db.ExecuteSingleRow<TaskTableStatisticsMutation>(command, ReadTaskTableStatisticsMutation);
+			// The archive delete commits only together with the re-insert.
+			TaskTableStatisticsMutation statMutation;
+			using (var transactionScope = new TransactionScope())
+			{
+				var tasks = GetAndDeleteCompletedTasks(taskFilters);
+				var command = CreateInsertManyExistingTasksCommand(tasks);
+				statMutation = _db.ExecuteSingleRow<TaskTableStatisticsMutation>(command, ReadTaskTableStatisticsMutation);
+				transactionScope.Complete();
+			}
 
 			ConditionallyNoteSuccessAndApplyStatisticsMutation(statMutation);
 		}
